@@ -1,0 +1,23 @@
+using Rhino.Geometry;
+
+namespace QuickSet.Runtime
+{
+    internal static class QuickSetBakeMeshing
+    {
+        internal static string Normalize(string? quality)
+        {
+            return quality is "fast" or "medium" or "fine" ? quality! : "default";
+        }
+
+        internal static MeshingParameters? Create(string quality)
+        {
+            return Normalize(quality) switch
+            {
+                "fast" => (MeshingParameters)MeshingParameters.FastRenderMesh,
+                "medium" => new MeshingParameters(0.5) { SimplePlanes = false },
+                "fine" => (MeshingParameters)MeshingParameters.QualityRenderMesh,
+                _ => null,
+            };
+        }
+    }
+}
