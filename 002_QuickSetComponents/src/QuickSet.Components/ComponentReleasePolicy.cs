@@ -91,7 +91,7 @@ internal static class ComponentReleasePolicy
             try
             {
                 using var request = new HttpRequestMessage(HttpMethod.Get,
-                    "https://release-policy.example/quickset-native-policy.json");
+                    Environment.GetEnvironmentVariable("QUICKSET_RELEASE_POLICY_URL") ?? "https://release-policy.example/quickset-native-policy.json");
                 request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
                 using var response = await Http.SendAsync(request);
                 response.EnsureSuccessStatusCode();

@@ -221,9 +221,9 @@ internal static class Subdivision
                     vz[v] = inZ[v];
                     return;
                 }
-                vx[v] = (hardX[v] + 6 * inX[v]) / 8;
-                vy[v] = (hardY[v] + 6 * inY[v]) / 8;
-                vz[v] = (hardZ[v] + 6 * inZ[v]) / 8;
+                vx[v] = (hardX[v] + 2 * inX[v]) / 4;
+                vy[v] = (hardY[v] + 2 * inY[v]) / 4;
+                vz[v] = (hardZ[v] + 2 * inZ[v]) / 4;
                 return;
             }
             var n = valence[v];

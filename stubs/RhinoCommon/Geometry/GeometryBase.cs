@@ -5,6 +5,20 @@ namespace Rhino.Geometry
     public abstract partial class GeometryBase : IDisposable
     {
         public bool IsDisposed { get; private set; }
+        public Rhino.DocObjects.ObjectType ObjectType => this switch
+        {
+            Mesh => Rhino.DocObjects.ObjectType.Mesh,
+            Brep => Rhino.DocObjects.ObjectType.Brep,
+            Extrusion => Rhino.DocObjects.ObjectType.Extrusion,
+            Surface => Rhino.DocObjects.ObjectType.Surface,
+            Curve => Rhino.DocObjects.ObjectType.Curve,
+            SubD => Rhino.DocObjects.ObjectType.SubD,
+            PointCloud => Rhino.DocObjects.ObjectType.PointSet,
+            Point => Rhino.DocObjects.ObjectType.Point,
+            _ => Rhino.DocObjects.ObjectType.None,
+        };
+        /// <summary>Breps, surfaces and extrusions can be had as a brep.</summary>
+        public bool HasBrepForm => this is Brep || this is Surface;
         public virtual bool IsValid => true;
         public virtual bool IsValidWithLog(out string log) { bool ok = IsValid; log = ok ? "Valid." : $"{GetType().Name} is not valid."; return ok; }
         /// <summary>Moves the geometry; false when the type can't be transformed.</summary>
