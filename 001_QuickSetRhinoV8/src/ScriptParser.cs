@@ -563,7 +563,7 @@ namespace QuickSet
                         };
                     }
                 }
-            }            else if (obj is IGH_Param param)
+            }            else if (obj is IGH_Param param && !(obj is GH_Panel))
             {
                 string paramType = "Geometry";
                 string category = "geometry";

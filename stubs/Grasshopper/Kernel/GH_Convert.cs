@@ -31,6 +31,15 @@ namespace Grasshopper.Kernel
             }
         }
 
+        /// <summary>Goo holding the current geometry of the Rhino object a referenced goo points at; null when it is gone.</summary>
+        public static IGH_GeometricGoo LoadReferencedGeometry(IGH_GeometricGoo reference)
+        {
+            var obj = Rhino.RhinoDoc.ActiveDoc?.Objects.FindId(reference.ReferenceID);
+            var goo = obj is null ? null : ToGeometricGoo(obj.Geometry.Duplicate());
+            if (goo is not null) goo.ReferenceID = reference.ReferenceID;
+            return goo;
+        }
+
         /// <summary>Wraps any value in the goo type Grasshopper uses for it.</summary>
         public static IGH_Goo ToGoo(object data)
         {

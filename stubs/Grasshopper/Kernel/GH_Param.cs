@@ -129,8 +129,17 @@ namespace Grasshopper.Kernel
     }
 
     /// <summary>A parameter that keeps data of its own (set in the file or by code), used when nothing is wired in.</summary>
-    public abstract partial class GH_PersistentParam<T> : GH_Param<T> where T : class, IGH_Goo
+    /// <summary>Non-generic access to a parameter's own data (for the archive).</summary>
+    internal interface IGH_PersistentStore
     {
+        IGH_Structure Persistent { get; }
+        void AppendPersistent(GH_Path path, IGH_Goo goo);
+    }
+
+    public abstract partial class GH_PersistentParam<T> : GH_Param<T>, IGH_PersistentStore where T : class, IGH_Goo
+    {
+        IGH_Structure IGH_PersistentStore.Persistent => PersistentData;
+        void IGH_PersistentStore.AppendPersistent(GH_Path path, IGH_Goo goo) => PersistentData.EnsurePath(path).Add(goo is null ? null : Convert(goo));
         protected GH_PersistentParam(string name, string nickname, string description, string category, string subCategory)
             : base(name, nickname, description, category, subCategory, GH_ParamAccess.item) { }
         protected GH_PersistentParam(string typeName, string name, string nickname, string description)
@@ -152,7 +161,14 @@ namespace Grasshopper.Kernel
             foreach (var path in PersistentData.Paths)
             {
                 var branch = m_data.EnsurePath(path);
-                foreach (var item in PersistentData.get_Branch(path)) branch.Add(item is IGH_GeometricGoo geo ? (T)geo.DuplicateGeometry() : item);
+                foreach (var item in PersistentData.get_Branch(path))
+                {
+                    if (item is IGH_GeometricGoo geo && geo.IsReferencedGeometry && !geo.IsValid) geo = GH_Convert.LoadReferencedGeometry(geo);
+                    else if (item is IGH_GeometricGoo own) geo = own.DuplicateGeometry();
+                    else { branch.Add(item); continue; }
+                    if (geo is null) AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "A referenced Rhino object could not be found");
+                    else branch.Add(Convert(geo));
+                }
             }
         }
     }
