@@ -114,22 +114,4 @@ namespace Rhino.Display
             DisplayPipeline = pipeline;
         }
     }
-
-    public partial class ViewTable : IEnumerable<RhinoView>
-    {
-        private readonly List<RhinoView> _views = new List<RhinoView>();
-        internal ViewTable(RhinoDoc document) { _views.Add(new RhinoView(document)); }
-        public RhinoView ActiveView => _views[0];
-        public int RedrawCount { get; private set; }
-
-        /// <summary>Redraws every view: one draw pass each.</summary>
-        public void Redraw()
-        {
-            RedrawCount++;
-            foreach (var view in _views) view.Redraw();
-        }
-
-        public IEnumerator<RhinoView> GetEnumerator() => _views.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-    }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Rhino.DocObjects.Material's colours, transparency, shine and textures (display stream's part).
+// Stand-in for Rhino.DocObjects.Material's colours, transparency, shine and textures (display stream's part; MaxShine is the top of Shine's range).
 using System.Drawing;
 
 namespace Rhino.DocObjects
@@ -6,15 +6,8 @@ namespace Rhino.DocObjects
     public partial class Material : IDisposable
     {
         public const double MaxShine = 255.0;
-        public string Name { get; set; }
-        public Color DiffuseColor { get; set; } = Color.White;
-        public Color SpecularColor { get; set; } = Color.White;
         public Color EmissionColor { get; set; } = Color.Black;
         public Color TransparentColor { get; set; } = Color.White;
-        /// <summary>0 (opaque) to 1 (clear).</summary>
-        public double Transparency { get; set; }
-        /// <summary>0 to MaxShine.</summary>
-        public double Shine { get; set; }
         private Texture _bitmap, _bump, _environment, _transparency;
         public bool SetBitmapTexture(Texture texture) { _bitmap = texture; return texture != null; }
         public bool SetBumpTexture(Texture texture) { _bump = texture; return texture != null; }
