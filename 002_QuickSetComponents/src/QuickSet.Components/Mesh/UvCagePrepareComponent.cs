@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Grasshopper.Kernel;
-using QuickSet.Components.Utilities;
 using Rhino.Geometry;
 namespace QuickSet.Components
 {
