@@ -34,7 +34,7 @@ public class ComponentAccessTests
         Assert.Equal("QuickSet", new QuickSetComponentsInfo().Name);
 
         var types = typeof(QuickSetComponent).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(QuickSetComponent)) && !t.IsAbstract).ToList();
-        Assert.True(types.Count >= 5);
+        Assert.True(types.Count >= 6);
         foreach (var type in types)
         {
             var component = (GH_Component)Activator.CreateInstance(type)!;

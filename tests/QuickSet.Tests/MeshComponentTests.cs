@@ -170,4 +170,29 @@ public class MeshComponentTests
         for (int i = 0; i < cube.Vertices.Count; i++)
             Assert.Equal(0.25, cube.Vertices.Point3dAt(i).DistanceTo(grown.Vertices.Point3dAt(i)), 6);
     }
+
+    static Brep Patch(double x)
+    {
+        var surface = NurbsSurface.Create(3, false, 2, 2, 2, 2);
+        for (int u = 0; u < 2; u++) for (int v = 0; v < 2; v++) surface.Points.SetPoint(u, v, new Point3d(x + u, v, 0));
+        return Brep.CreateFromSurface(surface);
+    }
+
+    [Fact]
+    public void GeometryByTypeSortsMixedGooAndKeepsEveryPath()
+    {
+        var input = new GH_Structure<IGH_Goo>();
+        input.AppendRange(new IGH_Goo[] { new GH_Brep(Patch(0)), new GH_Brep(Brep.JoinBreps(new[] { Patch(0), Patch(1) }, 0.01)[0]), new GH_Mesh(Cube()) }, new GH_Path(0));
+        input.AppendRange(new IGH_Goo[] { new GH_Curve(new LineCurve(Point3d.Origin, new Point3d(1, 0, 0))), new GH_ObjectWrapper(new Point(Point3d.Origin)), new GH_Number(3) }, new GH_Path(1));
+        input.EnsurePath(2);
+
+        var outputs = Solve(new GeometryByTypeComponent(), input);
+        for (int kind = 0; kind < 7; kind++)
+        {
+            var tree = (GH_Structure<IGH_Goo>)outputs[kind];
+            Assert.Equal(new[] { new GH_Path(0), new GH_Path(1), new GH_Path(2) }, tree.Paths);
+            // Each kind lands in the branch it came from; nothing here is a SubD (2).
+            Assert.Equal(kind == 2 ? new[] { 0, 0, 0 } : kind < 4 ? new[] { 1, 0, 0 } : new[] { 0, 1, 0 }, tree.Branches.Select(b => b.Count));
+        }
+    }
 }
