@@ -272,8 +272,7 @@ namespace Rhino.Geometry
             for (int v = 0; v < vertexData.Count; v++)
             {
                 var n = sum[t.VertexOf[v]];
-                if (!n.Unitize()) return null;
-                offset.vertexData[v] = vertexData[v] + n * distance;
+                if (n.Unitize()) offset.vertexData[v] = vertexData[v] + n * distance; // a vertex no face uses stays
             }
             offset.normalData.Clear(); offset.faceNormalData.Clear(); offset.Changed();
             if (solidify)
