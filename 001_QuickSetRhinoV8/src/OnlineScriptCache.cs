@@ -150,7 +150,7 @@ namespace QuickSet.Runtime
 
             try
             {
-                var folder = Path.GetDirectoryName(Path.GetFullPath(path));
+                var folder = Path.Combine(RootDirectory, Path.GetRelativePath(RootDirectory, path).Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)[0]);
                 return folder == null ? null : Path.GetFileName(folder);
             }
             catch (Exception)

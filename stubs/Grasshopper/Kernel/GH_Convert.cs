@@ -73,6 +73,7 @@ namespace Grasshopper.Kernel
             result = null;
             if (source is null) return false;
             if (wanted.IsInstanceOfType(source)) { result = source; return true; }
+            if (wanted == typeof(string) && source is IGH_Goo shown) { result = shown.ToString(); return true; }
             object value = source;
             while (value is IGH_Goo goo) { var inner = goo.ScriptVariable(); if (ReferenceEquals(inner, value)) break; value = inner; if (wanted.IsInstanceOfType(value)) { result = value; return true; } }
             if (value is null) return false;
@@ -85,7 +86,7 @@ namespace Grasshopper.Kernel
                     return false;
                 }
                 var target = (IGH_Goo)Activator.CreateInstance(wanted);
-                if (!target.CastFrom(value)) return false;
+                if (!target.CastFrom(source)) return false;
                 result = target; return true;
             }
             var culture = CultureInfo.InvariantCulture;
