@@ -2,7 +2,8 @@
 // Serialize_Binary): {"format":"QuickSet-GH-Archive/1","chunks":{"Definition":{"objects":[...]}}}. Each object records its
 // type name, ComponentGuid, instance id, names, canvas pivot, its settings (slider, toggle, value list, swatch, panel, graph,
 // group, scribble), and per parameter its wires (source ids) and persistent data (numbers, integers, booleans, text, colours,
-// and geometry as the id of the Rhino object it references). On reading, each type is found by its name or else by its
+// intervals, points, lines, planes, and geometry as the id of the Rhino object it references, meshes also by their vertices and
+// faces; other values are kept as empty items). On reading, each type is found by its name or else by its
 // ComponentGuid across the loaded assemblies; objects whose type is nowhere are left out.
 using System.Drawing;
 using System.Reflection;
@@ -15,6 +16,7 @@ using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Graphs;
 using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Types;
+using Rhino.Geometry;
 
 namespace GH_IO.Serialization
 {
@@ -144,9 +146,34 @@ namespace GH_IO.Serialization
             GH_Boolean b => new JsonObject { ["k"] = "boolean", ["v"] = b.Value },
             GH_String s => new JsonObject { ["k"] = "text", ["v"] = s.Value },
             GH_Colour c => new JsonObject { ["k"] = "colour", ["v"] = c.Value.ToArgb() },
-            IGH_GeometricGoo g => new JsonObject { ["k"] = "geometry", ["type"] = g.GetType().FullName, ["ref"] = g.ReferenceID.ToString() },
-            _ => new JsonObject { ["k"] = "text", ["v"] = goo.ToString() },
+            GH_Interval v => new JsonObject { ["k"] = "interval", ["v"] = Numbers(v.Value.T0, v.Value.T1) },
+            GH_Point v => new JsonObject { ["k"] = "point", ["v"] = Numbers(v.Value.X, v.Value.Y, v.Value.Z) },
+            GH_Line v => new JsonObject { ["k"] = "line", ["v"] = Numbers(v.Value.From.X, v.Value.From.Y, v.Value.From.Z, v.Value.To.X, v.Value.To.Y, v.Value.To.Z) },
+            GH_Plane v => new JsonObject { ["k"] = "plane", ["v"] = Numbers(v.Value.Origin.X, v.Value.Origin.Y, v.Value.Origin.Z, v.Value.XAxis.X, v.Value.XAxis.Y, v.Value.XAxis.Z, v.Value.YAxis.X, v.Value.YAxis.Y, v.Value.YAxis.Z) },
+            IGH_GeometricGoo g => new JsonObject { ["k"] = "geometry", ["type"] = g.GetType().FullName, ["ref"] = g.ReferenceID.ToString(), ["mesh"] = WriteMesh(g.ScriptVariable() as Mesh) },
+            _ => null,
         };
+
+        private static JsonArray Numbers(params double[] values) => new JsonArray(values.Select(v => (JsonNode)v).ToArray());
+        private static double[] Numbers(JsonNode node) => (node as JsonArray)?.Select(v => (double)v).ToArray() ?? Array.Empty<double>();
+
+        // A mesh kept in the file itself: its vertices (x, y, z each) and faces (four corners each).
+        private static JsonObject WriteMesh(Mesh mesh) => mesh is null ? null : new JsonObject
+        {
+            ["vertices"] = Numbers(Enumerable.Range(0, mesh.Vertices.Count).Select(mesh.Vertices.Point3dAt).SelectMany(p => new[] { p.X, p.Y, p.Z }).ToArray()),
+            ["faces"] = new JsonArray(Enumerable.Range(0, mesh.Faces.Count).Select(i => mesh.Faces[i]).SelectMany(f => new[] { f.A, f.B, f.C, f.D }).Select(i => (JsonNode)i).ToArray()),
+        };
+
+        private static Mesh ReadMesh(JsonNode node)
+        {
+            if (!(node is JsonObject o)) return null;
+            var mesh = new Mesh();
+            var v = Numbers(o["vertices"]);
+            for (int i = 0; i + 2 < v.Length; i += 3) mesh.Vertices.Add(v[i], v[i + 1], v[i + 2]);
+            var f = Numbers(o["faces"]);
+            for (int i = 0; i + 3 < f.Length; i += 4) mesh.Faces.AddFace((int)f[i], (int)f[i + 1], (int)f[i + 2], (int)f[i + 3]);
+            return mesh;
+        }
 
         private static IGH_Goo ReadGoo(JsonNode node)
         {
@@ -162,8 +189,13 @@ namespace GH_IO.Serialization
                     var type = FindType((string)o["type"], Guid.Empty, typeof(IGH_GeometricGoo));
                     if (type is null || type.GetConstructor(Type.EmptyTypes) is null) return null;
                     var goo = (IGH_GeometricGoo)Activator.CreateInstance(type);
+                    if (ReadMesh(o["mesh"]) is Mesh mesh) goo.CastFrom(mesh);
                     goo.ReferenceID = Guid.TryParse((string)o["ref"], out var id) ? id : Guid.Empty;
                     return goo;
+                case "interval": var t = Numbers(o["v"]); return new GH_Interval(new Interval(t[0], t[1]));
+                case "point": var p = Numbers(o["v"]); return new GH_Point(new Point3d(p[0], p[1], p[2]));
+                case "line": var l = Numbers(o["v"]); return new GH_Line(new Line(new Point3d(l[0], l[1], l[2]), new Point3d(l[3], l[4], l[5])));
+                case "plane": var q = Numbers(o["v"]); return new GH_Plane(new Plane(new Point3d(q[0], q[1], q[2]), new Vector3d(q[3], q[4], q[5]), new Vector3d(q[6], q[7], q[8])));
                 default: return null;
             }
         }

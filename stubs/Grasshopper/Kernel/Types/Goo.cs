@@ -147,7 +147,12 @@ namespace Grasshopper.Kernel.Types
             copy.ReferenceID = Guid.Empty;
             return copy.Value is not null && copy.Value.Transform(xform) ? copy : null;
         }
-        public virtual IGH_GeometricGoo Morph(SpaceMorph xmorph) => throw new NotSupportedException("PENDING geometry");
+        public virtual IGH_GeometricGoo Morph(SpaceMorph xmorph)
+        {
+            var copy = (GH_GeometricGoo<T>)DuplicateGeometry();
+            copy.ReferenceID = Guid.Empty;
+            return copy.Value is not null && xmorph.Morph(copy.Value) ? copy : null;
+        }
         protected virtual T DuplicateValue() => (T)Value?.Duplicate();
         public override string ToString() => Value is null ? "<null>" : TypeName;
     }
