@@ -1,4 +1,5 @@
-// Stand-in for Grasshopper.Kernel.GH_Convert: conversions between goo, plain values and Rhino geometry.
+// Stand-in for Grasshopper.Kernel.GH_Convert: conversions between goo, plain values and Rhino geometry (a one-face brep
+// and a surface, a brep meshed on its faces' grids, a line as a curve, a point object and its location).
 using System.Drawing;
 using System.Globalization;
 using Grasshopper.Kernel.Types;
@@ -24,6 +25,7 @@ namespace Grasshopper.Kernel
                 case null: return null;
                 case Mesh mesh: return new GH_Mesh(mesh);
                 case Brep brep: return new GH_Brep(brep);
+                case Surface surface: return new GH_Surface(Brep.CreateFromSurface(surface));
                 case Curve curve: return new GH_Curve(curve);
                 case SubD subd: return new GH_SubD(subd);
                 case PointCloud cloud: return new GH_PointCloud(cloud);
@@ -126,7 +128,13 @@ namespace Grasshopper.Kernel
         private static bool TryConvertGeometry(object value, Type wanted, out object result)
         {
             result = null;
-            return false;
+            if (wanted == typeof(Surface) && value is Brep brep && brep.Faces.Count == 1) result = brep.Faces[0].DuplicateSurface();
+            else if (wanted == typeof(Brep) && value is Surface surface) result = Brep.CreateFromSurface(surface);
+            else if (wanted == typeof(Mesh) && value is Brep solid) { var mesh = new Mesh(); mesh.Append(Mesh.CreateFromBrep(solid, MeshingParameters.Default)); result = mesh; }
+            else if ((wanted == typeof(Curve) || wanted == typeof(GeometryBase)) && value is Line line) result = new LineCurve(line.From, line.To);
+            else if (wanted == typeof(Point3d) && value is Rhino.Geometry.Point point) result = point.Location;
+            else if (wanted == typeof(GeometryBase) && value is Point3d location) result = new Rhino.Geometry.Point(location);
+            return result is not null;
         }
     }
 }
