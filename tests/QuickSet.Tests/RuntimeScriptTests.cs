@@ -177,6 +177,7 @@ public class RuntimeScriptTests
         Assert.Equal(("output_preview", script.Swatch.ToString(), "rgba(0,0,255,1)"), (preview.GetProperty("type").GetString(),
             preview.GetProperty("colorId").GetString(), preview.GetProperty("color").GetString()));
         Assert.Equal(7, profile.GetProperty("controls").EnumerateArray().Count(c => c.GetProperty("type").GetString() == "output_panel"));
+        Assert.Equal(0, JsonDocument.Parse(ScriptParser.ParseScript(path + ".missing")).RootElement.GetProperty("controls").GetArrayLength());
     }
 
     [Fact]
