@@ -38,6 +38,18 @@ namespace Grasshopper.GUI
         public void Show() => Visible = true;
         public void BringToFront() => IsFront = true;
         public void Activate() => IsActive = true;
+
+        /// <summary>The View menu's Zoom Extents: fits every object of the canvas document into the canvas.</summary>
+        private void MnuZoomExtentsClick(object sender, EventArgs e)
+        {
+            var boxes = Canvas.Document?.Objects.Where(o => o.Attributes != null).Select(o => o.Attributes.Bounds).ToList();
+            if (boxes == null || boxes.Count == 0) return;
+            var all = boxes.Aggregate(RectangleF.Union);
+            var screen = Canvas.Viewport.ScreenPort;
+            Canvas.Viewport.MidPoint = new PointF(all.X + all.Width / 2f, all.Y + all.Height / 2f);
+            Canvas.Viewport.Zoom = Math.Min(screen.Width / Math.Max(1f, all.Width), screen.Height / Math.Max(1f, all.Height));
+            Canvas.Invalidate();
+        }
     }
 
     public static partial class GH_GDI_Util

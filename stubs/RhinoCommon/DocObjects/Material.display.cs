@@ -18,7 +18,7 @@ namespace Rhino.DocObjects
         public void CopyFrom(Material other)
         {
             Name = other.Name; DiffuseColor = other.DiffuseColor; SpecularColor = other.SpecularColor; EmissionColor = other.EmissionColor;
-            TransparentColor = other.TransparentColor; Transparency = other.Transparency; Shine = other.Shine;
+            TransparentColor = other.TransparentColor; Transparency = other.Transparency; Shine = other.Shine; Reflectivity = other.Reflectivity;
             _bitmap = other._bitmap; _bump = other._bump; _environment = other._environment; _transparency = other._transparency;
         }
 

@@ -1,8 +1,6 @@
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using QuickSet.Runtime;
-using QuickSet.Runtime.Contracts;
-using QuickSet.Runtime.Determinism;
 using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;

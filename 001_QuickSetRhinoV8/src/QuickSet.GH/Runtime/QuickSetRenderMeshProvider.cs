@@ -1,4 +1,3 @@
-using QuickSet.Runtime.Contracts;
 using Rhino;
 using Rhino.Display;
 using Rhino.DocObjects;
