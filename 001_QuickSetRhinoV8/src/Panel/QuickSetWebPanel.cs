@@ -20,7 +20,6 @@ using System.Web;
 using System.Text.RegularExpressions;
 using Grasshopper.Kernel;
 using EtoUI = Eto.Forms;
-using RhinoAddIn;
 
 namespace QuickSet.UI.Panel
 {
@@ -37,6 +36,7 @@ namespace QuickSet.UI.Panel
             if (command == "bridgeready")
             {
                 _messageChannel?.Post("{\"channel\":\"quickset-bridge\",\"ready\":true}");
+                _videoWindows?.Advertise();
                 return;
             }
 
@@ -133,7 +133,7 @@ namespace QuickSet.UI.Panel
                 PostToWebView("ACCESS_PASS_STATE", System.Text.Json.JsonSerializer.Serialize(new {
                     revision = QuickSet.Runtime.AccessPass.Revision,
                     expiresUtc = expires?.ToString("o"),
-                    canCompute = QuickSet.Runtime.AccessPass.CanCompute(ref computeReason),
+                    canCompute = QuickSet.Runtime.AccessPass.CanCompute(out computeReason),
                     userId = QuickSet.Runtime.AccessPass.UserId,
                     tier = QuickSet.Runtime.AccessPass.Tier
                 }));
@@ -533,7 +533,7 @@ namespace QuickSet.UI.Panel
                     if (singleOutput)
                     {
                         geometryToBake = geometryToBake
-                            .Where(output => output.OutputId == outputFilterId)
+                            .Where(output => output.instanceId == outputFilterId)
                             .ToList();
                     }
                     bool groupTopLayer = (singleOutput && (groupAll || groupSub)) || groupAll;
@@ -614,7 +614,7 @@ namespace QuickSet.UI.Panel
                         // once and shared by every object that uses it.
                         var bakedMaterialIndex = new Dictionary<Rhino.Display.DisplayMaterial, int>();
                         foreach (var outputGroup in geometryToBake.GroupBy(
-                            geo => new { geo.OutputId, SubLayer = CleanBakeName(geo.Name, "Geometry") }))
+                            geo => new { OutputId = geo.instanceId, SubLayer = CleanBakeName(geo.name, "Geometry") }))
                         {
                             Guid outputId = outputGroup.Key.OutputId;
                             string subName = outputGroup.Key.SubLayer;
@@ -1271,7 +1271,7 @@ namespace QuickSet.UI.Panel
             {
                 if (_bridgeRequestStates.TryGetValue(bridgeRequest.Value.Key,
                         out BridgeRequestState state)
-                    && state == BridgeRequestState.InFlight)
+                    && state == BridgeRequestState.Pending)
                 {
                     CompleteBridgeRequest(bridgeRequest.Value);
                 }

@@ -367,7 +367,7 @@ public partial class QuickSetWebPanel
 
         using var document = JsonDocument.Parse(ScriptParser.ParseDocument(_engine.Document, _engine.DocumentPath));
         var root = document.RootElement;
-        if (!root.TryGetProperty("inputs", out var inputs) || inputs.ValueKind != JsonValueKind.Array)
+        if (!root.TryGetProperty("controls", out var inputs) || inputs.ValueKind != JsonValueKind.Array)
             return states;
 
         foreach (var definition in inputs.EnumerateArray())

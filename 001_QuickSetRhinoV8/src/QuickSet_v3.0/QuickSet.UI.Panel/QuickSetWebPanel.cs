@@ -169,9 +169,9 @@ namespace QuickSet.UI.Panel
 
         object GeometryStatus(Guid parameterId)
         {
-            var counts = _inputGeometryVisibility?.Read(parameterId) ?? (Total: 0, Visible: 0);
-            string state = counts.Total == 0 ? "empty" : counts.Visible == 0 ? "visible" : counts.Visible == counts.Total ? "hidden" : "mixed";
-            return new { id = parameterId.ToString(), hasObjects = counts.Total > 0, total = counts.Total, anyVisible = counts.Visible > 0, state };
+            var counts = _inputGeometryVisibility?.Read(parameterId) ?? (Count: 0, Hidden: 0);
+            string state = counts.Count == 0 ? "empty" : counts.Hidden == 0 ? "visible" : counts.Hidden == counts.Count ? "hidden" : "mixed";
+            return new { id = parameterId.ToString(), hasObjects = counts.Count > 0, total = counts.Count, anyVisible = counts.Hidden < counts.Count, state };
         }
 
         void SendGeometryStatus(Guid parameterId)

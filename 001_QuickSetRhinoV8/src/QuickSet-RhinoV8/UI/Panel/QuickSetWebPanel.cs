@@ -45,7 +45,7 @@ namespace QuickSet.UI.Panel
                 Guid[] sourceObjects = _engine.GetAllSourceObjects().ToArray();
                 var outputs = _engine.GetOutputGeometry();
                 bool subsetBake = outputFilterId != Guid.Empty;
-                if (subsetBake) outputs = outputs.Where(output => output.outputId == outputFilterId).ToList();
+                if (subsetBake) outputs = outputs.Where(output => output.instanceId == outputFilterId).ToList();
                 bool subLevel = subsetBake && (groupAll || groupSub) || groupAll;
                 bool childLevel = subsetBake && groupAll || groupSub || groupSub;
 
@@ -115,7 +115,7 @@ namespace QuickSet.UI.Panel
                     {
                         bakeMeshing = QuickSetBakeMeshing.Create(meshQuality);
                         var materialIndexes = new Dictionary<DisplayMaterial, int>();
-                        foreach (var subGroup in outputs.GroupBy(output => (output.outputId, output.name)))
+                        foreach (var subGroup in outputs.GroupBy(output => (outputId: output.instanceId, output.name)))
                         {
                             Guid outputId = subGroup.Key.outputId;
                             string subLayerName = subGroup.Key.name;
@@ -143,7 +143,7 @@ namespace QuickSet.UI.Panel
                             foreach (var output in subGroup)
                             {
                                 var geo = output.geometry;
-                                DisplayMaterial displayMaterial = output.displayMaterial;
+                                DisplayMaterial displayMaterial = output.material;
                                 ObjectAttributes atts = doc.CreateDefaultAttributes();
 
                                 // Bake the resolved meshing only. Rhino may still refine exact

@@ -2,7 +2,6 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.PlugIns;
 using Rhino.UI;
-using QuickSet.Licensing;
 using QuickSet.Runtime;
 using System;
 using System.Linq;
