@@ -73,7 +73,7 @@ void Run(string input)
             Pump(TimeSpan.FromSeconds(rest.Length > 0 ? double.Parse(rest, CultureInfo.InvariantCulture) : 0), () => false);
             break;
         case "point":
-            Added(doc.Objects.AddPoint(points[0]));
+            Added(doc.Objects.Add(new Rhino.Geometry.Point(points[0])));
             break;
         case "polyline":
             Added(doc.Objects.Add(new PolylineCurve(points)));
