@@ -53,7 +53,9 @@ void Run(string input)
 {
     string[] words = input.Split(' ', 2, StringSplitOptions.TrimEntries);
     string rest = words.Length > 1 ? words[1] : string.Empty;
-    Point3d[] points = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(ParsePoint).ToArray();
+    Point3d[] points = words[0] is "point" or "polyline" or "surface" or "box"
+        ? rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(ParsePoint).ToArray()
+        : Array.Empty<Point3d>();
     if (input.StartsWith("quickset://", StringComparison.Ordinal))
     {
         if (page == null) Console.WriteLine("The QuickSet panel is not open.");
@@ -79,8 +81,11 @@ void Run(string input)
             Added(doc.Objects.Add(new PolylineCurve(points)));
             break;
         case "surface":
-            Point3d a = points[0], c = points[1];
-            Added(doc.Objects.Add(NurbsSurface.CreateFromCorners(a, new Point3d(c.X, a.Y, a.Z), c, new Point3d(a.X, c.Y, c.Z))));
+            var surface = NurbsSurface.Create(3, false, 2, 2, 2, 2);
+            for (int u = 0; u < 2; u++)
+                for (int v = 0; v < 2; v++)
+                    surface.Points.SetPoint(u, v, new Point3d(points[u].X, points[v].Y, points[0].Z));
+            Added(doc.Objects.Add(surface));
             break;
         case "box":
             Added(doc.Objects.Add(BoxMesh(points[0], points[1])));

@@ -4,7 +4,6 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Rhino.Runtime;
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
