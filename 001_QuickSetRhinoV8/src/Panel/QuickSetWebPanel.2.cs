@@ -16,6 +16,7 @@ using System.Text.Json.Serialization;
 using QuickSet.Runtime;
 using Grasshopper;
 using Grasshopper.Kernel;
+using Grasshopper.Kernel.Geometry;
 using Grasshopper.Kernel.Special;
 using Rhino.Display;
 using Rhino.Commands;
