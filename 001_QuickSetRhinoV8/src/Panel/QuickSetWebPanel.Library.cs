@@ -104,7 +104,7 @@ public partial class QuickSetWebPanel
             try
             {
                 DesktopSignInResult result = await QuickSetFirebaseAuth.SignInWithBrowserAsync(TimeSpan.FromMinutes(5)).ConfigureAwait(false);
-                PostToWebView("DESKTOP_SIGNIN_RESULT", JsonSerializer.Serialize(new { idToken = result.IdToken }));
+                PostToWebView("DESKTOP_SIGNIN_RESULT", JsonSerializer.Serialize(result));
             }
             catch (Exception ex)
             {
