@@ -8,7 +8,6 @@ namespace Rhino.Geometry
         internal Extrusion(NurbsSurface surface) { this.surface = surface; }
         internal override NurbsSurface Shape => surface;
         public override GeometryBase Duplicate() => new Extrusion(surface.Copy());
-        public Brep ToBrep() => Brep.CreateFromSurface(this);
         public Brep ToBrep(bool splitKinkyFaces) => ToBrep();
     }
 
