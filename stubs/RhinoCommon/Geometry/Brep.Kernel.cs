@@ -7,16 +7,40 @@ namespace Rhino.Geometry
     public partial class Brep
     {
         /// <summary>The surface with each control point moved along the (face) normal at its Greville parameters.</summary>
-        internal static NurbsSurface Offset(NurbsSurface s, double distance, bool reversed)
+        internal static NurbsSurface Offset(NurbsSurface s, double distance, bool reversed) => Offset(new[] { (s, reversed) }, distance, 0)[0];
+
+        /// <summary>
+        /// Each surface's control points moved distance along the normals at their Greville parameters; a point that several faces share
+        /// (within tolerance) moves to where it stands distance off every one of them (least squares), so that the offset faces still meet.
+        /// </summary>
+        internal static NurbsSurface[] Offset(IList<(NurbsSurface surface, bool reversed)> faces, double distance, double tolerance)
         {
-            var result = s.Copy();
             double Greville(double[] k, int order, int i) { double sum = 0; for (int j = 0; j < order - 1; j++) sum += k[i + j]; return sum / (order - 1); }
-            for (int i = 0; i < s.cv.GetLength(0); i++)
-                for (int j = 0; j < s.cv.GetLength(1); j++)
-                {
-                    var n = s.NormalAt(Greville(s.knotsU, s.orderU, i), Greville(s.knotsV, s.orderV, j));
-                    result.cv[i, j] = s.cv[i, j] + n * (reversed ? -distance : distance);
-                }
+            var points = new List<(int f, int i, int j, Point3d p, Vector3d n)>();
+            for (int f = 0; f < faces.Count; f++)
+            {
+                var s = faces[f].surface;
+                for (int i = 0; i < s.cv.GetLength(0); i++)
+                    for (int j = 0; j < s.cv.GetLength(1); j++)
+                    {
+                        var n = s.NormalAt(Greville(s.knotsU, s.orderU, i), Greville(s.knotsV, s.orderV, j));
+                        points.Add((f, i, j, s.cv[i, j], faces[f].reversed ? -n : n));
+                    }
+            }
+            var result = faces.Select(x => x.surface.Copy()).ToArray();
+            foreach (var (f, i, j, p, n) in points)
+            {
+                var normals = points.Where(q => q.f != f && q.p.DistanceTo(p) <= tolerance).Select(q => q.n).Append(n).ToList();
+                // Solve (sum n n^T + e I) x = distance sum n for the move x.
+                var a = new double[3, 3]; var b = new double[3];
+                foreach (var m in normals) for (int r = 0; r < 3; r++) { b[r] += distance * m[r]; for (int c = 0; c < 3; c++) a[r, c] += m[r] * m[c]; }
+                for (int r = 0; r < 3; r++) a[r, r] += 1e-12 * normals.Count;
+                double Det(double[,] m) => m[0, 0] * (m[1, 1] * m[2, 2] - m[1, 2] * m[2, 1]) - m[0, 1] * (m[1, 0] * m[2, 2] - m[1, 2] * m[2, 0]) + m[0, 2] * (m[1, 0] * m[2, 1] - m[1, 1] * m[2, 0]);
+                double det = Det(a);
+                var x = new double[3];
+                for (int c = 0; c < 3; c++) { var m = (double[,])a.Clone(); for (int r = 0; r < 3; r++) m[r, c] = b[r]; x[c] = Det(m) / det; }
+                result[f].cv[i, j] = p + new Vector3d(x[0], x[1], x[2]);
+            }
             return result;
         }
 
@@ -80,9 +104,10 @@ namespace Rhino.Geometry
             outWalls = Array.Empty<Brep>();
             if (brep is null || brep.faces.Count == 0) return null;
             var pieces = new List<(NurbsSurface, bool)>();
+            var offsets = Offset(brep.faces.Select(f => (f.surface, f.OrientationIsReversed)).ToList(), distance, Math.Max(tolerance, 1e-9));
             foreach (var f in brep.faces)
             {
-                var offset = Offset(f.surface, distance, f.OrientationIsReversed);
+                var offset = offsets[f.FaceIndex];
                 pieces.Add((offset, f.OrientationIsReversed));
                 if (!solid) continue;
                 pieces.Add((f.surface.Copy(), !f.OrientationIsReversed));
@@ -90,7 +115,7 @@ namespace Rhino.Geometry
                 pieces.AddRange(Walls(f.surface, offset, naked));
             }
             var result = Join(pieces, tolerance);
-            return new[] { solid ? result.Outward() : result };
+            return new[] { solid && !brep.IsSolid ? result.Outward() : result };
         }
 
         public static Brep[] CreateBooleanUnion(IEnumerable<Brep> breps, double tolerance) => Boolean(breps.SelectMany(b => b.faces.Select(f => (f, false))), tolerance);
