@@ -1,4 +1,3 @@
-// Stand-in for the Rhino.Runtime and Rhino.FileIO namespaces: first-commit files name them in `using` lines but use
-// none of their types, so each holds one empty type (filled by whoever needs more of it).
+// Stand-in for the Rhino.Runtime namespace: first-commit files name it in `using` lines but use none of its types,
+// so it holds one empty type.
 namespace Rhino.Runtime { public abstract partial class CommonObject { } }
-namespace Rhino.FileIO { public partial class File3dm { } }
