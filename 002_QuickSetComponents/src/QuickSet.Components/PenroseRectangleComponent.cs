@@ -260,7 +260,7 @@ public sealed class PenroseRectangleComponent : QuickSetComponent
         return new Point2d(radius * Math.Cos(angle), radius * Math.Sin(angle));
     }
 
-    private static bool IsPositiveFinite(double value)
+    internal static bool IsPositiveFinite(double value)
     {
         return value > 0.0 && !double.IsNaN(value) && !double.IsInfinity(value);
     }
