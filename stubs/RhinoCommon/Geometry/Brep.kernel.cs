@@ -1,5 +1,5 @@
 // Stand-in for Rhino's brep kernel operations on breps of untrimmed NURBS faces; nothing is intersected. Approximated: an offset moves each control point along
-// the face normal at its Greville point (a point that faces share moves to where their offset planes meet, so sharp corners stay joined); a solid offset adds
+// the face normal at its Greville point (a point that faces share moves to where their offset planes meet: corners stay sharp and joined, whatever extend asks); a solid offset adds
 // the faces reversed and ruled walls along the open edges; push-pull moves the face and every control point of the other faces that sits on it; a boolean
 // joins the faces of its inputs, dropping pairs that coincide; inset cuts each face into a 3x3 grid of iso-patches the distance in from its sides (loose, seams,
 // corners and angle tolerance are not looked at); split cuts along the cutters that are iso-curves of the face and ignores the others.
@@ -37,7 +37,7 @@ namespace Rhino.Geometry
                 for (int i = 0; i < s.cv.GetLength(0); i++)
                     for (int j = 0; j < s.cv.GetLength(1); j++)
                     {
-                        var n = faces[f].NormalAt(Greville(s.knotsU, s.orderU, i), Greville(s.knotsV, s.orderV, j));
+                        var n = s.NormalAt(Greville(s.knotsU, s.orderU, i), Greville(s.knotsV, s.orderV, j)) * (faces[f].OrientationIsReversed ? -1 : 1);
                         int g = groups.FindIndex(x => x.Point.DistanceTo(s.cv[i, j]) <= tolerance);
                         if (g < 0) { g = groups.Count; groups.Add((s.cv[i, j], new List<Vector3d>())); }
                         if (!groups[g].Normals.Any(m => m * n > 1 - 1e-10)) groups[g].Normals.Add(n);
