@@ -1,4 +1,4 @@
-// Stand-in for Rhino's brep kernel operations on breps of untrimmed NURBS faces; nothing is intersected. Approximated: an offset moves each control point along
+// Stand-in for Rhino's brep kernel operations (offset, push-pull, boolean, inset, split) on breps of untrimmed NURBS faces: nothing is intersected. Approximated: an offset moves each control point along
 // the face normal at its Greville point (a point that faces share moves to where their offset planes meet: corners stay sharp and joined, whatever extend asks); a solid offset adds
 // the faces reversed and ruled walls along the open edges; push-pull moves the face and every control point of the other faces that sits on it; a boolean
 // joins the faces of its inputs, dropping pairs that coincide; inset cuts each face into a 3x3 grid of iso-patches the distance in from its sides (loose, seams,
