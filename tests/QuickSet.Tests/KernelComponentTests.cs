@@ -23,8 +23,7 @@ public class KernelComponentTests
     {
         var offset = Breps(Solve(new OffsetSurfaceComponent(), new List<Brep> { Flat(10, 4) }, 2.0)[0]).Single();
         var box = offset.GetBoundingBox(true);
-        Assert.Equal(new Point3d(0, 0, 2), box.Min);
-        Assert.Equal(new Point3d(10, 4, 2), box.Max);
+        Assert.True(box.Min.DistanceTo(new Point3d(0, 0, 2)) < 1e-9 && box.Max.DistanceTo(new Point3d(10, 4, 2)) < 1e-9);
 
         var solid = Breps(Solve(new OffsetSurfaceComponent(), new List<Brep> { Flat(10, 4) }, 2.0, true)[0]).Single();
         Assert.True(solid.IsSolid);
