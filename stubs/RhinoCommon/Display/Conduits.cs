@@ -45,11 +45,10 @@ namespace Rhino.Display
 
     public partial class CalculateBoundingBoxEventArgs : DrawEventArgs
     {
-        private readonly List<BoundingBox> _boxes = new List<BoundingBox>();
         public CalculateBoundingBoxEventArgs(DrawEventArgs pass) : base(pass.RhinoDoc, pass.Viewport, pass.Display) { }
-        public void IncludeBoundingBox(BoundingBox box) => _boxes.Add(box);
-        /// <summary>Every box the conduits asked the view to include.</summary>
-        public IReadOnlyList<BoundingBox> IncludedBoxes => _boxes;
+        /// <summary>The union of the boxes the conduits asked the view to include.</summary>
+        public BoundingBox BoundingBox { get; private set; } = BoundingBox.Empty;
+        public void IncludeBoundingBox(BoundingBox box) => BoundingBox = BoundingBox.Union(BoundingBox, box);
     }
 
     public partial class DisplayPipelineAttributes
@@ -99,8 +98,8 @@ namespace Rhino.Display
         public DisplayPipelineAttributes DisplayMode { get; set; } = new DisplayPipelineAttributes();
         /// <summary>The pipeline of the last draw pass, with what it drew.</summary>
         public DisplayPipeline DisplayPipeline { get; private set; }
-        /// <summary>The boxes the conduits included in the last pass.</summary>
-        public IReadOnlyList<BoundingBox> ConduitBoxes { get; private set; } = Array.Empty<BoundingBox>();
+        /// <summary>What the conduits included in the last pass.</summary>
+        public BoundingBox ConduitBoundingBox { get; private set; } = BoundingBox.Empty;
 
         public void Redraw()
         {
@@ -110,7 +109,7 @@ namespace Rhino.Display
             DisplayConduit.CalculateBoundingBoxes(box);
             RenderMeshProvider.DrawRegistered(pass);
             DisplayPipeline.RaisePreDrawTransparentObjects(pass);
-            ConduitBoxes = box.IncludedBoxes;
+            ConduitBoundingBox = box.BoundingBox;
             DisplayPipeline = pipeline;
         }
     }
