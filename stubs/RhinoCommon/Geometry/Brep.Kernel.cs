@@ -68,7 +68,7 @@ namespace Rhino.Geometry
             foreach (var m in mids) centre += new Vector3d(m);
             centre /= Math.Max(1, mids.Count);
             for (int i = 0; i < faces.Count; i++)
-                if ((mids[i] - new Point3d(centre)) * faces[i].NormalAt(faces[i].Domain(0).Mid, faces[i].Domain(1).Mid) < 0) faces[i].OrientationIsReversed = !faces[i].OrientationIsReversed;
+                if ((mids[i] - new Point3d(centre)) * faces[i].NormalAt(faces[i].Domain(0).Mid, faces[i].Domain(1).Mid) < 0 != faces[i].OrientationIsReversed) faces[i].OrientationIsReversed = !faces[i].OrientationIsReversed;
             return this;
         }
 

@@ -128,7 +128,6 @@ namespace Rhino.Geometry
         internal BrepFace(Brep brep, NurbsSurface surface, int index) { Brep = brep; this.surface = surface; FaceIndex = index; }
 
         internal override NurbsSurface Shape => surface;
-        internal override bool Flipped => OrientationIsReversed;
         public Brep Brep { get; }
         public int FaceIndex { get; internal set; }
         public bool OrientationIsReversed { get; set; }

@@ -56,8 +56,6 @@ namespace Rhino.Geometry
             return point.IsValid;
         }
 
-        internal virtual bool Flipped => false;
-
         public Vector3d NormalAt(double u, double v)
         {
             var d = Shape.Derivatives(u, v, 1);
@@ -71,7 +69,7 @@ namespace Rhino.Geometry
                 n = Vector3d.CrossProduct(d[1], d[2]);
                 n.Unitize();
             }
-            return Flipped ? -n : n;
+            return n;
         }
 
         public bool FrameAt(double u, double v, out Plane frame)
