@@ -69,7 +69,7 @@ void Run(string input)
             ((WebView2)page.ControlObject).CoreWebView2.ReceiveFromPage(rest);
             break;
         case "run":
-            Console.WriteLine($"{rest}: {Command.RunByEnglishName(rest)}");
+            Console.WriteLine($"{rest}: {(rest.Equals("Grasshopper", StringComparison.OrdinalIgnoreCase) ? OpenGrasshopper() : Command.RunByEnglishName(rest))}");
             break;
         case "idle":
             Pump(TimeSpan.FromSeconds(rest.Length > 0 ? double.Parse(rest, CultureInfo.InvariantCulture) : 0), () => false);
@@ -127,6 +127,13 @@ void Run(string input)
 }
 
 void Added(Guid id) => Console.WriteLine($"added: {id}");
+
+// Grasshopper's command: its editor window opens with its canvas.
+Result OpenGrasshopper()
+{
+    Grasshopper.Instances.ShowDocumentEditor();
+    return Result.Success;
+}
 
 // One turn of Rhino's loop runs the work queued for the UI thread, raises Idle and fires due timers.
 void Pump(TimeSpan duration, Func<bool> done)
