@@ -58,8 +58,8 @@ public sealed partial class PanelTests
     [Fact]
     public void LoadExampleAsksFirstThenImportsTheModelPointsTheInputsAtItAndRemoveExampleTakesItOut()
     {
-        OpenScriptWithExample();
         Guid work = _doc.Objects.Add(new Point(new Point3d(1, 2, 3)));
+        OpenScriptWithExample();
         Go("loadexample");
         Assert.Single(Posted("EXAMPLE_MODEL_CONFIRM"));
         Assert.Null(_doc.Objects.FindId(Plate));
@@ -78,7 +78,7 @@ public sealed partial class PanelTests
     public void MatchUnitsGivesTheDocumentTheUnitsOfTheExampleModel()
     {
         OpenScriptWithExample();
-        Go("loadexample");
+        Go("loadexample?confirmed=true");
         Go("matchunits");
         Assert.Equal(UnitSystem.Meters, _doc.ModelUnitSystem);
         Assert.Equal(1, ((Mesh)_doc.Objects.FindId(Plate).Geometry).Vertices[2].X, 3);

@@ -127,8 +127,8 @@ public partial class QuickSetWebPanel
             return;
         }
 
-        // Adding to a document that already holds work is the user's choice.
-        if (!confirmed && doc.Objects.Any())
+        // Adding the model to the user's document is the user's choice.
+        if (!confirmed)
         {
             PostToWebView("EXAMPLE_MODEL_CONFIRM", JsonSerializer.Serialize(new { name = Path.GetFileName(model) }));
             return;
