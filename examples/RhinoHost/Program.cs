@@ -68,6 +68,9 @@ void Run(string input)
         case "page":
             ((WebView2)page.ControlObject).CoreWebView2.ReceiveFromPage(rest);
             break;
+        case "folder":
+            SelectFolderDialog.Picked = rest.Length > 0 ? rest : null;
+            break;
         case "run":
             Console.WriteLine($"{rest}: {Command.RunByEnglishName(rest)}");
             break;
@@ -120,7 +123,7 @@ void Run(string input)
                 Console.WriteLine($"material {m.Name} diffuse={m.DiffuseColor.Name} transparency={m.Transparency}");
             break;
         default:
-            Console.WriteLine("Instructions: quickset://..., page <message>, run <command>, idle [seconds], point x,y,z, polyline x,y,z ..., "
+            Console.WriteLine("Instructions: quickset://..., page <message>, run <command>, idle [seconds], folder <path>, point x,y,z, polyline x,y,z ..., "
                 + "surface x,y,z x,y,z, box x,y,z x,y,z, select all|none|<id> ..., delete selected|<id> ..., objects, layers, groups, materials, quit");
             break;
     }

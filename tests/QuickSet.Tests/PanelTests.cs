@@ -19,7 +19,7 @@ namespace QuickSet.Tests;
 
 // The panel driven as the example host drives it: Rhino loads the plug-in, the panel is created through Panels,
 // the page navigates quickset:// addresses and reads what the WebView was asked to run.
-public sealed class PanelTests : IDisposable
+public sealed partial class PanelTests : IDisposable
 {
     static readonly Guid PanelId = typeof(QuickSetWebPanel).GUID;
     readonly RhinoDoc _doc = RhinoDoc.Create(null);

@@ -11,6 +11,6 @@ namespace Eto.Forms
         public string Directory { get; set; }
 
         public DialogResult ShowDialog(Control parent) =>
-            !string.IsNullOrWhiteSpace(Directory) && System.IO.Directory.Exists(Directory) ? DialogResult.Ok : DialogResult.Cancel;
+            !string.IsNullOrWhiteSpace(Directory = Picked ?? Directory) && System.IO.Directory.Exists(Directory) ? DialogResult.Ok : DialogResult.Cancel;
     }
 }

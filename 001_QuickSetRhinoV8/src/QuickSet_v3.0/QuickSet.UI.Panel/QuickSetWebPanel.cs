@@ -95,7 +95,7 @@ namespace QuickSet.UI.Panel
                         _engine.SetGeometry(
                             record.Id,
                             record.SourceObjectIds
-                                .Where(id => _engine.Document.FindObject(id, true) != null)
+                                .Where(id => RhinoDoc.ActiveDoc?.Objects.FindId(id) != null)
                                 .ToList());
                         break;
                 }
