@@ -252,7 +252,8 @@ namespace QuickSet.Runtime
             try
             {
                 var path = PathFor(scriptId, fileName);
-                if (!File.Exists(path)) return null;
+                if (path.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)) path = FindDefinition(Path.GetDirectoryName(path));
+                if (path == null || !File.Exists(path)) return null;
 
                 var age = DateTime.UtcNow - File.GetLastWriteTimeUtc(path);
                 return age < Lifetime ? path : null;
@@ -279,9 +280,9 @@ namespace QuickSet.Runtime
         public static async Task<string> DownloadAsync(
             string scriptId, string fileName, string url,
             Action<int>? onProgress = null,
-            CancellationToken cancellationToken = default)
+            CancellationToken cancellationToken = default, bool force = false)
         {
-            var cached = TryGetFresh(scriptId, fileName);
+            var cached = force ? null : TryGetFresh(scriptId, fileName);
             if (cached != null)
             {
                 onProgress?.Invoke(100);
@@ -370,6 +371,7 @@ namespace QuickSet.Runtime
                 Logger.Log($"No .gh or .qsh found inside {Path.GetFileName(path)}");
                 return path;
             }
+            File.SetLastWriteTimeUtc(definition, DateTime.UtcNow);
             return definition;
         }
 

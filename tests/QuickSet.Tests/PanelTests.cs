@@ -31,28 +31,28 @@ public sealed class PanelTests : IDisposable
 
     static void Load() => Assert.NotNull(PlugIn.LoadPlugIn(typeof(QuickSetPlugin).Assembly.Location));
 
-    static void Idle(double seconds = 0.4)
+    internal static void Idle(double seconds = 0.4)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
         do { RhinoApp.Pump(); Application.Instance.RunIteration(); Thread.Sleep(10); } while (DateTime.UtcNow < until);
     }
 
-    void Open()
+    internal void Open()
     {
         Load();
         Assert.Equal(Result.Success, Command.RunByEnglishName("QuickSet2Panel"));
         _view = (WebView)((QuickSetWebPanel)Panels.GetPanel(PanelId)).Content;
     }
 
-    void Go(string address) => _view.Navigate(new Uri("quickset://" + address));
+    internal void Go(string address) => _view.Navigate(new Uri("quickset://" + address));
 
     // Messages of one type posted to the page, by script or on the message channel, newest last.
-    List<string> Posted(string type) => _view.Scripts.Concat(((WebView2)_view.ControlObject).CoreWebView2.PostedMessages)
+    internal List<string> Posted(string type) => _view.Scripts.Concat(((WebView2)_view.ControlObject).CoreWebView2.PostedMessages)
         .Where(text => text.Contains($"type: \"{type}\"") || text.Contains($"type: '{type}'") || text.Contains($"\"type\":\"{type}\"")).ToList();
 
     // A script as a test author saves it: Size slider, Flip toggle and Shape geometry in Inputs;
     // Result (fed by Shape), a custom preview of Shape and panels showing Size and Flip in Outputs.
-    string WriteScript()
+    internal string WriteScript()
     {
         var doc = new GH_Document();
         var size = new GH_NumberSlider { NickName = "Size" };
@@ -85,7 +85,7 @@ public sealed class PanelTests : IDisposable
         return path;
     }
 
-    string OpenScript()
+    internal string OpenScript()
     {
         Open();
         string path = WriteScript();
@@ -100,7 +100,7 @@ public sealed class PanelTests : IDisposable
         foreach (Guid id in ids) _doc.Objects.Select(id, true);
     }
 
-    static JsonElement Payload(string script)
+    internal static JsonElement Payload(string script)
     {
         int start = script.IndexOf("JSON.parse('", StringComparison.Ordinal);
         if (start >= 0)

@@ -112,7 +112,7 @@ public class RuntimeStoreTests
     }
 
     /// <summary>Serves each path's bytes on 127.0.0.1 and counts the requests.</summary>
-    sealed class LocalServer : IDisposable
+    internal sealed class LocalServer : IDisposable
     {
         readonly HttpListener _listener = new HttpListener();
         public int Requests;

@@ -279,7 +279,7 @@ namespace QuickSet.UI.Panel
                     path = await OnlineScriptCache.DownloadAsync(scriptId, safeName, url,
                         percent => PostToWebView("QUICKSET_DOWNLOAD_PROGRESS",
                             JsonSerializer.Serialize(new { scriptId, percent })),
-                        cancellation.Token).ConfigureAwait(false);
+                        cancellation.Token, force).ConfigureAwait(false);
                 }
                 OnlineScriptCache.RecordAccess(scriptId, tier ?? "free");
                 PostDownloadResult(scriptId, true, path, null);
