@@ -29,8 +29,8 @@ public partial class QuickSetWebPanel
 
     private void SendLocalLibraryMetadata()
     {
-        var existing = LocalLibraryManager.GetMetadata().Values.Select(meta => meta.Path).Where(File.Exists);
-        var metadata = LocalLibraryManager.GetMetadata(existing).Values.Select(meta => new
+        // A script removed by hand is left out.
+        var metadata = LocalLibraryManager.GetMetadata().Values.Where(meta => File.Exists(meta.Path)).Select(meta => new
         {
             path = meta.Path,
             isFavorite = meta.IsFavorite,

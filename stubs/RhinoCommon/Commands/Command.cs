@@ -34,9 +34,6 @@ namespace Rhino.Commands
 
         internal static void UnregisterAll() => Registered.Clear();
 
-        /// <summary>English names of the commands Rhino knows.</summary>
-        public static IEnumerable<string> EnglishNames => Registered.Keys.Append(WindowLayout).OrderBy(name => name);
-
         private const string WindowLayout = "WindowLayout";
 
         /// <summary>

@@ -15,13 +15,6 @@ namespace Rhino.UI
 
     public static partial class Panels
     {
-        private sealed class Registration
-        {
-            public Type PanelType;
-            public string Caption;
-            public byte[] Icon;
-        }
-
         private sealed class DockBar
         {
             public Guid Id = Guid.NewGuid();
@@ -29,7 +22,7 @@ namespace Rhino.UI
             public Guid Selected;
         }
 
-        private static readonly Dictionary<Guid, Registration> Registered = new Dictionary<Guid, Registration>();
+        private static readonly Dictionary<Guid, Type> Registered = new Dictionary<Guid, Type>();
         private static readonly Dictionary<Guid, object> Created = new Dictionary<Guid, object>();
         private static readonly List<DockBar> DockBars = new List<DockBar>();
 
@@ -38,14 +31,12 @@ namespace Rhino.UI
         // The sidebar: the dock bar Rhino's default layout opens with; it stays when emptied.
         private static Guid Sidebar;
 
-        /// <summary>Registers a panel type; its id is the type's GUID. The icon is read from the named embedded resource.</summary>
+        /// <summary>Registers a panel type; its id is the type's GUID. Its icon must be an embedded resource of the given assembly.</summary>
         public static void RegisterPanel(PlugIn plugIn, Type type, string caption, Assembly iconAssembly, string iconResourceName, PanelType panelType)
         {
             using Stream icon = iconAssembly.GetManifestResourceStream(iconResourceName)
                 ?? throw new ArgumentException($"No embedded resource named {iconResourceName}.", nameof(iconResourceName));
-            using var bytes = new MemoryStream();
-            icon.CopyTo(bytes);
-            Registered[type.GUID] = new Registration { PanelType = type, Caption = caption, Icon = bytes.ToArray() };
+            Registered[type.GUID] = type;
         }
 
         public static bool IsRegistered(Guid panelId) => Registered.ContainsKey(panelId);
@@ -125,9 +116,9 @@ namespace Rhino.UI
             bool builtIn = panelId == PanelIds.Layers || panelId == PanelIds.ObjectProperties;
             if (!builtIn && !Created.ContainsKey(panelId))
             {
-                if (!Registered.TryGetValue(panelId, out Registration registration))
+                if (!Registered.TryGetValue(panelId, out Type type))
                     return false;
-                Created[panelId] = Activator.CreateInstance(registration.PanelType);
+                Created[panelId] = Activator.CreateInstance(type);
             }
 
             if (!bar.Tabs.Contains(panelId))
