@@ -19,7 +19,6 @@ namespace Rhino.UI
         {
             public Guid Id = Guid.NewGuid();
             public readonly List<Guid> Tabs = new List<Guid>();
-            public Guid Selected;
         }
 
         private static readonly Dictionary<Guid, Type> Registered = new Dictionary<Guid, Type>();
@@ -51,7 +50,7 @@ namespace Rhino.UI
         public static void OpenPanel(Guid panelId, bool makeSelectedPanel)
         {
             DockBar bar = DockBars.FirstOrDefault(b => b.Tabs.Contains(panelId)) ?? new DockBar();
-            if (Show(bar, panelId, makeSelectedPanel || bar.Tabs.Count == 0) && !DockBars.Contains(bar))
+            if (Show(bar, panelId) && !DockBars.Contains(bar))
                 DockBars.Add(bar);
         }
 
@@ -65,7 +64,7 @@ namespace Rhino.UI
             foreach (DockBar other in DockBars.Where(b => b != bar && b.Tabs.Contains(panelId)).ToArray())
                 Leave(other, panelId);
 
-            return Show(bar, panelId, makeSelectedPanel) ? bar.Id : Guid.Empty;
+            return Show(bar, panelId) ? bar.Id : Guid.Empty;
         }
 
         /// <summary>Closes a panel: it leaves every dock bar (a floating one that empties goes away).</summary>
@@ -87,7 +86,6 @@ namespace Rhino.UI
             var sidebar = new DockBar();
             sidebar.Tabs.Add(PanelIds.Layers);
             sidebar.Tabs.Add(PanelIds.ObjectProperties);
-            sidebar.Selected = PanelIds.Layers;
             DockBars.Add(sidebar);
             Sidebar = sidebar.Id;
         }
@@ -107,11 +105,10 @@ namespace Rhino.UI
             bar.Tabs.Remove(panelId);
             if (bar.Tabs.Count == 0 && bar.Id != Sidebar)
                 DockBars.Remove(bar);
-            else if (bar.Selected == panelId)
-                bar.Selected = bar.Tabs.FirstOrDefault();
         }
 
-        private static bool Show(DockBar bar, Guid panelId, bool select)
+        // Which tab of a dock bar is in front is not kept: nothing is painted.
+        private static bool Show(DockBar bar, Guid panelId)
         {
             bool builtIn = panelId == PanelIds.Layers || panelId == PanelIds.ObjectProperties;
             if (!builtIn && !Created.ContainsKey(panelId))
@@ -123,8 +120,6 @@ namespace Rhino.UI
 
             if (!bar.Tabs.Contains(panelId))
                 bar.Tabs.Add(panelId);
-            if (select)
-                bar.Selected = panelId;
             return true;
         }
     }
