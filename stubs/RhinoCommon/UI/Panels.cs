@@ -15,21 +15,13 @@ namespace Rhino.UI
 
     public static partial class Panels
     {
-        private sealed class Registration
-        {
-            public Type PanelType;
-            public string Caption;
-            public byte[] Icon;
-        }
-
         private sealed class DockBar
         {
             public Guid Id = Guid.NewGuid();
             public readonly List<Guid> Tabs = new List<Guid>();
-            public Guid Selected;
         }
 
-        private static readonly Dictionary<Guid, Registration> Registered = new Dictionary<Guid, Registration>();
+        private static readonly Dictionary<Guid, Type> Registered = new Dictionary<Guid, Type>();
         private static readonly Dictionary<Guid, object> Created = new Dictionary<Guid, object>();
         private static readonly List<DockBar> DockBars = new List<DockBar>();
 
@@ -38,14 +30,12 @@ namespace Rhino.UI
         // The sidebar: the dock bar Rhino's default layout opens with; it stays when emptied.
         private static Guid Sidebar;
 
-        /// <summary>Registers a panel type; its id is the type's GUID. The icon is read from the named embedded resource.</summary>
+        /// <summary>Registers a panel type; its id is the type's GUID. Its icon must be an embedded resource of the given assembly.</summary>
         public static void RegisterPanel(PlugIn plugIn, Type type, string caption, Assembly iconAssembly, string iconResourceName, PanelType panelType)
         {
             using Stream icon = iconAssembly.GetManifestResourceStream(iconResourceName)
                 ?? throw new ArgumentException($"No embedded resource named {iconResourceName}.", nameof(iconResourceName));
-            using var bytes = new MemoryStream();
-            icon.CopyTo(bytes);
-            Registered[type.GUID] = new Registration { PanelType = type, Caption = caption, Icon = bytes.ToArray() };
+            Registered[type.GUID] = type;
         }
 
         public static bool IsRegistered(Guid panelId) => Registered.ContainsKey(panelId);
@@ -60,7 +50,7 @@ namespace Rhino.UI
         public static void OpenPanel(Guid panelId, bool makeSelectedPanel)
         {
             DockBar bar = DockBars.FirstOrDefault(b => b.Tabs.Contains(panelId)) ?? new DockBar();
-            if (Show(bar, panelId, makeSelectedPanel || bar.Tabs.Count == 0) && !DockBars.Contains(bar))
+            if (Show(bar, panelId) && !DockBars.Contains(bar))
                 DockBars.Add(bar);
         }
 
@@ -74,7 +64,7 @@ namespace Rhino.UI
             foreach (DockBar other in DockBars.Where(b => b != bar && b.Tabs.Contains(panelId)).ToArray())
                 Leave(other, panelId);
 
-            return Show(bar, panelId, makeSelectedPanel) ? bar.Id : Guid.Empty;
+            return Show(bar, panelId) ? bar.Id : Guid.Empty;
         }
 
         /// <summary>Closes a panel: it leaves every dock bar (a floating one that empties goes away).</summary>
@@ -96,7 +86,6 @@ namespace Rhino.UI
             var sidebar = new DockBar();
             sidebar.Tabs.Add(PanelIds.Layers);
             sidebar.Tabs.Add(PanelIds.ObjectProperties);
-            sidebar.Selected = PanelIds.Layers;
             DockBars.Add(sidebar);
             Sidebar = sidebar.Id;
         }
@@ -116,24 +105,21 @@ namespace Rhino.UI
             bar.Tabs.Remove(panelId);
             if (bar.Tabs.Count == 0 && bar.Id != Sidebar)
                 DockBars.Remove(bar);
-            else if (bar.Selected == panelId)
-                bar.Selected = bar.Tabs.FirstOrDefault();
         }
 
-        private static bool Show(DockBar bar, Guid panelId, bool select)
+        // Which tab of a dock bar is in front is not kept: nothing is painted.
+        private static bool Show(DockBar bar, Guid panelId)
         {
             bool builtIn = panelId == PanelIds.Layers || panelId == PanelIds.ObjectProperties;
             if (!builtIn && !Created.ContainsKey(panelId))
             {
-                if (!Registered.TryGetValue(panelId, out Registration registration))
+                if (!Registered.TryGetValue(panelId, out Type type))
                     return false;
-                Created[panelId] = Activator.CreateInstance(registration.PanelType);
+                Created[panelId] = Activator.CreateInstance(type);
             }
 
             if (!bar.Tabs.Contains(panelId))
                 bar.Tabs.Add(panelId);
-            if (select)
-                bar.Selected = panelId;
             return true;
         }
     }
