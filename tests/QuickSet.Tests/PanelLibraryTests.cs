@@ -55,9 +55,10 @@ public sealed partial class PanelTests
         Assert.Contains(Last("LOCAL_FOLDERS").EnumerateArray(), f => f.GetProperty("path").GetString() == Path.GetDirectoryName(folder));
 
         Go("loadscript?path=" + Uri.EscapeDataString(script));
+        Go("getlocalmetadata");
+        Assert.Equal(1, Meta().GetProperty("openCount").GetInt32());
         Go("togglefavorite?path=" + Uri.EscapeDataString(script));
         Assert.True(Meta().GetProperty("isFavorite").GetBoolean());
-        Assert.Equal(1, Meta().GetProperty("openCount").GetInt32());
         Go("clearrecent");
         Assert.Equal(JsonValueKind.Null, Meta().GetProperty("lastOpenedUtc").ValueKind);
 
