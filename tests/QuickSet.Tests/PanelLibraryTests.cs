@@ -109,9 +109,10 @@ public sealed partial class PanelTests
         Assert.Contains(Last("SOURCE_VISIBILITY").GetProperty("parameters").EnumerateArray(), p => p.GetProperty("state").GetString() == "hidden");
 
         Guid tint = doc.Objects.Single(o => o.NickName == "Tint").InstanceGuid;
+        Assert.Equal(2, Outputs());
         Go($"toggleparamhide?id={tint}&value=true");
-        Go("getinputvisibility");
-        Assert.Contains(Last("INPUT_VISIBILITY_UPDATED").EnumerateArray(), s => s.GetProperty("Id").GetString() == _shape.ToString());
+        Idle();
+        Assert.Equal(1, Outputs());
     }
 
     [Fact]
