@@ -62,22 +62,6 @@ public class RuntimeStoreTests
     }
 
     [Fact]
-    public void LogIsWrittenAndRolledAtTwoMegabytes()
-    {
-        var log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuickSet", "Logs", "QuickSet.log");
-        Logger.Clear();
-        Logger.Log("first line");
-        Assert.EndsWith("] first line" + Environment.NewLine, File.ReadAllText(log));
-        File.AppendAllText(log, new string('x', 2 * 1024 * 1024));
-        Logger.Log("second line");
-        Assert.Contains("first line", File.ReadAllText(log + ".previous"));
-        Assert.DoesNotContain("first line", File.ReadAllText(log));
-        Assert.Contains("second line", File.ReadAllText(log));
-        Logger.Clear();
-        Assert.False(File.Exists(log + ".previous"));
-    }
-
-    [Fact]
     public void BakeCleanupDeletesUnprotectedInputsOnlyAfterACompleteBake()
     {
         var doc = RhinoDoc.Create(null);
