@@ -45,7 +45,7 @@ public sealed partial class PanelTests
         Select(own);
         Go($"setparamgeometry?id={_shape}&action=replace&isMultiple=false");
         Go($"updateparam?id={_size}&type=slider&value=4");
-        Idle();
+        PanelOnlineTests.Until(() => Posted("OUTPUT_PANELS").Last().Contains("[\"4\"]"));
         Instances.DocumentEditor = null;
         Instances.ShowDocumentEditor();
         Go("inspectscript");

@@ -26,7 +26,7 @@ public sealed class PanelOnlineTests : IDisposable
     JsonElement Last(string type) => PanelTests.Payload(_panel.Posted(type).Last());
 
     // Pumps Rhino's loop until `done` holds (downloads and the browser finish on other threads).
-    static void Until(Func<bool> done)
+    internal static void Until(Func<bool> done)
     {
         for (var until = DateTime.UtcNow.AddSeconds(10); !done() && DateTime.UtcNow < until;) PanelTests.Idle(0.05);
         Assert.True(done());
