@@ -183,7 +183,7 @@ public class MeshComponentTests
     {
         var input = new GH_Structure<IGH_Goo>();
         input.AppendRange(new IGH_Goo[] { new GH_Brep(Patch(0)), new GH_Brep(Brep.JoinBreps(new[] { Patch(0), Patch(1) }, 0.01)[0]), new GH_Mesh(Cube()) }, new GH_Path(0));
-        input.AppendRange(new IGH_Goo[] { new GH_Curve(new LineCurve(Point3d.Origin, new Point3d(1, 0, 0))), new GH_ObjectWrapper(new Point(Point3d.Origin)), new GH_Number(3) }, new GH_Path(1));
+        input.AppendRange(new IGH_Goo[] { new GH_Curve(new LineCurve(Point3d.Origin, new Point3d(1, 0, 0))), new GH_Point(Point3d.Origin), new GH_Number(3) }, new GH_Path(1));
         input.EnsurePath(2);
 
         var outputs = Solve(new GeometryByTypeComponent(), input);

@@ -13,6 +13,8 @@ namespace Grasshopper.Kernel
         public static GeometryBase ToGeometryBase(object data)
         {
             while (data is IGH_Goo goo && !(data is GeometryBase)) { var inner = goo.ScriptVariable(); if (ReferenceEquals(inner, data)) break; data = inner; }
+            if (data is Point3d point) return new Rhino.Geometry.Point(point);
+            if (data is Line line) return new LineCurve(line.From, line.To);
             return data as GeometryBase;
         }
 
