@@ -76,7 +76,7 @@ public class DisplayInspectBridgeTests
         var other = new GH_Panel();
         document.AddObject(target, false);
         document.AddObject(other, false);
-        target.Attributes.Bounds = new RectangleF(400, 300, 100, 40);
+        target.Attributes.Pivot = new PointF(450, 320);
         other.Attributes.Selected = true;
         Instances.ShowDocumentEditor();
 

@@ -164,6 +164,14 @@ public class MeshComponentTests
         Assert.Equal(new Point3d(0, 0, -0.5), shell.GetBoundingBox(true).Min);
         Assert.Equal(new Point3d(2, 2, 0), shell.GetBoundingBox(true).Max);
 
+        var bumpy = Grid(2, 2);
+        bumpy.Vertices.SetVertex(Enumerable.Range(0, bumpy.Vertices.Count).Single(i => bumpy.Vertices.Point3dAt(i) == new Point3d(1, 1, 0)), 1, 1, 0.5);
+        bumpy.Normals.ComputeNormals();
+        var slab = ((GH_Mesh)Solve(new SolidMeshOffsetComponent(), bumpy, 0.3)[0]).Value;
+        Assert.True(slab.IsClosed);
+        Assert.Equal(1, slab.SolidOrientation());
+        Assert.True(slab.GetBoundingBox(true).Min.Z < 0);
+
         var cube = Cube();
         var grown = ((GH_Mesh)Solve(new SolidMeshOffsetComponent(), cube, 0.25)[0]).Value;
         Assert.True(grown.IsClosed);

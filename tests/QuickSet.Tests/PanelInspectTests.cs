@@ -82,6 +82,10 @@ public sealed partial class PanelTests
         Go("matchunits");
         Assert.Equal(UnitSystem.Meters, _doc.ModelUnitSystem);
         Assert.Equal(1, ((Mesh)_doc.Objects.FindId(Plate).Geometry).Vertices[2].X, 3);
+        Idle();
+        Go("apply?layer=Bake&scriptName=Lift");
+        Idle();
+        Assert.Equal(1, ((Mesh)_doc.Objects.Single(o => o.Attributes.Name == "Result").Geometry).Vertices[2].X, 3);
     }
 
     [Fact]
@@ -103,6 +107,7 @@ public sealed partial class PanelTests
 
         Go($"zoomtocomponent?id={_flip}");
         Assert.True(copy.FindObject(_flip, true).Attributes.Selected);
+        Assert.Equal(new System.Drawing.PointF(0, 120), Instances.ActiveCanvas.Viewport.MidPoint);
         float zoom = Instances.ActiveCanvas.Viewport.Zoom;
         Go("zoomtocomponent");
         Assert.NotEqual(zoom, Instances.ActiveCanvas.Viewport.Zoom);

@@ -69,7 +69,7 @@ public sealed partial class PanelTests
     [Fact]
     public void InputVisibilityReportsDeadInputsAndHidesSourcesOrPreviews()
     {
-        // Lift with Spare (wired to nothing) and Gap (reaching Result only through the empty Mid) added to its inputs.
+        // Lift with Spare (wired to nothing), the empty Base and Gap (fed by Base, reaching Result only through the empty Mid) added to its inputs.
         Open();
         var archive = new GH_Archive();
         Assert.True(archive.ReadFromFile(WriteScript()));
@@ -78,11 +78,12 @@ public sealed partial class PanelTests
         var spare = new GH_NumberSlider { NickName = "Spare" };
         var gap = new Param_Geometry { NickName = "Gap" };
         var mid = new Param_Geometry { NickName = "Mid" };
-        mid.AddSource(gap);
+        var @base = new Param_Geometry { NickName = "Base" };
+        mid.AddSource(gap); gap.AddSource(@base);
         ((IGH_Param)doc.FindObject(_result, true)).AddSource(mid);
-        foreach (var obj in new IGH_DocumentObject[] { spare, gap, mid }) { obj.CreateAttributes(); doc.AddObject(obj, false); }
+        foreach (var obj in new IGH_DocumentObject[] { spare, gap, mid, @base }) { obj.CreateAttributes(); doc.AddObject(obj, false); }
         var inputs = doc.Objects.OfType<GH_Group>().Single(g => g.NickName == "Inputs");
-        inputs.AddObject(spare.InstanceGuid); inputs.AddObject(gap.InstanceGuid);
+        inputs.AddObject(spare.InstanceGuid); inputs.AddObject(gap.InstanceGuid); inputs.AddObject(@base.InstanceGuid);
         archive = new GH_Archive();
         archive.AppendObject(doc, "Definition");
         string path = Path.Combine(_folder, "Gaps.gh");
@@ -94,6 +95,7 @@ public sealed partial class PanelTests
         Assert.Equal("visible", reasons[_size]);
         Assert.Equal("does_not_reach_live_outputs", reasons[spare.InstanceGuid]);
         Assert.Equal("blocked_by_empty_data", reasons[gap.InstanceGuid]);
+        Assert.Equal("visible", reasons[@base.InstanceGuid]);
 
         Guid point = _doc.Objects.Add(new Point(new Point3d(1, 2, 3)));
         Select(point);
@@ -180,9 +182,13 @@ public sealed partial class PanelTests
         Idle();
         Assert.Equal(2, Outputs());
 
+        Select(_doc.Objects.Add(new Point(new Point3d(4, 5, 6))));
+        Go($"setparamgeometry?id={_shape}&action=replace&isMultiple=false");
+        Idle();
         _doc.Objects.Delete(point, true);
         Go("restorehistory?id=" + id);
         Assert.Equal(1, Last("RESTORE_HISTORY_PARTIAL").GetProperty("sourcesMissing").GetInt32());
+        Assert.Equal(2, Outputs());
 
         File.Copy(path, Path.Combine(_folder, "Other.gh"));
         Go("loadscript?path=" + Uri.EscapeDataString(Path.Combine(_folder, "Other.gh")));

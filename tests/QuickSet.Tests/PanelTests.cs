@@ -71,6 +71,7 @@ public sealed partial class PanelTests : IDisposable
             obj.CreateAttributes();
             doc.AddObject(obj, false);
         }
+        flip.Attributes.Pivot = new System.Drawing.PointF(0, 120);
         var inputs = new GH_Group { NickName = "Inputs" };
         var outputs = new GH_Group { NickName = "Outputs" };
         foreach (var obj in new IGH_DocumentObject[] { size, flip, shape }) inputs.AddObject(obj.InstanceGuid);

@@ -1094,7 +1094,7 @@ namespace QuickSet.UI.Panel
                                     historyDocument);
 
                         // Apply the recorded state directly.
-                        ApplyPreset(history.State, null);
+                        ApplyPreset(history.State, missingGeometryParamIds);
                         var payload = System.Text.Json.JsonSerializer.Serialize(BuildPresetUiPayload(history.State));
                         string b64 = HttpUtility.JavaScriptStringEncode(payload);
                         _webView.ExecuteScriptAsync($"window.postMessage({{ type: 'PRESET_APPLIED', payload: JSON.parse('{b64}') }}, '*');");

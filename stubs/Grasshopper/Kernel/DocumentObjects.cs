@@ -1,4 +1,4 @@
-// Stand-in for Grasshopper.Kernel's document objects: identity, attributes (canvas position only), expiry and runtime messages.
+// Stand-in for Grasshopper.Kernel's document objects: identity, attributes (canvas position and a box laid out around it), expiry and runtime messages.
 using System.Drawing;
 using System.Security.Cryptography;
 using System.Text;
@@ -16,7 +16,7 @@ namespace Grasshopper.Kernel
     public partial interface IGH_Attributes
     {
         PointF Pivot { get; set; }
-        RectangleF Bounds { get; set; }
+        RectangleF Bounds { get; }
         bool Selected { get; set; }
         IGH_Attributes Parent { get; set; }
         IGH_Attributes GetTopLevel { get; }
@@ -30,7 +30,8 @@ namespace Grasshopper.Kernel
         public T Owner { get; }
         public IGH_DocumentObject DocObject => Owner;
         public PointF Pivot { get; set; }
-        public RectangleF Bounds { get; set; }
+        /// <summary>A box laid out around the pivot, as Grasshopper's layout puts an object.</summary>
+        public RectangleF Bounds => new RectangleF(Pivot.X - 50, Pivot.Y - 20, 100, 40);
         public bool Selected { get; set; }
         public IGH_Attributes Parent { get; set; }
         public IGH_Attributes GetTopLevel => Parent?.GetTopLevel ?? this;

@@ -256,7 +256,7 @@ namespace Rhino.Geometry
 
         public Mesh Offset(double distance) => Offset(distance, false);
 
-        /// <summary>Each vertex moves along the normal of its topology vertex (all faces there averaged), so seams stay closed.
+        /// <summary>Each vertex moves against the normal of its topology vertex (all faces there averaged), so seams stay closed.
         /// Solidify joins the moved copy to the reversed original, with walls along the naked edges.</summary>
         public Mesh Offset(double distance, bool solidify)
         {
@@ -272,7 +272,7 @@ namespace Rhino.Geometry
             for (int v = 0; v < vertexData.Count; v++)
             {
                 var n = sum[t.VertexOf[v]];
-                if (n.Unitize()) offset.vertexData[v] = vertexData[v] + n * distance; // a vertex no face uses stays
+                if (n.Unitize()) offset.vertexData[v] = vertexData[v] - n * distance; // a vertex no face uses stays
             }
             offset.normalData.Clear(); offset.faceNormalData.Clear(); offset.Changed();
             if (solidify)

@@ -1,5 +1,5 @@
 // Stand-in for RhinoDoc's import and unit change (panel stream's part of the document): a .3dm (File3dm's plain format)
-// is added to the document keeping its object ids; a unit change scales every object by the ratio of the units.
+// is added to the document keeping its object ids; a unit change scales every object by the ratio of the units, replacing it in the object table.
 using Rhino.FileIO;
 using Rhino.Geometry;
 
@@ -36,7 +36,11 @@ namespace Rhino
         {
             if (scale && MetersPerUnit.TryGetValue(ModelUnitSystem, out double from) && MetersPerUnit.TryGetValue(newUnitSystem, out double to) && from != to)
                 foreach (var obj in Objects)
-                    obj.Geometry.Transform(Transform.Scale(Point3d.Origin, from / to));
+                {
+                    GeometryBase geometry = obj.Geometry.Duplicate();
+                    geometry.Transform(Transform.Scale(Point3d.Origin, from / to));
+                    Objects.Replace(obj.Id, geometry);
+                }
             ModelUnitSystem = newUnitSystem;
             return true;
         }

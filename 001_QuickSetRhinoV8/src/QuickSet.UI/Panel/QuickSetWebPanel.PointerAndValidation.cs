@@ -159,7 +159,7 @@ public partial class QuickSetWebPanel
                 else if (!CanReachAny(obj, liveOutputIds, blockedIds) &&
                          !emptyCuts.Where(cut => cut.BlockedObjectIds.Any(blockedId =>
                              CanReachAny(obj, new HashSet<Guid> { blockedId })))
-                             .All(cut => CanReachAny(
+                             .All(cut => cut.Owner.InstanceGuid == obj.InstanceGuid || CanReachAny(
                                  obj,
                                  new HashSet<Guid> { cut.Owner.InstanceGuid })))
                 {
