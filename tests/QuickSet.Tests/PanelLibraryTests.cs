@@ -9,7 +9,7 @@ using Xunit;
 
 namespace QuickSet.Tests;
 
-// Issue 6's panel jobs driven through quickset:// navigations: local library, input visibility, restore from bake,
+// The panel's library jobs driven through quickset:// navigations: local library, input visibility, restore from bake,
 // history, presets, layers, video window and the log.
 public sealed partial class PanelTests
 {

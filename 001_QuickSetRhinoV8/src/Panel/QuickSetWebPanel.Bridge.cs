@@ -21,11 +21,8 @@ public partial class QuickSetWebPanel
     private const string BakeOutputIdKey = "QuickSet.OutputId";
     private const string BakeOutputNameKey = "QuickSet.OutputName";
 
-    // The web interface is the QuickSet site's; QUICKSET_PANEL_URL points the panel elsewhere.
-    private static string InterfaceAddress =>
-        Environment.GetEnvironmentVariable("QUICKSET_PANEL_URL") is { Length: > 0 } address
-            ? address
-            : "https://quickset.example/panel";
+    // The web interface is the QuickSet site's.
+    private const string InterfaceAddress = "https://quickset.example/panel";
 
     private readonly WebView _webView;
     private readonly QuickSetPreviewConduit _conduit;
