@@ -2,6 +2,7 @@
 // objects in order, solving each object's sources first (parameters collect from their sources or their own data,
 // components solve), and raises SolutionStart/SolutionEnd. Nothing is drawn.
 using Grasshopper.Kernel.Types;
+using Rhino.Geometry;
 
 namespace Grasshopper.Kernel
 {
@@ -29,6 +30,8 @@ namespace Grasshopper.Kernel
         public string FilePath { get; set; }
         public bool IsFilePathDefined => !string.IsNullOrEmpty(FilePath);
         public GH_SolutionMode SolutionMode { get; private set; }
+        /// <summary>The document previews with Rhino's default meshing.</summary>
+        public MeshingParameters PreviewCurrentMeshParameters() => MeshingParameters.Default;
 
         public event EventHandler<GH_SolutionEventArgs> SolutionStart;
         public event EventHandler<GH_SolutionEventArgs> SolutionEnd;

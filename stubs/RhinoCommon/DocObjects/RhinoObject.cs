@@ -1,4 +1,5 @@
-// Stand-in for Rhino.DocObjects: objects of a model with their attributes, layers, groups and materials, and the event arguments of the document events.
+// Stand-in for Rhino.DocObjects: objects of a model with their attributes, layers, groups and materials (colours, transparency,
+// shine and textures), and the event arguments of the document events.
 using System.Drawing;
 using Rhino.Collections;
 using Rhino.Geometry;
@@ -21,6 +22,8 @@ namespace Rhino.DocObjects
         public Color ObjectColor { get; set; } = Color.Black;
         public ObjectMaterialSource MaterialSource { get; set; }
         public int MaterialIndex { get; set; } = -1;
+        /// <summary>The meshing an object's render and analysis meshes use instead of the document's.</summary>
+        public MeshingParameters CustomMeshingParameters { get; set; }
         public ArchivableDictionary UserDictionary { get; private set; } = new ArchivableDictionary();
         public int GroupCount => _groups.Count;
         public int[] GetGroupList() => _groups.Count == 0 ? null : _groups.ToArray();
@@ -115,16 +118,43 @@ namespace Rhino.DocObjects
         public Guid Id { get; internal set; } = Guid.NewGuid();
     }
 
-    public partial class Material
+    public partial class Material : IDisposable
     {
+        /// <summary>The top of Shine's range.</summary>
+        public const double MaxShine = 255.0;
         public string Name { get; set; } = string.Empty;
         public Guid Id { get; internal set; } = Guid.NewGuid();
         public int Index { get; internal set; } = -1;
         public Color DiffuseColor { get; set; } = Color.White;
         public Color SpecularColor { get; set; } = Color.White;
+        public Color EmissionColor { get; set; } = Color.Black;
+        public Color TransparentColor { get; set; } = Color.White;
         public double Transparency { get; set; }
         public double Shine { get; set; }
         public double Reflectivity { get; set; }
+        private Texture _bitmap, _bump, _environment, _transparency;
+        public bool SetBitmapTexture(Texture texture) { _bitmap = texture; return texture != null; }
+        public bool SetBumpTexture(Texture texture) { _bump = texture; return texture != null; }
+        public bool SetEnvironmentTexture(Texture texture) { _environment = texture; return texture != null; }
+        public bool SetTransparencyTexture(Texture texture) { _transparency = texture; return texture != null; }
+
+        /// <summary>Copies every setting of another material.</summary>
+        public void CopyFrom(Material other)
+        {
+            Name = other.Name; DiffuseColor = other.DiffuseColor; SpecularColor = other.SpecularColor; EmissionColor = other.EmissionColor;
+            TransparentColor = other.TransparentColor; Transparency = other.Transparency; Shine = other.Shine; Reflectivity = other.Reflectivity;
+            _bitmap = other._bitmap; _bump = other._bump; _environment = other._environment; _transparency = other._transparency;
+        }
+
+        /// <summary>The document's table holds this material itself, so its changes are in; false when it is in no table.</summary>
+        public bool CommitChanges() => Index >= 0;
+
+        public void Dispose() { }
+    }
+
+    public partial class Texture
+    {
+        public string FileName { get; set; }
     }
 
     public partial class RhinoObjectEventArgs : EventArgs

@@ -156,6 +156,8 @@ namespace Rhino.Geometry
             _ => Plane.PointAt(X.T0, Y.T1),
         };
         public Polyline ToPolyline() => new Polyline(new[] { Corner(0), Corner(1), Corner(2), Corner(3), Corner(0) });
+        /// <summary>The closed degree-1 NURBS curve through its corners.</summary>
+        public NurbsCurve ToNurbsCurve() => NurbsCurve.ThroughPoints(new[] { Corner(0), Corner(1), Corner(2), Corner(3), Corner(0) }, 0, 1);
         public BoundingBox BoundingBox => new BoundingBox(new[] { Corner(0), Corner(1), Corner(2), Corner(3) });
     }
 }

@@ -1,7 +1,11 @@
-// Stand-in for Rhino.RhinoDoc: a model held in memory (objects, layers, groups, materials, views, undo records,
-// tolerances and units) whose table operations raise the document events as Rhino does. Nothing is drawn.
+// Stand-in for Rhino.RhinoDoc: a model held in memory (objects, layers, groups, materials, render materials, views,
+// undo records, tolerances, units and render-mesh quality) whose table operations raise the document events as Rhino
+// does. Nothing is drawn. A .3dm (File3dm's plain format) is imported keeping its object ids; a unit change scales
+// every object by the ratio of the units, replacing it in the object table.
 using Rhino.DocObjects;
 using Rhino.DocObjects.Tables;
+using Rhino.FileIO;
+using Rhino.Geometry;
 
 namespace Rhino
 {
@@ -63,12 +67,63 @@ namespace Rhino
         public MaterialTable Materials { get; }
         public ViewTable Views { get; }
 
+        private Render.RenderMaterialTable _renderMaterials;
+        public Render.RenderMaterialTable RenderMaterials => _renderMaterials ??= new Render.RenderMaterialTable(this);
+
+        /// <summary>The document's render-mesh quality setting.</summary>
+        public MeshingParameterStyle MeshingParameterStyle { get; set; } = MeshingParameterStyle.Fast;
+
+        public MeshingParameters GetMeshingParameters(MeshingParameterStyle style) => style switch
+        {
+            MeshingParameterStyle.Fast => MeshingParameters.FastRenderMesh,
+            MeshingParameterStyle.Quality => MeshingParameters.QualityRenderMesh,
+            _ => MeshingParameters.Default,
+        };
+
         /// <summary>Open undo records, by serial number, with their descriptions.</summary>
         public Dictionary<uint, string> UndoRecords { get; } = new Dictionary<uint, string>();
         public uint BeginUndoRecord(string description) { var serial = ++_undoSerial; UndoRecords[serial] = description; return serial; }
         public bool EndUndoRecord(uint undoRecordSerialNumber) => UndoRecords.Remove(undoRecordSerialNumber);
 
         public ObjectAttributes CreateDefaultAttributes() => new ObjectAttributes { LayerIndex = Layers.CurrentLayerIndex };
+
+        private static readonly Dictionary<UnitSystem, double> MetersPerUnit = new Dictionary<UnitSystem, double>
+        {
+            [UnitSystem.Microns] = 1e-6, [UnitSystem.Millimeters] = 1e-3, [UnitSystem.Centimeters] = 1e-2, [UnitSystem.Meters] = 1,
+            [UnitSystem.Kilometers] = 1e3, [UnitSystem.Inches] = 0.0254, [UnitSystem.Feet] = 0.3048, [UnitSystem.Yards] = 0.9144, [UnitSystem.Miles] = 1609.344,
+        };
+
+        /// <summary>Adds the objects of a .3dm file, scaled from the file's units to the document's.</summary>
+        public bool Import(string filePath)
+        {
+            File3dm file = File3dm.Read(filePath);
+            if (file == null)
+                return false;
+
+            double scale = MetersPerUnit.TryGetValue(file.Settings.ModelUnitSystem, out double from) && MetersPerUnit.TryGetValue(ModelUnitSystem, out double to) ? from / to : 1;
+            foreach (File3dmObject obj in file.Objects)
+            {
+                GeometryBase geometry = obj.Geometry.Duplicate();
+                if (scale != 1)
+                    geometry.Transform(Transform.Scale(Point3d.Origin, scale));
+                Objects.Add(geometry, obj.Attributes);
+            }
+            return true;
+        }
+
+        /// <summary>Changes the model's unit system; with <paramref name="scale"/> every object keeps its real size.</summary>
+        public bool AdjustModelUnitSystem(UnitSystem newUnitSystem, bool scale)
+        {
+            if (scale && MetersPerUnit.TryGetValue(ModelUnitSystem, out double from) && MetersPerUnit.TryGetValue(newUnitSystem, out double to) && from != to)
+                foreach (var obj in Objects)
+                {
+                    GeometryBase geometry = obj.Geometry.Duplicate();
+                    geometry.Transform(Transform.Scale(Point3d.Origin, from / to));
+                    Objects.Replace(obj.Id, geometry);
+                }
+            ModelUnitSystem = newUnitSystem;
+            return true;
+        }
 
         public static event EventHandler<DocumentEventArgs> NewDocument;
         public static event EventHandler<DocumentEventArgs> EndOpenDocumentInitialViewUpdate;

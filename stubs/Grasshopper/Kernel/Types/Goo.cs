@@ -158,9 +158,27 @@ namespace Grasshopper.Kernel.Types
     }
 
     public partial class GH_Mesh : GH_GeometricGoo<Mesh> { public GH_Mesh() { } public GH_Mesh(Mesh mesh) : base(mesh) { } }
-    public partial class GH_Brep : GH_GeometricGoo<Brep> { public GH_Brep() { } public GH_Brep(Brep brep) : base(brep) { } }
+    public partial class GH_Brep : GH_GeometricGoo<Brep>
+    {
+        public GH_Brep() { } public GH_Brep(Brep brep) : base(brep) { }
+        /// <summary>The shaded preview: the brep handed to the pipeline (recorded, nothing painted).</summary>
+        public void DrawViewportMeshes(GH_PreviewMeshArgs args)
+        {
+            if (Value != null) args.Pipeline.DrawBrepShaded(Value, args.Material);
+        }
+    }
     public partial class GH_Surface : GH_GeometricGoo<Brep> { public GH_Surface() { } public GH_Surface(Brep brep) : base(brep) { } }
-    public partial class GH_Curve : GH_GeometricGoo<Curve> { public GH_Curve() { } public GH_Curve(Curve curve) : base(curve) { } }
+    public partial class GH_Curve : GH_GeometricGoo<Curve>
+    {
+        public GH_Curve() { } public GH_Curve(Curve curve) : base(curve) { }
+        /// <summary>A Polyline is kept as a PolylineCurve, as Grasshopper's curve parameter does.</summary>
+        public override bool CastFrom(object source)
+        {
+            if (source is not Polyline polyline) return base.CastFrom(source);
+            Value = new PolylineCurve(polyline);
+            return true;
+        }
+    }
     public partial class GH_SubD : GH_GeometricGoo<SubD> { public GH_SubD() { } public GH_SubD(SubD subd) : base(subd) { } }
     public partial class GH_PointCloud : GH_GeometricGoo<PointCloud> { public GH_PointCloud() { } public GH_PointCloud(PointCloud cloud) : base(cloud) { } }
     /// <summary>Any other geometry (points kept as Rhino Point objects, extrusions and so on).</summary>

@@ -2,6 +2,7 @@
 // (add, delete, undelete, replace, attributes, selection); layer changes raise LayerTableEvent.
 using System.Collections;
 using System.Drawing;
+using Rhino.Display;
 using Rhino.Geometry;
 
 namespace Rhino.DocObjects.Tables
@@ -80,6 +81,9 @@ namespace Rhino.DocObjects.Tables
             _doc.OnPurge(obj);
             return true;
         }
+
+        /// <summary>The older name of FindId.</summary>
+        public RhinoObject Find(Guid objectId) => FindId(objectId);
 
         /// <summary>Puts new geometry in place of an object's, keeping its id; raises ReplaceRhinoObject.</summary>
         public bool Replace(Guid objectId, GeometryBase geometry)
@@ -268,20 +272,23 @@ namespace Rhino.DocObjects.Tables
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    /// <summary>The model's views. Redraw counts the redraws; the display stand-in hooks OnRedraw to run the display pipeline.</summary>
-    public partial class ViewTable
+    /// <summary>The model's views: one perspective view. Redraw counts the redraws and runs the view's draw pass.</summary>
+    public partial class ViewTable : IEnumerable<RhinoView>
     {
         private readonly RhinoDoc _doc;
+        private RhinoView _view;
         internal ViewTable(RhinoDoc doc) { _doc = doc; }
         public RhinoDoc Document => _doc;
+        public RhinoView ActiveView => _view ??= new RhinoView(Document);
         public bool RedrawEnabled { get; set; } = true;
         public int RedrawCount { get; private set; }
         public void Redraw()
         {
             if (!RedrawEnabled) return;
             RedrawCount++;
-            OnRedraw();
+            ActiveView.Redraw();
         }
-        partial void OnRedraw();
+        public IEnumerator<RhinoView> GetEnumerator() { yield return ActiveView; }
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

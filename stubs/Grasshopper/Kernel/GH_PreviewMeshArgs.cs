@@ -1,5 +1,4 @@
-// Stand-in for Grasshopper's shaded preview of geometry goo (display stream's part): preview arguments, and a brep
-// goo handing its brep to the pipeline shaded (recorded, nothing painted).
+// Stand-in for Grasshopper's preview arguments: the viewport, pipeline, material and meshing a shaded preview draws with.
 using Rhino.Display;
 using Rhino.Geometry;
 
@@ -13,16 +12,5 @@ namespace Grasshopper.Kernel
         public DisplayPipeline Pipeline { get; }
         public DisplayMaterial Material { get; }
         public MeshingParameters MeshingParameters { get; }
-    }
-}
-
-namespace Grasshopper.Kernel.Types
-{
-    public partial class GH_Brep
-    {
-        public void DrawViewportMeshes(GH_PreviewMeshArgs args)
-        {
-            if (Value != null) args.Pipeline.DrawBrepShaded(Value, args.Material);
-        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Rhino.DocObjects.ViewportInfo (a viewport's camera, as render-mesh providers are asked with it) and InstanceObject (display stream's part).
+// Stand-in for Rhino.DocObjects.ViewportInfo (a viewport's camera, as render-mesh providers are asked with it) and InstanceObject.
 namespace Rhino.DocObjects
 {
     public partial class ViewportInfo
