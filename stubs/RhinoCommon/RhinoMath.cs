@@ -5,9 +5,7 @@ namespace Rhino
     {
         public const double UnsetValue = -1.23432101234321e+308;
         public const double ZeroTolerance = 2.3283064365386963e-10;
-        public const double SqrtEpsilon = 1.490116119385e-8;
         public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
-        public static double ToDegrees(double radians) => radians * 180.0 / Math.PI;
         public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
         public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
         public static bool EpsilonEquals(double x, double y, double epsilon) => Math.Abs(x - y) <= epsilon;

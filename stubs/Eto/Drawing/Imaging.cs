@@ -41,7 +41,6 @@ namespace Eto.Drawing
                 default: Pixels.SaveAsPng(stream); break;
             }
         }
-        public byte[] ToByteArray(ImageFormat format) { using var stream = new MemoryStream(); Save(stream, format); return stream.ToArray(); }
     }
 
     /// <summary>Draws into a bitmap; the drawing is applied to the bitmap's pixels as it happens.</summary>

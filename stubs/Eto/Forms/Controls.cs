@@ -27,11 +27,6 @@ namespace Eto.Forms
         public event EventHandler<MouseEventArgs> MouseMove;
         public event EventHandler<MouseEventArgs> MouseUp;
 
-        /// <summary>The host raises these when the pointer acts on the control.</summary>
-        public void OnMouseDown(MouseEventArgs e) => MouseDown?.Invoke(this, e);
-        public void OnMouseMove(MouseEventArgs e) => MouseMove?.Invoke(this, e);
-        public void OnMouseUp(MouseEventArgs e) => MouseUp?.Invoke(this, e);
-
         /// <summary>Control coordinates to screen coordinates: offset by the window's location (no layout engine).</summary>
         public PointF PointToScreen(PointF point)
         {

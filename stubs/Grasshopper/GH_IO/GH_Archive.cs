@@ -70,14 +70,6 @@ namespace GH_IO.Serialization
             catch (IOException) { return false; }
         }
 
-        public bool WriteToFile(string path, bool overwriteIfExists, bool createBackup)
-        {
-            if (File.Exists(path) && !overwriteIfExists) return false;
-            if (File.Exists(path) && createBackup) File.Copy(path, path + "_backup", true);
-            File.WriteAllBytes(path, Serialize_Binary());
-            return true;
-        }
-
         private static JsonObject WriteObject(IGH_DocumentObject obj)
         {
             var node = new JsonObject

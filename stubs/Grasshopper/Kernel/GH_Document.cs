@@ -28,7 +28,6 @@ namespace Grasshopper.Kernel
         public bool Enabled { get; set; } = true;
         public bool Nested { get; set; }
         public string FilePath { get; set; }
-        public bool IsFilePathDefined => !string.IsNullOrEmpty(FilePath);
         public GH_SolutionMode SolutionMode { get; private set; }
         /// <summary>The document previews with Rhino's default meshing.</summary>
         public MeshingParameters PreviewCurrentMeshParameters() => MeshingParameters.Default;
@@ -46,19 +45,6 @@ namespace Grasshopper.Kernel
             return true;
         }
 
-        public bool RemoveObject(IGH_DocumentObject obj, bool update)
-        {
-            if (!_objects.Remove(obj)) return false;
-            foreach (var param in ParamsOf(obj))
-            {
-                param.RemoveAllSources();
-                foreach (var recipient in param.Recipients.ToList()) { recipient.RemoveSource(param); recipient.ExpireSolution(false); }
-            }
-            if (obj is GH_DocumentObject owned) owned.Document = null;
-            if (update) NewSolution(false);
-            return true;
-        }
-
         /// <summary>The object with this id; unless topLevelOnly, the parameters of components are searched too.</summary>
         public IGH_DocumentObject FindObject(Guid id, bool topLevelOnly)
         {
@@ -72,9 +58,6 @@ namespace Grasshopper.Kernel
             return null;
         }
         public T FindObject<T>(Guid id, bool topLevelOnly) where T : class, IGH_DocumentObject => FindObject(id, topLevelOnly) as T;
-
-        private static IEnumerable<IGH_Param> ParamsOf(IGH_DocumentObject obj) =>
-            obj is IGH_Component component ? component.Params.Input.Concat(component.Params.Output) : obj is IGH_Param param ? new[] { param } : Enumerable.Empty<IGH_Param>();
 
         /// <summary>Wires read from a file whose source object was not in it: (recipient, missing source id).</summary>
         internal List<(IGH_Param recipient, Guid source)> ProxySources { get; } = new List<(IGH_Param, Guid)>();

@@ -11,8 +11,6 @@ namespace Grasshopper.Kernel
         IList<IGH_Param> Recipients { get; }
         int SourceCount { get; }
         void AddSource(IGH_Param source);
-        void RemoveSource(IGH_Param source);
-        void RemoveAllSources();
         IGH_Structure VolatileData { get; }
         int VolatileDataCount { get; }
         string TypeName { get; }
@@ -55,11 +53,6 @@ namespace Grasshopper.Kernel
             _sources.Add(source);
             if (!source.Recipients.Contains(this)) source.Recipients.Add(this);
         }
-        public void RemoveSource(IGH_Param source)
-        {
-            if (_sources.Remove(source)) source.Recipients.Remove(this);
-        }
-        public void RemoveAllSources() { foreach (var source in _sources.ToList()) RemoveSource(source); }
 
         public override void ClearData() { base.ClearData(); m_data.Clear(); }
 

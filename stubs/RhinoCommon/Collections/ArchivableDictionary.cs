@@ -13,10 +13,7 @@ namespace Rhino.Collections
         public bool Set(string key, bool value) { _items[key] = value; return true; }
         public bool Set(string key, Guid value) { _items[key] = value; return true; }
         public bool TryGetString(string key, out string value) { value = _items.TryGetValue(key, out var v) ? v as string : null; return value is not null; }
-        public bool TryGetInteger(string key, out int value) { var ok = _items.TryGetValue(key, out var v) && v is int; value = ok ? (int)v : 0; return ok; }
         public bool TryGetDouble(string key, out double value) { var ok = _items.TryGetValue(key, out var v) && v is double; value = ok ? (double)v : 0; return ok; }
-        public bool TryGetBool(string key, out bool value) { var ok = _items.TryGetValue(key, out var v) && v is bool; value = ok && (bool)v; return ok; }
-        public bool TryGetGuid(string key, out Guid value) { var ok = _items.TryGetValue(key, out var v) && v is Guid; value = ok ? (Guid)v : Guid.Empty; return ok; }
         public bool Remove(string key) => _items.Remove(key);
         public void Clear() => _items.Clear();
         public ArchivableDictionary Clone() { var copy = new ArchivableDictionary(); foreach (var item in _items) copy._items[item.Key] = item.Value; return copy; }

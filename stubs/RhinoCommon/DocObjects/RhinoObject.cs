@@ -19,7 +19,6 @@ namespace Rhino.DocObjects
         public ObjectMode Mode { get; set; }
         public bool Visible { get; set; } = true;
         public ObjectColorSource ColorSource { get; set; }
-        public Color ObjectColor { get; set; } = Color.Black;
         public ObjectMaterialSource MaterialSource { get; set; }
         public int MaterialIndex { get; set; } = -1;
         /// <summary>The meshing an object's render and analysis meshes use instead of the document's.</summary>
@@ -28,8 +27,6 @@ namespace Rhino.DocObjects
         public int GroupCount => _groups.Count;
         public int[] GetGroupList() => _groups.Count == 0 ? null : _groups.ToArray();
         public void AddToGroup(int groupIndex) { if (!_groups.Contains(groupIndex)) _groups.Add(groupIndex); }
-        public void RemoveFromGroup(int groupIndex) => _groups.Remove(groupIndex);
-        public void RemoveFromAllGroups() => _groups.Clear();
         public ObjectAttributes Duplicate()
         {
             var copy = (ObjectAttributes)MemberwiseClone();

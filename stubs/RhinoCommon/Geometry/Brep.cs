@@ -93,7 +93,6 @@ namespace Rhino.Geometry
         protected override bool ContentEquals(GeometryBase other) => ((Brep)other).faces.Count == faces.Count && ((Brep)other).DataCRC(0) == DataCRC(0);
         public override bool IsValid => faces.Count > 0 && faces.All(f => f.IsValid);
         public bool IsSolid => edges.Count > 0 && edges.All(e => e.Valence == EdgeAdjacency.Interior);
-        public bool IsManifold => edges.All(e => e.Valence != EdgeAdjacency.NonManifold);
 
         public override bool Transform(Transform xform)
         {
@@ -137,7 +136,6 @@ namespace Rhino.Geometry
         public Surface UnderlyingSurface() => surface;
         public Surface DuplicateSurface() => surface.Copy();
         public Brep DuplicateFace(bool duplicateMeshes) => Brep.CreateFromSurface(this);
-        public int[] AdjacentEdges() => loops.SelectMany(l => l.trims).Where(t => t.Edge != null).Select(t => t.Edge.EdgeIndex).Distinct().ToArray();
     }
 
     public partial class BrepEdge
@@ -148,9 +146,7 @@ namespace Rhino.Geometry
         internal override NurbsCurve Shape => curve;
         public Brep Brep { get; }
         public int EdgeIndex { get; }
-        public int TrimCount => trims.Count;
         public EdgeAdjacency Valence => trims.Count switch { 0 => EdgeAdjacency.None, 1 => EdgeAdjacency.Naked, 2 => EdgeAdjacency.Interior, _ => EdgeAdjacency.NonManifold };
-        public int[] AdjacentFaces() => trims.Select(t => t.Face.FaceIndex).Distinct().ToArray();
         public override Curve DuplicateCurve() => curve.Copy();
     }
 
@@ -177,9 +173,6 @@ namespace Rhino.Geometry
 
         /// <summary>The loop in the face's parameter space (z = 0), its trims joined end to end.</summary>
         public Curve To2dCurve() => Join(trims.Select(t => (Curve)t));
-
-        /// <summary>The loop in space, its edges joined end to end (collapsed sides skipped).</summary>
-        public Curve To3dCurve() => Join(trims.Where(t => t.Edge != null).Select(t => { var c = t.Edge.curve.Copy(); if (c.PointAtStart.DistanceTo(t.Face.PointAt(t.PointAtStart.X, t.PointAtStart.Y)) > c.PointAtEnd.DistanceTo(t.Face.PointAt(t.PointAtStart.X, t.PointAtStart.Y))) c.Reverse(); return (Curve)c; }));
 
         private static Curve Join(IEnumerable<Curve> parts)
         {

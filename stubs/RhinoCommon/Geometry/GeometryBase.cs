@@ -68,7 +68,6 @@ namespace Rhino.Geometry
         public Point3d this[int index] { get => points[index]; set => points[index] = value; }
         public void Add(Point3d point) => points.Add(point);
         public void AddRange(IEnumerable<Point3d> range) => points.AddRange(range);
-        public Point3d[] GetPoints() => points.ToArray();
         public override bool IsValid => points.Count > 0 && points.All(p => p.IsValid);
         public override bool Transform(Transform xform) { for (int i = 0; i < points.Count; i++) points[i] = xform * points[i]; return true; }
         public override GeometryBase Duplicate() => new PointCloud(points);

@@ -15,14 +15,10 @@ namespace Rhino.Geometry
         public double Length => T1 - T0;
         public bool IsValid => RhinoMath.IsValidDouble(T0) && RhinoMath.IsValidDouble(T1);
         public bool IsIncreasing => IsValid && T0 < T1;
-        public bool IsDecreasing => IsValid && T0 > T1;
         public bool IsSingleton => IsValid && T0 == T1;
         public double ParameterAt(double normalizedParameter) => (1 - normalizedParameter) * T0 + normalizedParameter * T1;
-        public double NormalizedParameterAt(double intervalParameter) => T1 == T0 ? 0 : (intervalParameter - T0) / (T1 - T0);
-        public bool IncludesParameter(double t) => t >= Min && t <= Max;
         public void Swap() { (T0, T1) = (T1, T0); }
         public void Reverse() { (T0, T1) = (-T1, -T0); }
-        public void MakeIncreasing() { if (T0 > T1) Swap(); }
         public void Grow(double value) { if (T0 > T1) Swap(); if (value < T0) T0 = value; if (value > T1) T1 = value; }
         public static Interval Union(Interval a, Interval b) => new Interval(Math.Min(a.Min, b.Min), Math.Max(a.Max, b.Max));
         public static bool operator ==(Interval a, Interval b) => a.T0 == b.T0 && a.T1 == b.T1;
@@ -143,8 +139,6 @@ namespace Rhino.Geometry
         public Interval Y { get; set; }
         public double Width => Math.Abs(X.Length);
         public double Height => Math.Abs(Y.Length);
-        public double Area => Width * Height;
-        public double Circumference => 2 * (Width + Height);
         public bool IsValid => Plane.IsValid && X.IsValid && Y.IsValid;
         public Point3d Center => Plane.PointAt(X.Mid, Y.Mid);
         /// <summary>Corners counter-clockwise from (X.T0, Y.T0).</summary>

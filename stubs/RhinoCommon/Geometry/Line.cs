@@ -14,7 +14,6 @@ namespace Rhino.Geometry
         public Point3d From { get; set; }
         public Point3d To { get; set; }
         public Vector3d Direction => To - From;
-        public Vector3d UnitTangent { get { var d = Direction; d.Unitize(); return d; } }
         public double Length => From.DistanceTo(To);
         public bool IsValid => From.IsValid && To.IsValid && From != To;
         public BoundingBox BoundingBox => new BoundingBox(new[] { From, To });
@@ -33,12 +32,6 @@ namespace Rhino.Geometry
         public double DistanceTo(Point3d point, bool limitToFiniteSegment) => point.DistanceTo(ClosestPoint(point, limitToFiniteSegment));
         public void Flip() { (From, To) = (To, From); }
         public bool Transform(Transform xform) { From = xform * From; To = xform * To; return true; }
-        public bool Extend(double startLength, double endLength)
-        {
-            var d = UnitTangent; if (d.IsZero) return false;
-            var from = From - d * startLength; To += d * endLength; From = from;
-            return true;
-        }
         public static bool operator ==(Line a, Line b) => a.From == b.From && a.To == b.To;
         public static bool operator !=(Line a, Line b) => !(a == b);
         public bool Equals(Line other) => this == other;
@@ -58,15 +51,7 @@ namespace Rhino.Geometry
         public Point3d First => this[0];
         public Point3d Last => this[Count - 1];
         public double Length { get { double l = 0; for (int i = 1; i < Count; i++) l += this[i - 1].DistanceTo(this[i]); return l; } }
-        public Point3d CenterPoint()
-        {
-            int n = IsClosed ? Count - 1 : Count;
-            var sum = Point3d.Origin;
-            for (int i = 0; i < n; i++) sum += this[i];
-            return n > 0 ? sum / n : Point3d.Unset;
-        }
         public Line SegmentAt(int index) => new Line(this[index], this[index + 1]);
-        public Line[] GetSegments() => Enumerable.Range(0, SegmentCount).Select(SegmentAt).ToArray();
         public Point3d PointAt(double t)
         {
             if (Count == 0) return Point3d.Unset;

@@ -254,10 +254,8 @@ namespace Rhino.Geometry
 
         public void Append(IEnumerable<Mesh> meshes) { foreach (var m in meshes) Append(m); }
 
-        public Mesh Offset(double distance) => Offset(distance, false);
-
         /// <summary>Each vertex moves against the normal of its topology vertex (all faces there averaged), so seams stay closed.
-        /// Solidify joins the moved copy to the reversed original, with walls along the naked edges.</summary>
+        /// Only the moved copy is given: it is not solidified.</summary>
         public Mesh Offset(double distance, bool solidify)
         {
             if (faceData.Count == 0) return null;
@@ -275,22 +273,6 @@ namespace Rhino.Geometry
                 if (n.Unitize()) offset.vertexData[v] = vertexData[v] - n * distance; // a vertex no face uses stays
             }
             offset.normalData.Clear(); offset.faceNormalData.Clear(); offset.Changed();
-            if (solidify)
-            {
-                var back = DuplicateMesh();
-                back.normalData.Clear(); back.faceNormalData.Clear();
-                back.Flip(false, false, true);
-                int count = vertexData.Count;
-                offset.Append(back);
-                for (int e = 0; e < t.EdgeFaces.Count; e++)
-                {
-                    if (t.EdgeFaces[e].Count != 1) continue;
-                    int f = t.EdgeFaces[e][0];
-                    var (a, b) = t.Side(f, e);
-                    offset.faceData.Add(new MeshFace(b, a, a + count, b + count));
-                }
-                offset.Changed();
-            }
             offset.Normals.ComputeNormals();
             return offset;
         }

@@ -33,7 +33,6 @@ namespace Rhino.Geometry.Collections
         public bool SetVertex(int index, Point3d vertex) => SetVertex(index, vertex.X, vertex.Y, vertex.Z);
         public void Clear() { Data.Clear(); mesh.Changed(); }
         public Point3d[] ToPoint3dArray() => Data.ToArray();
-        public Point3f[] ToPoint3fArray() => Data.Select(p => (Point3f)p).ToArray();
         public float[] ToFloatArray() => Data.SelectMany(p => new[] { (float)p.X, (float)p.Y, (float)p.Z }).ToArray();
         public IEnumerator<Point3f> GetEnumerator() => Data.Select(p => (Point3f)p).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -60,12 +59,6 @@ namespace Rhino.Geometry.Collections
         public bool SetFace(int index, MeshFace face) { Data[index] = face; mesh.Changed(); return true; }
         public bool SetFace(int index, int a, int b, int c, int d) => SetFace(index, new MeshFace(a, b, c, d));
         public void Clear() { Data.Clear(); mesh.faceNormalData.Clear(); mesh.Changed(); }
-        public Point3d GetFaceCenter(int index)
-        {
-            var f = Data[index]; int n = f.IsQuad ? 4 : 3; var sum = Point3d.Origin;
-            for (int k = 0; k < n; k++) sum += mesh.vertexData[f[k]];
-            return sum / n;
-        }
 
         /// <summary>Four indices per face (a triangle repeats C); asTriangles splits each quad into two triangles of three.</summary>
         public int[] ToIntArray(bool asTriangles)
@@ -123,7 +116,6 @@ namespace Rhino.Geometry.Collections
         public int Add(Vector3f normal) { Data.Add(normal); return Data.Count - 1; }
         public int Add(Vector3d normal) => Add((Vector3f)normal);
         public int Add(double x, double y, double z) => Add(new Vector3d(x, y, z));
-        public bool SetNormal(int index, Vector3d normal) { Data[index] = (Vector3f)normal; return true; }
         public void Clear() => Data.Clear();
         public float[] ToFloatArray() => Data.SelectMany(n => new[] { n.X, n.Y, n.Z }).ToArray();
 
@@ -144,7 +136,6 @@ namespace Rhino.Geometry.Collections
             return true;
         }
 
-        public bool UnitizeNormals() { for (int i = 0; i < Data.Count; i++) { var n = Data[i]; n.Unitize(); Data[i] = n; } return true; }
         public IEnumerator<Vector3f> GetEnumerator() => Data.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -156,7 +147,6 @@ namespace Rhino.Geometry.Collections
         private List<Vector3f> Data => mesh.faceNormalData;
         public int Count { get => Data.Count; set { if (value < Data.Count) Data.RemoveRange(value, Data.Count - value); else while (Data.Count < value) Data.Add(Vector3f.Zero); } }
         public Vector3f this[int index] { get => Data[index]; set => Data[index] = value; }
-        public int AddFaceNormal(Vector3d normal) { Data.Add((Vector3f)normal); return Data.Count - 1; }
         public void Clear() => Data.Clear();
 
         /// <summary>A triangle's normal is the cross product of two sides; a quad's that of its diagonals, unitized.</summary>
@@ -183,11 +173,7 @@ namespace Rhino.Geometry.Collections
         public int Count => t.Points.Count;
         public Point3f this[int topologyVertexIndex] => (Point3f)t.Points[topologyVertexIndex];
         public int TopologyVertexIndex(int vertexIndex) => t.VertexOf[vertexIndex];
-        public int[] MeshVertexIndices(int topologyVertexIndex) => t.MeshVertices[topologyVertexIndex].ToArray();
         public int[] ConnectedEdges(int topologyVertexIndex) => t.VertexEdges[topologyVertexIndex].ToArray();
-        public int[] ConnectedTopologyVertices(int topologyVertexIndex) =>
-            t.VertexEdges[topologyVertexIndex].Select(e => t.EdgeEnds[e].I == topologyVertexIndex ? t.EdgeEnds[e].J : t.EdgeEnds[e].I).ToArray();
-        public int[] ConnectedFaces(int topologyVertexIndex) => t.VertexFaces(topologyVertexIndex);
 
         /// <summary>Orders the vertex's edges radially, so that neighbouring edges in ConnectedEdges share a face; a border vertex starts at a naked edge.</summary>
         public bool SortEdges(int topologyVertexIndex)
@@ -224,7 +210,6 @@ namespace Rhino.Geometry.Collections
         public int[] GetEdgesForFace(int faceIndex) => (int[])t.FaceEdges[faceIndex].Clone();
         public int GetEdgeIndex(int topologyVertex1, int topologyVertex2) =>
             t.EdgeIndex.TryGetValue(MeshTopology.Key(topologyVertex1, topologyVertex2), out int e) ? e : -1;
-        public Line EdgeLine(int topologyEdgeIndex) => new Line(t.Points[t.EdgeEnds[topologyEdgeIndex].I], t.Points[t.EdgeEnds[topologyEdgeIndex].J]);
 
         /// <summary>True when the faces along the edge use different mesh vertices at either end (a seam); naked edges are not unwelded.</summary>
         public bool IsEdgeUnwelded(int topologyEdgeIndex)
@@ -243,7 +228,6 @@ namespace Rhino.Geometry.Collections
         private readonly Mesh mesh;
         public readonly List<Point3d> Points = new List<Point3d>();
         public readonly int[] VertexOf;
-        public readonly List<List<int>> MeshVertices = new List<List<int>>();
         public readonly List<List<int>> VertexEdges = new List<List<int>>();
         public readonly List<IndexPair> EdgeEnds = new List<IndexPair>();
         public readonly List<List<int>> EdgeFaces = new List<List<int>>();
@@ -264,10 +248,9 @@ namespace Rhino.Geometry.Collections
                 if (!byLocation.TryGetValue(p, out int tv))
                 {
                     byLocation[p] = tv = Points.Count;
-                    Points.Add(p); MeshVertices.Add(new List<int>()); VertexEdges.Add(new List<int>());
+                    Points.Add(p); VertexEdges.Add(new List<int>());
                 }
                 VertexOf[v] = tv;
-                MeshVertices[tv].Add(v);
             }
             FaceEdges = new int[mesh.faceData.Count][];
             for (int f = 0; f < mesh.faceData.Count; f++)
@@ -294,13 +277,6 @@ namespace Rhino.Geometry.Collections
         }
 
         private int Vertex(int meshVertex) => meshVertex >= 0 && meshVertex < VertexOf.Length ? VertexOf[meshVertex] : -1;
-
-        public int[] VertexFaces(int tv)
-        {
-            var faces = new List<int>();
-            foreach (int e in VertexEdges[tv]) foreach (int f in EdgeFaces[e]) if (!faces.Contains(f)) faces.Add(f);
-            return faces.ToArray();
-        }
 
         /// <summary>The mesh vertex face f uses at topology vertex tv, or -1.</summary>
         public int CornerVertex(int f, int tv)

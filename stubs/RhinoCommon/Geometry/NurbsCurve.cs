@@ -137,8 +137,6 @@ namespace Rhino.Geometry
 
         internal override NurbsCurve Shape => this;
         public int Order => order;
-        public int Degree => order - 1;
-        public bool IsRational => weights != null;
 
         internal Vector3d[] Derivatives(double t, int nd)
         {

@@ -31,8 +31,6 @@ namespace Rhino.Geometry
         public NurbsSurfaceKnotList KnotsU => new NurbsSurfaceKnotList(knotsU);
         public NurbsSurfaceKnotList KnotsV => new NurbsSurfaceKnotList(knotsV);
         public NurbsSurfacePointList Points => new NurbsSurfacePointList(this);
-        public int OrderU => orderU;
-        public int OrderV => orderV;
 
         internal NurbsSurface Copy() => new NurbsSurface(orderU, orderV, (double[])knotsU.Clone(), (double[])knotsV.Clone(), (Point3d[,])cv.Clone(), (double[,])weights?.Clone());
         internal double W(int i, int j) => weights == null ? 1 : weights[i, j];
@@ -154,9 +152,6 @@ namespace Rhino.Geometry.Collections
     {
         private readonly NurbsSurface surface;
         internal NurbsSurfacePointList(NurbsSurface surface) { this.surface = surface; }
-        public int CountU => surface.cv.GetLength(0);
-        public int CountV => surface.cv.GetLength(1);
         public bool SetPoint(int u, int v, Point3d point) { surface.cv[u, v] = point; return true; }
-        public Point3d GetPoint(int u, int v) => surface.cv[u, v];
     }
 }

@@ -26,8 +26,6 @@ namespace Rhino.Geometry
         public Vector3d ZAxis { get; set; }
         public Vector3d Normal => ZAxis;
         public static Plane WorldXY => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.XAxis, YAxis = Vector3d.YAxis, ZAxis = Vector3d.ZAxis };
-        public static Plane WorldYZ => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.YAxis, YAxis = Vector3d.ZAxis, ZAxis = Vector3d.XAxis };
-        public static Plane WorldZX => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.ZAxis, YAxis = Vector3d.XAxis, ZAxis = Vector3d.YAxis };
         public static Plane Unset => new Plane { Origin = Point3d.Unset, XAxis = Vector3d.Unset, YAxis = Vector3d.Unset, ZAxis = Vector3d.Unset };
         public bool IsValid => Origin.IsValid && XAxis.IsValid && YAxis.IsValid && ZAxis.IsValid && !XAxis.IsZero && !YAxis.IsZero && !ZAxis.IsZero;
         public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
@@ -99,7 +97,6 @@ namespace Rhino.Geometry
         {
             get { for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) if (!RhinoMath.IsValidDouble(this[r, c])) return false; return true; }
         }
-        public bool IsIdentity => this == Identity;
         public static Transform Translation(Vector3d motion) => Translation(motion.X, motion.Y, motion.Z);
         public static Transform Translation(double dx, double dy, double dz) { var t = Identity; t.M03 = dx; t.M13 = dy; t.M23 = dz; return t; }
         public static Transform Scale(Point3d anchor, double factor) => Scale(new Plane(anchor, Vector3d.ZAxis), factor, factor, factor);
@@ -125,16 +122,6 @@ namespace Rhino.Geometry
             double angle = Vector3d.VectorAngle(startDirection, endDirection);
             if (axis.IsTiny()) { if (angle < Math.PI / 2) return Identity; axis.PerpendicularTo(startDirection); }
             return Rotation(angle, axis, center);
-        }
-        public static Transform Mirror(Plane mirrorPlane)
-        {
-            var n = mirrorPlane.ZAxis; n.Unitize();
-            var m = Identity;
-            m.M00 = 1 - 2 * n.X * n.X; m.M01 = -2 * n.X * n.Y; m.M02 = -2 * n.X * n.Z;
-            m.M10 = -2 * n.Y * n.X; m.M11 = 1 - 2 * n.Y * n.Y; m.M12 = -2 * n.Y * n.Z;
-            m.M20 = -2 * n.Z * n.X; m.M21 = -2 * n.Z * n.Y; m.M22 = 1 - 2 * n.Z * n.Z;
-            var o = (Vector3d)mirrorPlane.Origin;
-            return Translation(o) * m * Translation(-o);
         }
         /// <summary>Maps coordinates in plane0 to the same coordinates in plane1.</summary>
         public static Transform ChangeBasis(Plane plane0, Plane plane1)

@@ -17,10 +17,8 @@ namespace Rhino.Geometry
         public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
         public double this[int i] { get => i == 0 ? X : i == 1 ? Y : Z; set { if (i == 0) X = value; else if (i == 1) Y = value; else Z = value; } }
         public double DistanceTo(Point3d other) => (this - other).Length;
-        public double DistanceToSquared(Point3d other) => (this - other).SquareLength;
         public void Transform(Transform xform) => this = xform * this;
         public bool EpsilonEquals(Point3d other, double epsilon) => Math.Abs(X - other.X) <= epsilon && Math.Abs(Y - other.Y) <= epsilon && Math.Abs(Z - other.Z) <= epsilon;
-        public static Point3d Interpolate(Point3d a, Point3d b, double t) => a + (b - a) * t;
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
         public static Point3d operator +(Point3d p, Vector3f v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
         public static Point3d operator +(Point3d a, Point3d b) => new Point3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
@@ -29,7 +27,6 @@ namespace Rhino.Geometry
         public static Point3d operator -(Point3d p) => new Point3d(-p.X, -p.Y, -p.Z);
         public static Point3d operator *(Point3d p, double t) => new Point3d(p.X * t, p.Y * t, p.Z * t);
         public static Point3d operator *(double t, Point3d p) => p * t;
-        public static Point3d operator /(Point3d p, double t) => new Point3d(p.X / t, p.Y / t, p.Z / t);
         public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Point3d a, Point3d b) => !(a == b);
         public static implicit operator Point3d(Point3f p) => new Point3d(p);

@@ -23,7 +23,6 @@ namespace Rhino.Geometry
         public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
         public bool IsZero => X == 0 && Y == 0 && Z == 0;
         public bool IsTiny(double tolerance = RhinoMath.ZeroTolerance) => Math.Abs(X) <= tolerance && Math.Abs(Y) <= tolerance && Math.Abs(Z) <= tolerance;
-        public bool IsUnitVector => Math.Abs(Length - 1.0) <= RhinoMath.SqrtEpsilon;
         public bool Unitize()
         {
             double length = Length;
@@ -41,18 +40,6 @@ namespace Rhino.Geometry
             return !IsZero;
         }
         public bool Rotate(double angle, Vector3d axis) { Transform(Geometry.Transform.Rotation(angle, axis, Point3d.Origin)); return true; }
-        public int IsParallelTo(Vector3d other, double angleTolerance = Math.PI / 180.0)
-        {
-            double l = Length * other.Length;
-            if (!(l > 0)) return 0;
-            double cos = (this * other) / l;
-            return cos >= Math.Cos(angleTolerance) ? 1 : cos <= -Math.Cos(angleTolerance) ? -1 : 0;
-        }
-        public bool IsPerpendicularTo(Vector3d other, double angleTolerance = Math.PI / 180.0)
-        {
-            double l = Length * other.Length;
-            return l > 0 && Math.Abs((this * other) / l) <= Math.Sin(angleTolerance);
-        }
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) => new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
         public static double Multiply(Vector3d a, Vector3d b) => a * b;
         public static Vector3d Multiply(Vector3d v, double t) => v * t;

@@ -15,7 +15,6 @@ namespace Rhino
     {
         public DocumentEventArgs(RhinoDoc document) { Document = document; }
         public RhinoDoc Document { get; }
-        public uint DocumentSerialNumber => Document?.RuntimeSerialNumber ?? 0;
     }
 
     public partial class RhinoDoc
@@ -59,7 +58,6 @@ namespace Rhino
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
         public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180.0;
-        public double ModelAngleToleranceDegrees { get => ModelAngleToleranceRadians * 180.0 / Math.PI; set => ModelAngleToleranceRadians = value * Math.PI / 180.0; }
 
         public ObjectTable Objects { get; }
         public LayerTable Layers { get; }
@@ -140,8 +138,6 @@ namespace Rhino
 
         internal void OnAdd(RhinoObject o) => AddRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o));
         internal void OnDelete(RhinoObject o) => DeleteRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o));
-        internal void OnUndelete(RhinoObject o) => UndeleteRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o));
-        internal void OnPurge(RhinoObject o) => PurgeRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o));
         internal void OnReplace(RhinoObject oldObject, RhinoObject newObject) => ReplaceRhinoObject?.Invoke(this, new RhinoReplaceObjectEventArgs(this, oldObject, newObject));
         internal void OnModifyAttributes(RhinoObject o, ObjectAttributes oldAttributes) => ModifyObjectAttributes?.Invoke(this, new RhinoModifyObjectAttributesEventArgs(this, o, oldAttributes, o.Attributes));
         internal void OnSelect(IEnumerable<RhinoObject> objects, bool selected) => (selected ? SelectObjects : DeselectObjects)?.Invoke(this, new RhinoObjectSelectionEventArgs(this, objects.ToArray(), selected));

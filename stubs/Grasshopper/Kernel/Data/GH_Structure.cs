@@ -88,7 +88,6 @@ namespace Grasshopper.Kernel.Data
                 foreach (var item in branch)
                     if (!skipNulls || item is not null) yield return item;
         }
-        public List<T> FlattenData() => _branches.SelectMany(b => b).ToList();
         public GH_Structure<T> Duplicate() => new GH_Structure<T>(this, false);
         public override string ToString() => $"Tree (PathCount={PathCount} DataCount={DataCount})";
     }

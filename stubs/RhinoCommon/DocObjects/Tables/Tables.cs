@@ -7,7 +7,7 @@ using Rhino.Geometry;
 
 namespace Rhino.DocObjects.Tables
 {
-    public enum LayerTableEventType { Added = 0, Deleted = 1, Undeleted = 2, Modified = 3, Sorted = 4, Current = 5 }
+    public enum LayerTableEventType { Added = 0, Deleted = 1 }
 
     public partial class LayerTableEventArgs : EventArgs
     {
@@ -16,14 +16,12 @@ namespace Rhino.DocObjects.Tables
         public LayerTableEventType EventType { get; }
         public int LayerIndex { get; }
         public Layer OldState { get; }
-        public Layer NewState => LayerIndex >= 0 && LayerIndex < Document.Layers.Count ? Document.Layers[LayerIndex] : null;
     }
 
     public partial class ObjectTable : IEnumerable<RhinoObject>
     {
         private readonly RhinoDoc _doc;
         private readonly List<RhinoObject> _objects = new List<RhinoObject>();
-        private readonly List<RhinoObject> _deleted = new List<RhinoObject>();
         internal ObjectTable(RhinoDoc doc) { _doc = doc; }
 
         public RhinoDoc Document => _doc;
@@ -53,34 +51,10 @@ namespace Rhino.DocObjects.Tables
             _objects.Remove(obj);
             obj.Selected = false;
             obj.IsDeleted = true;
-            _deleted.Add(obj);
             _doc.OnDelete(obj);
             return true;
         }
         public int Delete(IEnumerable<Guid> objectIds, bool quiet) => objectIds.Count(id => Delete(id, quiet));
-
-        public bool Undelete(Guid objectId)
-        {
-            var obj = _deleted.FirstOrDefault(o => o.Id == objectId);
-            if (obj is null) return false;
-            _deleted.Remove(obj);
-            obj.IsDeleted = false;
-            _objects.Add(obj);
-            _doc.OnUndelete(obj);
-            return true;
-        }
-
-        /// <summary>Removes the object for good (no undo); raises PurgeRhinoObject.</summary>
-        public bool Purge(Guid objectId)
-        {
-            var obj = FindId(objectId) ?? _deleted.FirstOrDefault(o => o.Id == objectId);
-            if (obj is null || obj.IsReference) return false;
-            _objects.Remove(obj);
-            _deleted.Remove(obj);
-            obj.IsDeleted = true;
-            _doc.OnPurge(obj);
-            return true;
-        }
 
         /// <summary>The older name of FindId.</summary>
         public RhinoObject Find(Guid objectId) => FindId(objectId);
@@ -113,7 +87,6 @@ namespace Rhino.DocObjects.Tables
         public bool Show(Guid objectId, bool ignoreLayerMode) => Show(FindId(objectId), ignoreLayerMode);
         public bool Show(RhinoObject obj, bool ignoreLayerMode) => SetMode(obj, ObjectMode.Normal, ObjectMode.Hidden);
         public bool Lock(Guid objectId, bool ignoreLayerMode) => SetMode(FindId(objectId), ObjectMode.Locked, ObjectMode.Normal);
-        public bool Unlock(Guid objectId, bool ignoreLayerMode) => SetMode(FindId(objectId), ObjectMode.Normal, ObjectMode.Locked);
 
         private bool SetMode(RhinoObject obj, ObjectMode mode, ObjectMode from)
         {
@@ -161,14 +134,6 @@ namespace Rhino.DocObjects.Tables
         public int Count => _layers.Count;
         public Layer this[int index] => index >= 0 && index < _layers.Count ? _layers[index] : null;
         public int CurrentLayerIndex { get; private set; }
-        public Layer CurrentLayer => this[CurrentLayerIndex];
-        public bool SetCurrentLayerIndex(int index, bool quiet)
-        {
-            if (this[index] is null || _layers[index].IsDeleted) return false;
-            CurrentLayerIndex = index;
-            _doc.OnLayerTable(LayerTableEventType.Current, index, null);
-            return true;
-        }
 
         /// <summary>Adds a copy of the layer; returns its index, or -1 when a sibling already has that name.</summary>
         public int Add(Layer layer)
@@ -186,17 +151,6 @@ namespace Rhino.DocObjects.Tables
         }
         public int Add(string layerName, Color layerColor) => Add(new Layer { Name = layerName, Color = layerColor });
 
-        public bool Modify(Layer newSettings, int layerIndex, bool quiet)
-        {
-            var layer = this[layerIndex];
-            if (layer is null || newSettings is null) return false;
-            var old = layer.Duplicate();
-            layer.Name = newSettings.Name; layer.Color = newSettings.Color; layer.IsVisible = newSettings.IsVisible;
-            layer.IsLocked = newSettings.IsLocked; layer.ParentLayerId = newSettings.ParentLayerId; layer.SortIndex = newSettings.SortIndex;
-            _doc.OnLayerTable(LayerTableEventType.Modified, layerIndex, old);
-            return true;
-        }
-
         public bool Delete(int layerIndex, bool quiet)
         {
             var layer = this[layerIndex];
@@ -208,9 +162,6 @@ namespace Rhino.DocObjects.Tables
 
         public Layer FindId(Guid layerId) => layerId == Guid.Empty ? null : _layers.FirstOrDefault(l => l.Id == layerId && !l.IsDeleted);
         public Layer FindIndex(int index) => this[index];
-        public Layer FindName(string layerName) => _layers.FirstOrDefault(l => !l.IsDeleted && string.Equals(l.Name, layerName, StringComparison.OrdinalIgnoreCase));
-        public int FindByFullPath(string layerPath, int notFoundReturnValue) =>
-            _layers.FirstOrDefault(l => !l.IsDeleted && string.Equals(l.FullPath, layerPath, StringComparison.OrdinalIgnoreCase))?.Index ?? notFoundReturnValue;
 
         public IEnumerator<Layer> GetEnumerator() => _layers.Where(l => !l.IsDeleted).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
