@@ -14,8 +14,10 @@ namespace QuickSet.Tests;
 public sealed partial class PanelTests
 {
     static readonly Guid Plate = Guid.NewGuid();
+    Guid _mode, _note;
 
-    // The script of WriteScript with its Shape input referencing a plate of the example model beside it (Lift.3dm, in metres), loaded.
+    // The script of WriteScript with its Shape input referencing a plate of the example model beside it (Lift.3dm, in metres),
+    // and a Mode list (A chosen, B) and a Note panel saying "before" added, loaded.
     string OpenScriptWithExample()
     {
         Open();
@@ -24,6 +26,11 @@ public sealed partial class PanelTests
         var doc = new GH_Document();
         Assert.True(archive.ReadFromFile(path) && archive.ExtractObject(doc, "Definition"));
         ((Param_Geometry)doc.FindObject(_shape, true)).SetPersistentData(new GH_Mesh { ReferenceID = Plate });
+        var mode = new GH_ValueList { NickName = "Mode" };
+        mode.ListItems.Add(new GH_ValueListItem("A", "1") { Selected = true }); mode.ListItems.Add(new GH_ValueListItem("B", "2"));
+        var note = new GH_Panel { NickName = "Note", UserText = "before" };
+        doc.AddObject(mode, false); doc.AddObject(note, false);
+        (_mode, _note) = (mode.InstanceGuid, note.InstanceGuid);
         archive = new GH_Archive();
         archive.AppendObject(doc, "Definition");
         File.WriteAllBytes(path, archive.Serialize_Binary());
@@ -111,10 +118,14 @@ public sealed partial class PanelTests
         float zoom = Instances.ActiveCanvas.Viewport.Zoom;
         Go("zoomtocomponent");
         Assert.NotEqual(zoom, Instances.ActiveCanvas.Viewport.Zoom);
+        Go($"zoomtocomponent?id={Guid.NewGuid()}");
+        Assert.False(Last("INSPECT_ZOOM").GetProperty("found").GetBoolean());
 
         slider.SetSliderValue(9);
         Go("migratetoinspect");
         Assert.Equal(4m, slider.Slider.Value);
+        var migrated = Last("INSPECT_MIGRATED");
+        Assert.Equal((2, 1, 0), (migrated.GetProperty("values").GetInt32(), migrated.GetProperty("geometry").GetInt32(), migrated.GetProperty("missing").GetInt32()));
 
         Go("closeinspect");
         Assert.Null(Instances.ActiveCanvas.Document);
@@ -126,6 +137,9 @@ public sealed partial class PanelTests
     public void SaveAndCloseInspectPutsTheFilesOwnGeometryBackSavesTheValuesAndReloadsTheScript()
     {
         string path = OpenScriptWithExample();
+        Go($"updateparam?id={_flip}&type=toggle&value=true");
+        Go($"updateparam?id={_mode}&type=valuelist&value=1");
+        Go($"updateparam?id={_note}&type=string&value=after");
         InspectWithOwnMesh();
         Go("saveandcloseinspect");
 
@@ -134,6 +148,8 @@ public sealed partial class PanelTests
         Assert.True(archive.ReadFromFile(path) && archive.ExtractObject(saved, "Definition"));
         Assert.Equal(Plate, ReferenceOf(saved, _shape));
         Assert.Equal(4m, ((GH_NumberSlider)saved.FindObject(_size, true)).Slider.Value);
+        Assert.Equal((true, "B", "after"), (((GH_BooleanToggle)saved.FindObject(_flip, true)).Value, ((GH_ValueList)saved.FindObject(_mode, true)).FirstSelectedItem.Name,
+            ((GH_Panel)saved.FindObject(_note, true)).UserText));
         Assert.Null(Instances.ActiveCanvas.Document);
         Assert.Equal(2, Posted("SCRIPT_LOADED").Count);
     }

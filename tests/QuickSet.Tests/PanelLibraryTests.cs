@@ -40,19 +40,30 @@ public sealed partial class PanelTests
     {
         Open();
         string folder = Directory.CreateDirectory(Path.Combine(_folder, "Library", "Towers")).FullName;
-        string script = Path.Combine(folder, "Lift.gh");
+        string script = Path.Combine(folder, "Lift.gh"), plain = Path.Combine(folder, "Plain.qsh");
         File.Copy(WriteScript(), script);
+        QuickSet.Security.ScriptProtector.EncryptFile(script, plain);
         using (var image = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(800, 400))
             SixLabors.ImageSharp.ImageExtensions.SaveAsPng(image, Path.Combine(folder, "Lift.png"));
+        // A script in QuickSet's own Scripts folder is listed without adding a folder, under its subfolder's name.
+        string own = Path.Combine(Grasshopper.Folders.AppDataFolder, "QuickSet", "Scripts", "Furniture", Path.GetFileName(_folder) + ".gh");
+        Directory.CreateDirectory(Path.GetDirectoryName(own));
+        File.Copy(script, own);
         JsonElement Meta() => Last("LOCAL_LIBRARY_METADATA").EnumerateArray().Single(m => m.GetProperty("path").GetString() == script);
+        JsonElement Listed(string path) => Last("SET_LOCAL_SCRIPTS").EnumerateArray().Single(s => s.GetProperty("path").GetString() == path);
 
+        // The same folder added again, spelt with a trailing separator, is not listed twice.
         SelectFolderDialog.Picked = Path.GetDirectoryName(folder);
-        try { Go("addlocalfolder"); } finally { SelectFolderDialog.Picked = null; }
+        try { Go("addlocalfolder"); SelectFolderDialog.Picked += Path.DirectorySeparatorChar; Go("addlocalfolder"); } finally { SelectFolderDialog.Picked = null; }
         Go("getlocalscripts");
-        var listed = Last("SET_LOCAL_SCRIPTS").EnumerateArray().Single(s => s.GetProperty("path").GetString() == script);
-        Assert.Equal("Towers", listed.GetProperty("folder").GetString());
-        Assert.StartsWith("data:image/png;base64,", listed.GetProperty("thumbnailUrl").GetString());
-        Assert.Contains(Last("LOCAL_FOLDERS").EnumerateArray(), f => f.GetProperty("path").GetString() == Path.GetDirectoryName(folder));
+        File.Delete(own);
+        Assert.Equal(("Towers", "Library"), (Listed(script).GetProperty("folder").GetString(), Listed(script).GetProperty("category").GetString()));
+        string thumbnail = Listed(script).GetProperty("thumbnailUrl").GetString();
+        Assert.StartsWith("data:image/png;base64,", thumbnail);
+        Assert.Equal(512, SixLabors.ImageSharp.Image.Identify(Convert.FromBase64String(thumbnail.Split(',')[1])).Width);
+        Assert.Equal(JsonValueKind.Null, Listed(plain).GetProperty("thumbnailUrl").ValueKind);
+        Assert.Equal("Furniture", Listed(own).GetProperty("category").GetString());
+        Assert.Single(Last("LOCAL_FOLDERS").EnumerateArray(), f => f.GetProperty("path").GetString().TrimEnd(Path.DirectorySeparatorChar) == Path.GetDirectoryName(folder));
 
         Go("loadscript?path=" + Uri.EscapeDataString(script));
         Go("getlocalmetadata");
@@ -60,7 +71,7 @@ public sealed partial class PanelTests
         Go("togglefavorite?path=" + Uri.EscapeDataString(script));
         Assert.True(Meta().GetProperty("isFavorite").GetBoolean());
         Go("clearrecent");
-        Assert.Equal(JsonValueKind.Null, Meta().GetProperty("lastOpenedUtc").ValueKind);
+        Assert.Equal((true, 0, JsonValueKind.Null), (Meta().GetProperty("isFavorite").GetBoolean(), Meta().GetProperty("openCount").GetInt32(), Meta().GetProperty("lastOpenedUtc").ValueKind));
 
         Go("removelocalfolder?path=" + Uri.EscapeDataString(Path.GetDirectoryName(folder)));
         Assert.DoesNotContain(Last("SET_LOCAL_SCRIPTS").EnumerateArray(), s => s.GetProperty("path").GetString() == script);
@@ -101,7 +112,6 @@ public sealed partial class PanelTests
         Select(point);
         Go($"setparamgeometry?id={_shape}&action=replace&isMultiple=false");
         Idle();
-        Go("inputcleanupoptions?keepHidden=true");
         Go("initsourcevisibility?autoHide=true");
         Assert.False(_doc.Objects.FindId(point).Visible);
         Go("togglehide?value=false");
@@ -115,6 +125,17 @@ public sealed partial class PanelTests
         Go($"toggleparamhide?id={tint}&value=true");
         Idle();
         Assert.Equal(1, Outputs());
+
+        // An input let go shows its objects again, unless the page asked for them to stay hidden.
+        Go($"setparamgeometry?id={_shape}&action=clear");
+        Assert.True(_doc.Objects.FindId(point).Visible);
+        Select(point);
+        Go($"setparamgeometry?id={_shape}&action=replace&isMultiple=false");
+        Idle();
+        Go($"toggleparamhide?id={_shape}&value=true");
+        Go("inputcleanupoptions?keepHidden=true");
+        Go("closescript");
+        Assert.False(_doc.Objects.FindId(point).Visible);
     }
 
     [Fact]
@@ -199,6 +220,11 @@ public sealed partial class PanelTests
 
         Go("deletehistory?id=" + id);
         Assert.DoesNotContain(Last("HISTORY_LOADED").EnumerateArray(), h => h.GetProperty("id").GetString() == id);
+        // The history keeps the newest 50 bakes, newest first.
+        for (int i = 0; i <= 50; i++) QuickSet.Runtime.HistoryManager.Add(path, "Lift " + i, new(), []);
+        Go("gethistory");
+        var names = Last("HISTORY_LOADED").EnumerateArray().Select(h => h.GetProperty("scriptName").GetString()).ToList();
+        Assert.Equal((50, "Lift 50", "Lift 1"), (names.Count, names[0], names[^1]));
         Go("clearhistory");
         Assert.Empty(Last("HISTORY_LOADED").EnumerateArray());
     }
@@ -253,6 +279,8 @@ public sealed partial class PanelTests
         Assert.False(Last("QUICKSET_VIDEO_STATE").GetProperty("open").GetBoolean());
         Go("openvideo?url=" + Uri.EscapeDataString("https://player.mux.com/abc") + "&title=Intro");
         Assert.True(Last("QUICKSET_VIDEO_STATE").GetProperty("open").GetBoolean());
+        Go("openvideo?url=" + Uri.EscapeDataString("https://player.mux.com/abc") + "&title=Intro");
+        Assert.Single(Application.Instance.Windows, w => w.Title == "QuickSet video");
         Go("closevideo");
         Assert.False(Last("QUICKSET_VIDEO_STATE").GetProperty("open").GetBoolean());
     }

@@ -65,6 +65,41 @@ public sealed class PanelOnlineTests : IDisposable
         return path;
     }
 
+    /// <summary>Serves each path's bytes on 127.0.0.1 and counts the requests.</summary>
+    sealed class LocalServer : IDisposable
+    {
+        readonly HttpListener _listener = new HttpListener();
+        public int Requests;
+        public string Root { get; }
+        public LocalServer(Dictionary<string, byte[]> files)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Root = $"http://127.0.0.1:{port}/";
+            _listener.Prefixes.Add(Root);
+            _listener.Start();
+            Task.Run(async () =>
+            {
+                while (_listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = await _listener.GetContextAsync(); } catch { return; }
+                    Interlocked.Increment(ref Requests);
+                    if (files.TryGetValue(context.Request.Url.AbsolutePath, out var bytes))
+                    {
+                        context.Response.ContentLength64 = bytes.Length;
+                        await context.Response.OutputStream.WriteAsync(bytes);
+                    }
+                    else context.Response.StatusCode = 404;
+                    context.Response.Close();
+                }
+            });
+        }
+        public void Dispose() => _listener.Close();
+    }
+
     [Fact]
     public void DownloadScriptReportsProgressUnpacksPackagesReusesFreshCopiesUnlessForcedAndReportsFailures()
     {
@@ -79,7 +114,7 @@ public sealed class PanelOnlineTests : IDisposable
                 using var stream = entry.Open();
                 stream.Write(script);
             }
-        using var server = new RuntimeStoreTests.LocalServer(new() { ["/lift.gh"] = script, ["/lamp.zip"] = zip.ToArray() });
+        using var server = new LocalServer(new() { ["/lift.gh"] = script, ["/lamp.zip"] = zip.ToArray() });
         var silent = new TcpListener(IPAddress.Loopback, 0); // takes the connection and never answers
         silent.Start();
         OnlineScriptCache.Forget("free-1");
@@ -112,7 +147,12 @@ public sealed class PanelOnlineTests : IDisposable
     [Fact]
     public void CachedScriptsShowWhichNeedAnAccessCheckAndAccessRepliesMarkOrForgetThem()
     {
+        // Loading the plug-in sweeps away a cached script whose files are all over 30 days old; one whose definition alone is
+        // that old stays but is not listed.
+        string swept = Cache("old-1", null), stale = Cache("old-2", "free");
+        foreach (string file in Directory.GetFiles(Path.GetDirectoryName(swept)!).Append(stale)) File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddDays(-31));
         _panel.Open();
+        Assert.False(Directory.Exists(Path.GetDirectoryName(swept)));
         Cache("new-1", null);
         Cache("free-2", "free");
         Cache("paid-2", "patreon");
@@ -121,6 +161,7 @@ public sealed class PanelOnlineTests : IDisposable
         _panel.Go("getcachedscripts");
         Assert.True(NeedsCheck("new-1"));
         Assert.False(NeedsCheck("free-2"));
+        Assert.DoesNotContain("\"old-2\"", _panel.Posted("CACHED_SCRIPTS").Last());
         _panel.Go("accessconfirmed?id=new-1");
         _panel.Go("getcachedscripts");
         Assert.False(NeedsCheck("new-1"));

@@ -170,6 +170,7 @@ public sealed partial class PanelTests : IDisposable
         string loaded = Assert.Single(Posted("SCRIPT_LOADED"));
         Assert.Contains("Size", loaded);
         Assert.Contains(_shape.ToString(), loaded);
+        Assert.Equal(JsonValueKind.Null, Payload(loaded).GetProperty("scriptId").ValueKind);
 
         Go("loadscript?path=");
         Go("loadscript?path=" + Uri.EscapeDataString(path + ".missing"));

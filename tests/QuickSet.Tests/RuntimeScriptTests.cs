@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Text.Json;
 using GH_IO.Serialization;
-using Grasshopper;
 using Grasshopper.GUI.Base;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Components;
@@ -178,33 +177,6 @@ public class RuntimeScriptTests
             preview.GetProperty("colorId").GetString(), preview.GetProperty("color").GetString()));
         Assert.Equal(7, profile.GetProperty("controls").EnumerateArray().Count(c => c.GetProperty("type").GetString() == "output_panel"));
         Assert.Equal(0, JsonDocument.Parse(ScriptParser.ParseScript(path + ".missing")).RootElement.GetProperty("controls").GetArrayLength());
-    }
-
-    [Fact]
-    public void LocalScriptsAreListedWithThumbnails()
-    {
-        var scripts = Path.Combine(Folders.AppDataFolder, "QuickSet", "Scripts", "Furniture");
-        Directory.CreateDirectory(scripts);
-        var chair = new RuntimeScript().Write(scripts, "Chair" + Guid.NewGuid().ToString("N"));
-        using (var picture = new Eto.Drawing.Bitmap(1024, 256, Eto.Drawing.PixelFormat.Format32bppRgba))
-            picture.Save(Path.ChangeExtension(chair, ".png"), Eto.Drawing.ImageFormat.Png);
-        var library = RuntimeScript.NewFolder();
-        var table = new RuntimeScript().Write(library, "Table");
-        ScriptProtector.EncryptFile(table, Path.ChangeExtension(table, ".qsh"));
-        System.IO.File.Delete(table);
-        Assert.True(LocalLibraryManager.AddFolder(library));
-
-        var assets = JsonDocument.Parse(ScriptParser.GetLocalScriptsJson()).RootElement.EnumerateArray().ToList();
-        var listedChair = assets.Single(a => a.GetProperty("path").GetString() == chair);
-        Assert.Equal("Furniture", listedChair.GetProperty("category").GetString());
-        var uri = listedChair.GetProperty("thumbnailUrl").GetString();
-        Assert.StartsWith("data:image/png;base64,", uri);
-        using (var thumbnail = new Eto.Drawing.Bitmap(Convert.FromBase64String(uri.Substring("data:image/png;base64,".Length))))
-            Assert.Equal((512, 128), (thumbnail.Width, thumbnail.Height));
-        var listedTable = assets.Single(a => a.GetProperty("fileName").GetString() == "Table.qsh");
-        Assert.Equal(Path.GetFileName(library), listedTable.GetProperty("category").GetString());
-        Assert.Equal(JsonValueKind.Null, listedTable.GetProperty("thumbnailUrl").ValueKind);
-        LocalLibraryManager.RemoveFolder(library);
     }
 
     [Fact]
