@@ -86,10 +86,11 @@ public sealed partial class PanelTests
     {
         OpenScriptWithExample();
         Go("loadexample?confirmed=true");
+        int computed = Posted("COMPUTE_ENDED").Count;
         Go("matchunits");
         Assert.Equal(UnitSystem.Meters, _doc.ModelUnitSystem);
         Assert.Equal(1, ((Mesh)_doc.Objects.FindId(Plate).Geometry).Vertices[2].X, 3);
-        Idle();
+        PanelOnlineTests.Until(() => Posted("COMPUTE_ENDED").Count > computed);
         Go("apply?layer=Bake&scriptName=Lift");
         Idle();
         Assert.Equal(1, ((Mesh)_doc.Objects.Single(o => o.Attributes.Name == "Result").Geometry).Vertices[2].X, 3);
