@@ -108,6 +108,8 @@ public class MeshComponentTests
         Assert.All(HeightsAt(mesh, held, 2, 1), z => Assert.Equal(1, z));
         Assert.All(HeightsAt(mesh, held, 1, 0), z => Assert.Equal(0, z));
         Assert.Equal(mesh.Faces.ToIntArray(false), held.Faces.ToIntArray(false));
+        var still = (Mesh)Solve(new LaplacianSmoothComponent(), mesh, 1, 0.0, true, true)[0];
+        Assert.Equal(1, HeightsAt(mesh, still, 1, 1).Single());
 
         var free = (Mesh)Solve(new LaplacianSmoothComponent(), mesh, 1, 1.0, false, false)[0];
         Assert.Equal(1 / 3.0, HeightsAt(mesh, free, 1, 0).Single(), 6);

@@ -25,10 +25,12 @@ public class SurfaceComponentTests
     {
         var vDown = Surface(2, 2, Points(2, 2, (i, j) => new Point3d(i * 4, 0, -j * 3)));
         var uDown = Surface(2, 2, Points(2, 2, (i, j) => new Point3d(j * 4, 0, -i * 3)));
-        var align = Run(new AlignSurfaceUVComponent(), new List<Surface> { vDown, uDown });
+        // An upright square tube, closed round U, its V pointing down.
+        var tube = Surface(2, 2, Points(5, 2, (i, j) => new Point3d(i is 1 or 2 ? 4 : 0, i is 2 or 3 ? 4 : 0, -j * 3)));
+        var align = Run(new AlignSurfaceUVComponent(), new List<Surface> { vDown, uDown, tube });
         var surfaces = Out<Surface>(align, 0);
-        Assert.Equal(new[] { false, true }, Out<bool>(align, 1));
-        Assert.Equal(new[] { true, true }, Out<bool>(align, 2));
+        Assert.Equal(new[] { false, true, false }, Out<bool>(align, 1));
+        Assert.Equal(new[] { true, true, true }, Out<bool>(align, 2));
         foreach (var surface in surfaces)
         {
             Assert.True(Along(surface.IsoCurve(1, surface.Domain(0).Mid)).Z > 0);

@@ -62,8 +62,9 @@ public sealed class AlignSurfaceUVComponent : QuickSetComponent
             var vIso = surface.IsoCurve(1, surface.Domain(0).Mid);
             if (uIso is not null && vIso is not null)
             {
-                var uDirection = uIso.PointAtEnd - uIso.PointAtStart;
-                var vDirection = vIso.PointAtEnd - vIso.PointAtStart;
+                // A closed iso-curve ends where it starts: its direction is its tangent there.
+                var uDirection = uIso.IsClosed ? uIso.TangentAt(uIso.Domain.Min) : uIso.PointAtEnd - uIso.PointAtStart;
+                var vDirection = vIso.IsClosed ? vIso.TangentAt(vIso.Domain.Min) : vIso.PointAtEnd - vIso.PointAtStart;
                 if (uDirection.Unitize() && vDirection.Unitize())
                 {
                     var uVertical = Vector3d.Multiply(uDirection, Vector3d.ZAxis);

@@ -52,7 +52,7 @@ public sealed class LaplacianSmoothComponent : QuickSetComponent {
     DA.GetData(4, ref fixCreases);
 
     var passes = steps > 0 ? steps : 1;
-    var step = strength > 0 ? strength : 0.5;
+    var step = strength >= 0 ? strength : 0.5;
     if (step > 1) {
       step = 1;
     }

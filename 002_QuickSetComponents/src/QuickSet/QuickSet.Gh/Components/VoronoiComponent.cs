@@ -1688,7 +1688,8 @@ namespace QuickSet.Components
                                 {
                                     int next = e + 1 == 3 ? 0 : e + 1;
                                     double s0 = signed[e], s1 = signed[next];
-                                    if( s0 == 0.0 && s1 == 0.0 ) continue;
+                                    //A corner on the plane is taken once, as the start of its next edge
+                                    if( s1 == 0.0 ) continue;
 
                                     if( s0 > 0.0 == s1 > 0.0 && s0 != 0.0 && s1 != 0.0 ) continue;
 
