@@ -369,7 +369,7 @@ namespace QuickSet.Runtime
             if (definition == null)
             {
                 Logger.Log($"No .gh or .qsh found inside {Path.GetFileName(path)}");
-                return path;
+                throw new InvalidOperationException("The downloaded package holds no script.");
             }
             File.SetLastWriteTimeUtc(definition, DateTime.UtcNow);
             return definition;

@@ -51,6 +51,9 @@ namespace QuickSet.Runtime
         public int Version { get; set; } = PresetManager.CurrentVersion;
         public string ScriptPath { get; set; } = string.Empty;
         public Dictionary<string, PresetRecord> Presets { get; set; } = new();
+
+        /// <summary>The file was there but could not be read: it is never written over.</summary>
+        internal bool Unreadable { get; set; }
     }
 
     public static class PresetManager
@@ -115,7 +118,9 @@ namespace QuickSet.Runtime
             catch (Exception exception)
             {
                 Logger.Log($"Preset store read failed: {exception}");
-                return NewStore(scriptPath);
+                PresetStore unreadable = NewStore(scriptPath);
+                unreadable.Unreadable = true;
+                return unreadable;
             }
         }
 
@@ -132,6 +137,11 @@ namespace QuickSet.Runtime
         private static void WriteStore(string scriptPath, PresetStore store)
         {
             string filePath = GetPresetFilePath(scriptPath);
+            if (store.Unreadable)
+            {
+                Logger.Log("Preset store left as it is: it could not be read.");
+                return;
+            }
             string tempPath = filePath + ".tmp";
             string json = JsonSerializer.Serialize(store, JsonOptions);
             File.WriteAllText(tempPath, json);

@@ -112,7 +112,7 @@ void Run(string input)
             break;
         case "layers":
             foreach (Layer l in doc.Layers)
-                Console.WriteLine($"layer {l.Index} {l.FullPath}");
+                Console.WriteLine($"layer {l.Index} {l.FullPath}{(l.IsDeleted ? " deleted" : "")}");
             break;
         case "groups":
             foreach (Group g in doc.Groups)

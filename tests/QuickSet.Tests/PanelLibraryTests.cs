@@ -35,6 +35,20 @@ public sealed partial class PanelTests
         return point;
     }
 
+    // Cuts a store file short, as an interrupted write leaves it, runs the command and returns whether the file was left as it was.
+    bool LeftAlone(string store, string command)
+    {
+        string whole = File.ReadAllText(store), cut = whole[..(whole.Length / 2)];
+        File.WriteAllText(store, cut);
+        Go(command);
+        Idle();
+        bool left = File.ReadAllText(store) == cut;
+        File.WriteAllText(store, whole);
+        return left;
+    }
+
+    static string StoreFolder(string name) => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuickSet", name);
+
     [Fact]
     public void LocalLibraryListsFolderScriptsWithThumbnailsAndKeepsFavouritesAndRecent()
     {
@@ -72,6 +86,7 @@ public sealed partial class PanelTests
         Assert.True(Meta().GetProperty("isFavorite").GetBoolean());
         Go("clearrecent");
         Assert.Equal((true, 0, JsonValueKind.Null), (Meta().GetProperty("isFavorite").GetBoolean(), Meta().GetProperty("openCount").GetInt32(), Meta().GetProperty("lastOpenedUtc").ValueKind));
+        Assert.True(LeftAlone(Path.Combine(StoreFolder("LocalLibrary"), "library.json"), "togglefavorite?path=" + Uri.EscapeDataString(script)));
 
         Go("removelocalfolder?path=" + Uri.EscapeDataString(Path.GetDirectoryName(folder)));
         Assert.DoesNotContain(Last("SET_LOCAL_SCRIPTS").EnumerateArray(), s => s.GetProperty("path").GetString() == script);
@@ -225,6 +240,7 @@ public sealed partial class PanelTests
         Go("gethistory");
         var names = Last("HISTORY_LOADED").EnumerateArray().Select(h => h.GetProperty("scriptName").GetString()).ToList();
         Assert.Equal((50, "Lift 50", "Lift 1"), (names.Count, names[0], names[^1]));
+        Assert.True(LeftAlone(Path.Combine(StoreFolder("HistoryV2"), "history.json"), "apply?layer=QuickSet%20Bake&scriptName=Lift"));
         Go("clearhistory");
         Assert.Empty(Last("HISTORY_LOADED").EnumerateArray());
     }
@@ -251,6 +267,8 @@ public sealed partial class PanelTests
         Assert.Equal(2, Outputs());
         Assert.Contains("6", Posted("OUTPUT_PANELS").Last());
 
+        string store = Directory.GetFiles(StoreFolder("PresetsV2")).Single(f => File.ReadAllText(f).Contains(_folder));
+        Assert.True(LeftAlone(store, "savepreset?name=Seven"));
         Go("deletepreset?name=Six");
         Assert.False(Last("PRESETS_LOADED").TryGetProperty("Six", out _));
     }

@@ -260,6 +260,15 @@ public sealed partial class PanelTests : IDisposable
         Assert.Equal(2, _doc.Objects.Count(o => o.Id != source));
         Assert.Null(_doc.Objects.FindId(obj.Id));
 
+        // A bake layer the user deleted is made anew; a layer name Rhino refuses ("quickset bake" beside "QuickSet Bake") bakes nothing.
+        foreach (var o in _doc.Objects.Where(o => o.Id != source).ToList()) _doc.Objects.Delete(o, true);
+        foreach (var layer in _doc.Layers.Where(l => l.FullPath.StartsWith("QuickSet Bake")).Reverse().ToList()) Assert.True(_doc.Layers.Delete(layer.Index, true));
+        Go("apply?layer=QuickSet%20Bake&scriptName=Lift");
+        Go("apply?layer=quickset%20bake&scriptName=Lift");
+        Idle();
+        Assert.Equal(2, _doc.Objects.Count(o => o.Id != source && !_doc.Layers[o.Attributes.LayerIndex].IsDeleted));
+        Assert.Equal(3, Posted("APPLY_SUCCESS").Count);
+
         Go("apply?layer=QuickSet%20Bake&scriptName=Lift&deleteInputs=true&deleteInputsConfirmed=true");
         Idle();
         Assert.Null(_doc.Objects.FindId(source));

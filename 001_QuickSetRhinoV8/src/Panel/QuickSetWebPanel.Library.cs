@@ -170,7 +170,7 @@ public partial class QuickSetWebPanel
     {
         RhinoDoc doc = RhinoDoc.ActiveDoc;
         string model = _engine == null ? null : OnlineScriptCache.FindExampleModel(_engine.DocumentPath);
-        var file = model == null ? null : Rhino.FileIO.File3dm.Read(model);
+        using var file = model == null ? null : Rhino.FileIO.File3dm.Read(model);
         if (doc == null || file == null)
         {
             PostToWebView("UNITS_MATCH_FAILED", JsonSerializer.Serialize(new { reason = file == null ? "no_example_model" : "no_document" }));

@@ -587,7 +587,7 @@ namespace QuickSet.UI.Panel
 
                         // 1. Find or Create Top Layer
                         int topLayerIndex = -1;
-                        var topLayer = doc.Layers.FirstOrDefault(l => l.Name == layerName || l.FullPath == layerName);
+                        var topLayer = doc.Layers.FirstOrDefault(l => !l.IsDeleted && (l.Name == layerName || l.FullPath == layerName));
 
                         if (topLayer == null)
                         {
@@ -597,6 +597,11 @@ namespace QuickSet.UI.Panel
                         else
                         {
                             topLayerIndex = topLayer.Index;
+                        }
+                        if (topLayerIndex < 0)
+                        {
+                            RhinoApp.WriteLine($"QuickSet: the layer \"{layerName}\" could not be added; nothing was baked.");
+                            return;
                         }
 
                         // 2. Create a Group for the top layer objects
@@ -621,7 +626,7 @@ namespace QuickSet.UI.Panel
 
                             // 3. Find or Create Sub-Layer
                             int subLayerIndex = -1;
-                            var subLayer = doc.Layers.FirstOrDefault(l => l.Name == subName && l.ParentLayerId == doc.Layers[topLayerIndex].Id);
+                            var subLayer = doc.Layers.FirstOrDefault(l => !l.IsDeleted && l.Name == subName && l.ParentLayerId == doc.Layers[topLayerIndex].Id);
 
                             if (subLayer == null)
                             {

@@ -130,7 +130,7 @@ namespace QuickSet.Runtime
         }
 
         /// <summary>
-        /// A material's name is its file's name without the ".rmtl", less a trailing parenthesised suffix
+        /// A material's name is its file's name without the ".rmtl", less a trailing parenthesised counter
         /// such as "(1)" that a repeated export adds.
         /// </summary>
         public static string MaterialNameFor(string file)
@@ -142,7 +142,7 @@ namespace QuickSet.Runtime
                 return baseName;
 
             int open = baseName.LastIndexOf('(');
-            if (open <= 0)
+            if (open <= 0 || !int.TryParse(baseName.Substring(open + 1, baseName.Length - open - 2), out _))
                 return baseName;
 
             return baseName.Substring(0, open).Trim();

@@ -16,6 +16,9 @@ internal sealed class HistoryStore
 {
   public int Version { get; set; } = HistoryManager.CurrentVersion;
   public List<HistoryRecord> Records { get; set; } = [];
+
+  /// <summary>The file was there but could not be read: it is never written over.</summary>
+  internal bool Unreadable { get; set; }
 }
 
 public static class HistoryManager
@@ -61,13 +64,19 @@ public static class HistoryManager
     catch (Exception exception)
     {
       Logger.Log($"History store read failed: {exception}");
-      return new HistoryStore();
+      return new HistoryStore { Unreadable = true };
     }
   }
 
   private static void WriteStore(HistoryStore store)
   {
     var path = GetStorePath();
+    if (store.Unreadable)
+    {
+      Logger.Log("History store left as it is: it could not be read.");
+      return;
+    }
+
     var temporary = path + ".tmp";
     File.WriteAllText(temporary, JsonSerializer.Serialize(store, JsonOptions));
     File.Move(temporary, path, overwrite: true);

@@ -7,9 +7,12 @@ using Rhino.Geometry;
 
 namespace Rhino.FileIO
 {
-    public partial class File3dm
+    public partial class File3dm : IDisposable
     {
         public const string Format = "QuickSet-3dm/1";
+
+        /// <summary>Rhino frees the model's native memory here; this model is managed only.</summary>
+        public void Dispose() { }
 
         public File3dmSettings Settings { get; } = new File3dmSettings();
 

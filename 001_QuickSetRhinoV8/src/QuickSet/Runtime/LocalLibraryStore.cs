@@ -25,6 +25,9 @@ namespace QuickSet.Runtime
         public Dictionary<string, LocalScriptMeta> Scripts { get; set; } = new Dictionary<string, LocalScriptMeta>();
 
         public List<string> Folders { get; set; } = new List<string>();
+
+        /// <summary>The file was there but could not be read: it is never written over.</summary>
+        internal bool Unreadable { get; set; }
     }
 
     /// <summary>
@@ -81,13 +84,18 @@ namespace QuickSet.Runtime
             catch (Exception ex)
             {
                 Logger.Log($"Local library store read failed: {ex}");
-                return new LocalLibraryStore();
+                return new LocalLibraryStore { Unreadable = true };
             }
         }
 
         private static void WriteStore(LocalLibraryStore store)
         {
             string file = GetStorePath();
+            if (store.Unreadable)
+            {
+                Logger.Log("Local library store left as it is: it could not be read.");
+                return;
+            }
             string temporary = file + ".tmp";
             File.WriteAllText(temporary, JsonSerializer.Serialize(store, JsonOptions));
             File.Move(temporary, file, overwrite: true);

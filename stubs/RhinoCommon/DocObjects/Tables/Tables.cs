@@ -163,7 +163,8 @@ namespace Rhino.DocObjects.Tables
         public Layer FindId(Guid layerId) => layerId == Guid.Empty ? null : _layers.FirstOrDefault(l => l.Id == layerId && !l.IsDeleted);
         public Layer FindIndex(int index) => this[index];
 
-        public IEnumerator<Layer> GetEnumerator() => _layers.Where(l => !l.IsDeleted).ToList().GetEnumerator();
+        /// <summary>Every layer by index, deleted ones included, as Rhino's layer table enumerates them.</summary>
+        public IEnumerator<Layer> GetEnumerator() => _layers.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 

@@ -90,7 +90,7 @@ namespace QuickSet.UI.Panel
                         }
                     });
                     int topLayerIndex = -1;
-                    Layer topLayer = doc.Layers.FirstOrDefault(l => l.Name == layerName || l.FullPath == layerName);
+                    Layer topLayer = doc.Layers.FirstOrDefault(l => !l.IsDeleted && (l.Name == layerName || l.FullPath == layerName));
                     if (topLayer == null)
                     {
                         var newTop = new Rhino.DocObjects.Layer();
@@ -101,6 +101,11 @@ namespace QuickSet.UI.Panel
                     else
                     {
                         topLayerIndex = topLayer.Index;
+                    }
+                    if (topLayerIndex < 0)
+                    {
+                        RhinoApp.WriteLine($"QuickSet: the layer \"{layerName}\" could not be added; nothing was baked.");
+                        return;
                     }
 
                     string safeScriptName = CleanBakeName(scriptName, "QuickSet_Bake");
@@ -121,7 +126,7 @@ namespace QuickSet.UI.Panel
                             string subLayerName = subGroup.Key.name;
 
                             int subLayerIndex = -1;
-                            Layer subLayer = doc.Layers.FirstOrDefault(l => l.Name == subLayerName && l.ParentLayerId == doc.Layers[topLayerIndex].Id);
+                            Layer subLayer = doc.Layers.FirstOrDefault(l => !l.IsDeleted && l.Name == subLayerName && l.ParentLayerId == doc.Layers[topLayerIndex].Id);
                             if (subLayer == null)
                             {
                                 var newSub = new Rhino.DocObjects.Layer();

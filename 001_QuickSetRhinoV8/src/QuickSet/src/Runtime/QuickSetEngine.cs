@@ -205,11 +205,11 @@ namespace QuickSet.Runtime
             {
                 if (source.Name != HiddenFeedParamName) continue;
                 ClearParamData(source);
-                source.ExpireSolution(recompute: false);
+                ExpireFromEngine(source);
                 break;
             }
             ClearParamData(param);
-            param.ExpireSolution(recompute: false);
+            ExpireFromEngine(param);
         }
 
         private void WatchForExpiry()
@@ -231,6 +231,14 @@ namespace QuickSet.Runtime
                 QuickSet.Logger.Log("Definition expired outside a solution by '" + sender?.NickName + "'.");
                 OnExpired?.Invoke();
             }
+        }
+
+        // An expiry the engine causes itself is not an outside expiry.
+        private void ExpireFromEngine(IGH_DocumentObject obj)
+        {
+            _quickSetExpiryDepth++;
+            try { obj.ExpireSolution(recompute: false); }
+            finally { _quickSetExpiryDepth--; }
         }
 
         private void RememberExampleReferences()
@@ -413,7 +421,7 @@ namespace QuickSet.Runtime
                                     updateMethod.Invoke(graph, null);
                                 }
 
-                                component.ExpireSolution(recompute: false);
+                                ExpireFromEngine(component);
                             }
                         }
                     }
@@ -483,7 +491,7 @@ namespace QuickSet.Runtime
                         }
                     }
 
-                    component.ExpireSolution(recompute: false);
+                    ExpireFromEngine(component);
                     QuickSet.Logger.Log("Graph Type Swap Complete.");
                 }
                 else
@@ -504,7 +512,7 @@ namespace QuickSet.Runtime
             if (toggle != null)
             {
                 toggle.Value = value;
-                toggle.ExpireSolution(recompute: false);
+                ExpireFromEngine(toggle);
             }
         }
 
@@ -517,7 +525,7 @@ namespace QuickSet.Runtime
             if (obj is GH_Panel panel)
             {
                 panel.UserText = valStr;
-                panel.ExpireSolution(recompute: false);
+                ExpireFromEngine(panel);
                 return;
             }
 
@@ -531,12 +539,12 @@ namespace QuickSet.Runtime
                 if (indices.Count > 1 || vl.ListMode == GH_ValueListMode.CheckList)
                 {
                     for (int i = 0; i < vl.ListItems.Count; i++) vl.ListItems[i].Selected = indices.Contains(i);
-                    vl.ExpireSolution(recompute: false);
+                    ExpireFromEngine(vl);
                     return;
                 }
                 if (indices.Count != 1) return;
                 vl.SelectItem(indices[0]);
-                vl.ExpireSolution(recompute: false);
+                ExpireFromEngine(vl);
                 return;
             }
 
@@ -545,7 +553,7 @@ namespace QuickSet.Runtime
                 try
                 {
                     swatch.SwatchColour = ParseColor(valStr);
-                    swatch.ExpireSolution(recompute: false);
+                    ExpireFromEngine(swatch);
                 }
                 catch { }
                 return;
@@ -587,18 +595,19 @@ namespace QuickSet.Runtime
                 }
                 else if (param is Param_Colour pCol)
                 {
-                    pCol.PersistentData.Clear();
                     try
                     {
-                        pCol.PersistentData.Append(new Grasshopper.Kernel.Types.GH_Colour(ParseColor(valStr)));
+                        var colour = new Grasshopper.Kernel.Types.GH_Colour(ParseColor(valStr));
+                        pCol.PersistentData.Clear();
+                        pCol.PersistentData.Append(colour);
                         updated = true;
                     }
-                    catch { }
+                    catch (Exception ex) { QuickSet.Logger.Log($"Colour '{valStr}' not read, kept the current one: {ex.Message}"); }
                 }
 
                 if (updated)
                 {
-                    param.ExpireSolution(recompute: false);
+                    ExpireFromEngine(param);
                 }
             }
         }
@@ -715,8 +724,8 @@ namespace QuickSet.Runtime
 
             // The input itself starts empty so that the feed is what reaches it.
             ClearParamData(param);
-            feed.ExpireSolution(recompute: false);
-            param.ExpireSolution(recompute: false);
+            ExpireFromEngine(feed);
+            ExpireFromEngine(param);
 
             return success;
         }
