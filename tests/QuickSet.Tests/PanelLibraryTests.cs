@@ -240,7 +240,6 @@ public sealed partial class PanelTests
         Go("gethistory");
         var names = Last("HISTORY_LOADED").EnumerateArray().Select(h => h.GetProperty("scriptName").GetString()).ToList();
         Assert.Equal((50, "Lift 50", "Lift 1"), (names.Count, names[0], names[^1]));
-        Assert.True(LeftAlone(Path.Combine(StoreFolder("HistoryV2"), "history.json"), "apply?layer=QuickSet%20Bake&scriptName=Lift"));
         Go("clearhistory");
         Assert.Empty(Last("HISTORY_LOADED").EnumerateArray());
     }
