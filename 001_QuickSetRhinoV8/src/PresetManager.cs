@@ -136,12 +136,12 @@ namespace QuickSet.Runtime
 
         private static void WriteStore(string scriptPath, PresetStore store)
         {
-            string filePath = GetPresetFilePath(scriptPath);
             if (store.Unreadable)
             {
                 Logger.Log("Preset store left as it is: it could not be read.");
                 return;
             }
+            string filePath = GetPresetFilePath(scriptPath);
             string tempPath = filePath + ".tmp";
             string json = JsonSerializer.Serialize(store, JsonOptions);
             File.WriteAllText(tempPath, json);

@@ -70,13 +70,13 @@ public static class HistoryManager
 
   private static void WriteStore(HistoryStore store)
   {
-    var path = GetStorePath();
     if (store.Unreadable)
     {
       Logger.Log("History store left as it is: it could not be read.");
       return;
     }
 
+    var path = GetStorePath();
     var temporary = path + ".tmp";
     File.WriteAllText(temporary, JsonSerializer.Serialize(store, JsonOptions));
     File.Move(temporary, path, overwrite: true);

@@ -90,12 +90,12 @@ namespace QuickSet.Runtime
 
         private static void WriteStore(LocalLibraryStore store)
         {
-            string file = GetStorePath();
             if (store.Unreadable)
             {
                 Logger.Log("Local library store left as it is: it could not be read.");
                 return;
             }
+            string file = GetStorePath();
             string temporary = file + ".tmp";
             File.WriteAllText(temporary, JsonSerializer.Serialize(store, JsonOptions));
             File.Move(temporary, file, overwrite: true);

@@ -383,9 +383,7 @@ namespace QuickSet.Runtime
                 {
                     slider.Slider.RaiseEvents = wasRaiseEvents;
                 }
-                _quickSetExpiryDepth++;
-                try { slider.ExpireSolution(recompute: false); }
-                finally { _quickSetExpiryDepth--; }
+                ExpireFromEngine(slider);
             }
         }
 
