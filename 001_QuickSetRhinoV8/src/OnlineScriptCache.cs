@@ -355,6 +355,8 @@ namespace QuickSet.Runtime
             var folder = Path.GetDirectoryName(path);
             try
             {
+                // A definition left by an earlier package would be found before the new one.
+                for (var old = FindDefinition(folder); old != null; old = FindDefinition(folder)) File.Delete(old);
                 ZipFile.ExtractToDirectory(path, folder, overwriteFiles: true);
                 File.Delete(path);
             }

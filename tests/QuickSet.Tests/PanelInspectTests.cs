@@ -17,7 +17,7 @@ public sealed partial class PanelTests
     Guid _mode, _note;
 
     // The script of WriteScript with its Shape input referencing a plate of the example model beside it (Lift.3dm, in metres),
-    // and a Mode list (A chosen, B) and a Note panel saying "before" added, loaded.
+    // and a Mode list (A chosen, B) in Inputs and a Note panel saying "before" added, loaded.
     string OpenScriptWithExample()
     {
         Open();
@@ -30,6 +30,7 @@ public sealed partial class PanelTests
         mode.ListItems.Add(new GH_ValueListItem("A", "1") { Selected = true }); mode.ListItems.Add(new GH_ValueListItem("B", "2"));
         var note = new GH_Panel { NickName = "Note", UserText = "before" };
         doc.AddObject(mode, false); doc.AddObject(note, false);
+        doc.Objects.OfType<GH_Group>().Single(g => g.NickName == "Inputs").AddObject(mode.InstanceGuid);
         (_mode, _note) = (mode.InstanceGuid, note.InstanceGuid);
         archive = new GH_Archive();
         archive.AppendObject(doc, "Definition");

@@ -247,15 +247,16 @@ public sealed partial class PanelTests
     [Fact]
     public void PresetsSaveAndLoadSliderValuesAndGeometryInputs()
     {
-        OpenScript();
+        OpenScriptWithExample();
         Guid point = _doc.Objects.Add(new Point(new Point3d(1, 2, 3)));
         Select(point);
         Go($"setparamgeometry?id={_shape}&action=replace&isMultiple=false");
         Idle();
         Go($"updateparam?id={_size}&type=slider&value=6");
+        Go($"updateparam?id={_mode}&type=valuelist&value=0,1");
         Go("savepreset?name=Six");
         Go("getpresets");
-        Assert.Equal(3, Last("PRESETS_LOADED").GetProperty("Six").GetProperty("ParameterCount").GetInt32());
+        Assert.Equal(4, Last("PRESETS_LOADED").GetProperty("Six").GetProperty("ParameterCount").GetInt32());
 
         Go($"setparamgeometry?id={_shape}&action=clear");
         Go($"updateparam?id={_size}&type=slider&value=2");
@@ -265,6 +266,7 @@ public sealed partial class PanelTests
         Idle();
         Assert.Equal(2, Outputs());
         Assert.Contains("6", Posted("OUTPUT_PANELS").Last());
+        Assert.Equal("[0,1]", Last("PRESET_APPLIED").EnumerateArray().Single(p => p.GetProperty("id").GetString() == _mode.ToString()).GetProperty("selectedIndices").GetRawText());
 
         string store = Directory.GetFiles(StoreFolder("PresetsV2")).Single(f => File.ReadAllText(f).Contains(_folder));
         Assert.True(LeftAlone(store, "savepreset?name=Seven"));

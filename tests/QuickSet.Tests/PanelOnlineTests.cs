@@ -105,16 +105,20 @@ public sealed class PanelOnlineTests : IDisposable
     {
         _panel.Open();
         byte[] script = File.ReadAllBytes(_panel.WriteScript());
-        var zip = new MemoryStream();
-        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
-            foreach (string name in new[] { "pkg/Lamp.gh", "pkg/Lamp.3dm" })
-            {
-                var entry = archive.CreateEntry(name);
-                entry.LastWriteTime = DateTimeOffset.Now.AddDays(-90); // packed from files saved long ago
-                using var stream = entry.Open();
-                stream.Write(script);
-            }
-        using var server = new LocalServer(new() { ["/lift.gh"] = script, ["/lamp.zip"] = zip.ToArray() });
+        byte[] Pack(params string[] names)
+        {
+            var zip = new MemoryStream();
+            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+                foreach (string name in names)
+                {
+                    var entry = archive.CreateEntry(name);
+                    entry.LastWriteTime = DateTimeOffset.Now.AddDays(-90); // packed from files saved long ago
+                    using var stream = entry.Open();
+                    stream.Write(script);
+                }
+            return zip.ToArray();
+        }
+        using var server = new LocalServer(new() { ["/lift.gh"] = script, ["/lamp.zip"] = Pack("pkg/Lamp.gh", "pkg/Lamp.3dm"), ["/lamp2.zip"] = Pack("pkg/Lamp_v2.gh") });
         var silent = new TcpListener(IPAddress.Loopback, 0); // takes the connection and never answers
         silent.Start();
         OnlineScriptCache.Forget("free-1");
@@ -136,6 +140,8 @@ public sealed class PanelOnlineTests : IDisposable
         Assert.EndsWith(Path.Combine("pkg", "Lamp.gh"), lamp.GetProperty("path").GetString());
         Assert.Equal(lamp.GetProperty("path").GetString(), Download("pkg-1", "Lamp.zip", server.Root + "lamp.zip").GetProperty("path").GetString());
         Assert.Equal(3, server.Requests);
+        // An update whose script has another name opens the new script.
+        Assert.EndsWith("Lamp_v2.gh", Download("pkg-1", "Lamp.zip", server.Root + "lamp2.zip", "&force=true").GetProperty("path").GetString());
 
         JsonElement gone = Download("gone-1", "Gone.gh", server.Root + "gone.gh");
         Assert.False(gone.GetProperty("ok").GetBoolean());

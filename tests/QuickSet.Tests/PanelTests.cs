@@ -269,10 +269,13 @@ public sealed partial class PanelTests : IDisposable
         Assert.Equal(2, _doc.Objects.Count(o => o.Id != source && !_doc.Layers[o.Attributes.LayerIndex].IsDeleted));
         Assert.Equal(3, Posted("APPLY_SUCCESS").Count);
 
+        // A sub-layer the user renamed to "result" is the one Result bakes onto.
+        _doc.Layers.Single(l => !l.IsDeleted && l.FullPath == "QuickSet Bake::Result").Name = "result";
         Go("apply?layer=QuickSet%20Bake&scriptName=Lift&deleteInputs=true&deleteInputsConfirmed=true");
         Idle();
         Assert.Null(_doc.Objects.FindId(source));
         Assert.Equal(4, _doc.Objects.Count());
+        Assert.All(_doc.Objects, o => Assert.StartsWith("QuickSet Bake::", _doc.Layers[o.Attributes.LayerIndex]?.FullPath));
 
         Go("deletelastbake");
         Idle();

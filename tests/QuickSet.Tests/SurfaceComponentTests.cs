@@ -167,5 +167,8 @@ public class SurfaceComponentTests
         var interior = Out<Line>(voronoi, 1);
         Assert.NotEmpty(interior);
         Assert.All(interior, l => Assert.True(ToSkin(l.PointAt(0.5)) > 1e-3));
+        // Left without a box, the geometry's own box gives the same walls.
+        var own = Run(new VoronoiSolidComponent(), box, seeds);
+        Assert.Equal((pattern.Count, interior.Count), (Out<Curve>(own, 0).Count, Out<Line>(own, 1).Count));
     }
 }

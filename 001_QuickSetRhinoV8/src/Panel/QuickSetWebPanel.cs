@@ -626,7 +626,7 @@ namespace QuickSet.UI.Panel
 
                             // 3. Find or Create Sub-Layer
                             int subLayerIndex = -1;
-                            var subLayer = doc.Layers.FirstOrDefault(l => !l.IsDeleted && l.Name == subName && l.ParentLayerId == doc.Layers[topLayerIndex].Id);
+                            var subLayer = doc.Layers.FirstOrDefault(l => !l.IsDeleted && string.Equals(l.Name, subName, StringComparison.OrdinalIgnoreCase) && l.ParentLayerId == doc.Layers[topLayerIndex].Id);
 
                             if (subLayer == null)
                             {

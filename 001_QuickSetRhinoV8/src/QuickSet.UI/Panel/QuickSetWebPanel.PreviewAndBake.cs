@@ -408,7 +408,7 @@ public partial class QuickSetWebPanel
 
                 case "valuelist":
                     state.SelectedIndex = ReadInteger(definition, "value");
-                    if (definition.TryGetProperty("selectedIndices", out var valueIndices)
+                    if (definition.TryGetProperty("selected", out var valueIndices)
                         && valueIndices.ValueKind == JsonValueKind.Array)
                     {
                         state.SelectedIndices = valueIndices.EnumerateArray()

@@ -126,7 +126,7 @@ namespace QuickSet.UI.Panel
                             string subLayerName = subGroup.Key.name;
 
                             int subLayerIndex = -1;
-                            Layer subLayer = doc.Layers.FirstOrDefault(l => !l.IsDeleted && l.Name == subLayerName && l.ParentLayerId == doc.Layers[topLayerIndex].Id);
+                            Layer subLayer = doc.Layers.FirstOrDefault(l => !l.IsDeleted && string.Equals(l.Name, subLayerName, StringComparison.OrdinalIgnoreCase) && l.ParentLayerId == doc.Layers[topLayerIndex].Id);
                             if (subLayer == null)
                             {
                                 var newSub = new Rhino.DocObjects.Layer();

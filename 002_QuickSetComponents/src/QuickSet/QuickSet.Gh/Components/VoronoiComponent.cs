@@ -29,7 +29,7 @@ namespace QuickSet.Components
         {
             pManager.AddGeometryParameter( "Geometry", "G", "The Brep or mesh to cut against.", GH_ParamAccess.item );
             pManager.AddPointParameter( "Points", "P", "The seeds.", GH_ParamAccess.list );
-            pManager.AddBoxParameter( "Bounds", "B", "Box the cells are cut out of. Left empty, the geometry's own box is used.", GH_ParamAccess.item );
+            pManager.AddBoxParameter( "Bounds", "B", "Box the cells are cut out of. Left empty, the geometry's own box, a little larger, is used.", GH_ParamAccess.item );
             pManager.AddIntegerParameter( "Workers", "W", "How many cells to build at once. Zero chooses for you.", GH_ParamAccess.item, 0 );
             pManager.AddCurveParameter( "HardEdges", "E", "Edges to break wherever a wall crosses them.", GH_ParamAccess.list );
 
@@ -71,6 +71,9 @@ namespace QuickSet.Components
             double tolerance = Rhino.RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001;
 
             BoundingBox workspaceBounds = bounds.IsValid ? bounds.BoundingBox : geometry.GetBoundingBox( true );
+            //The geometry's own box is padded, so that no face of a cell lies on the skin
+            Vector3d padding = bounds.IsValid ? Vector3d.Zero : workspaceBounds.Diagonal * 0.01;
+            workspaceBounds.Inflate( padding.X, padding.Y, padding.Z );
             double lengthX = workspaceBounds.Max.X - workspaceBounds.Min.X;
             double lengthY = workspaceBounds.Max.Y - workspaceBounds.Min.Y;
             double lengthZ = workspaceBounds.Max.Z - workspaceBounds.Min.Z;
