@@ -307,7 +307,7 @@ public sealed partial class PanelTests
     [Fact]
     public void LogIsWrittenAndRolledWithoutVerboseLines()
     {
-        string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuickSet", "Logs", "QuickSet.log");
+        string log = Path.Combine(StoreFolder("Logs"), "QuickSet.log");
         Directory.CreateDirectory(Path.GetDirectoryName(log));
         File.WriteAllText(log, new string('x', 2 * 1024 * 1024));
         Open();
