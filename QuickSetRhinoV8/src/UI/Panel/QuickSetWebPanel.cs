@@ -1,4 +1,3 @@
-// src/Panel/QuickSetWebPanel.cs
 using Eto.Forms;
 using Rhino;
 using Rhino.Commands;
