@@ -13,9 +13,9 @@ namespace QuickSet.Runtime
         {
             return Normalize(quality) switch
             {
-                "fast" => (MeshingParameters)MeshingParameters.FastRenderMesh,
+                "fast" => MeshingParameters.FastRenderMesh,
                 "medium" => new MeshingParameters(0.5) { SimplePlanes = false },
-                "fine" => (MeshingParameters)MeshingParameters.QualityRenderMesh,
+                "fine" => MeshingParameters.QualityRenderMesh,
                 _ => null,
             };
         }
