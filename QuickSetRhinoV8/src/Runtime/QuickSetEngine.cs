@@ -390,7 +390,7 @@ namespace QuickSet.Runtime
         public void SetGraphGrip(Guid instanceId, int gripIndex, double x, double y)
         {
             QuickSet.Logger.Log($"SetGraphGrip {instanceId} index {gripIndex} to {x}, {y}");
-            var component = _document.FindObject(instanceId, true) as IGH_DocumentObject;
+            var component = _document.FindObject(instanceId, true);
             if (component == null) return;
 
             var graphProp = component.GetType().GetProperty("Graph", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
@@ -436,7 +436,7 @@ namespace QuickSet.Runtime
                 return;
             }
 
-            var component = _document.FindObject(paramId, true) as IGH_DocumentObject;
+            var component = _document.FindObject(paramId, true);
             if (component == null)
             {
                 QuickSet.Logger.Log("Object not found");
@@ -517,7 +517,7 @@ namespace QuickSet.Runtime
         public void SetParamValue(Guid instanceId, string type, string valStr)
         {
             QuickSet.Logger.Log($"SetParamValue {instanceId} type {type} to {valStr}");
-            var obj = _document.FindObject(instanceId, true) as IGH_DocumentObject;
+            var obj = _document.FindObject(instanceId, true);
             if (obj == null) return;
 
             if (obj is GH_Panel panel)
