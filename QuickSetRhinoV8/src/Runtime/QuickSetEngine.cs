@@ -299,8 +299,7 @@ namespace QuickSet.Runtime
 
                 if (param.SourceCount > 0) continue;
 
-                var persistentDataProp = param.GetType().GetProperty("PersistentData");
-                Grasshopper.Kernel.Data.IGH_Structure persistentData = persistentDataProp?.GetValue(param) as Grasshopper.Kernel.Data.IGH_Structure;
+                Grasshopper.Kernel.Data.IGH_Structure persistentData = param.GetType().GetProperty("PersistentData")?.GetValue(param) as Grasshopper.Kernel.Data.IGH_Structure;
                 var ids = new List<Guid>();
 
                 if (persistentData != null)
