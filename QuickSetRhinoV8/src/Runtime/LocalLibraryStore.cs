@@ -20,7 +20,7 @@ namespace QuickSet.Runtime
 
     internal sealed class LocalLibraryStore
     {
-        public int Version { get; set; } = 2;
+        public int Version { get; set; } = LocalLibraryManager.CurrentVersion;
 
         public Dictionary<string, LocalScriptMeta> Scripts { get; set; } = new Dictionary<string, LocalScriptMeta>();
 
