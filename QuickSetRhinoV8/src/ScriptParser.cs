@@ -418,7 +418,7 @@ namespace QuickSet
         {
             if (obj is GH_NumberSlider slider)
             {
-                string acronym = CleanNickName(slider.NickName, out _, out _, out _);
+                string displayName = CleanNickName(slider.NickName, out _, out _, out _);
                 int decimals = SliderDecimals(slider);
                 double step = SliderStep(slider, decimals);
 
@@ -427,7 +427,7 @@ namespace QuickSet
                     type = "slider",
                     section,
                     id = slider.InstanceGuid.ToString(),
-                    label = acronym,
+                    label = displayName,
                     value = (double)slider.CurrentValue,
                     min = (double)slider.Slider.Minimum,
                     max = (double)slider.Slider.Maximum,
@@ -437,13 +437,13 @@ namespace QuickSet
                 };
             }            else if (obj is GH_BooleanToggle toggle)
             {
-                string acronym = CleanNickName(toggle.NickName, out _, out _, out _);
+                string displayName = CleanNickName(toggle.NickName, out _, out _, out _);
                 return new
                 {
                     type = "toggle",
                     section,
                     id = toggle.InstanceGuid.ToString(),
-                    label = acronym,
+                    label = displayName,
                     value = toggle.Value
                 };
             }
@@ -460,13 +460,13 @@ namespace QuickSet
                 var allNames = new List<string>();
                 foreach (var item in valueList.ListItems) allNames.Add(item.Name);
 
-                string acronym = CleanNickName(valueList.NickName, out _, out _, out _);
+                string displayName = CleanNickName(valueList.NickName, out _, out _, out _);
                 return new
                 {
                     type = "valuelist",
                     section,
                     id = valueList.InstanceGuid.ToString(),
-                    label = acronym,
+                    label = displayName,
                     value = selectedIndex,
                     selected = indices,
                     listItems = allNames,
@@ -477,13 +477,13 @@ namespace QuickSet
             {
                 var c = swatch.SwatchColour;
                 string rgba = $"rgba({c.R},{c.G},{c.B},{(c.A / 255.0).ToString(System.Globalization.CultureInfo.InvariantCulture)})";
-                string acronym = CleanNickName(swatch.NickName, out _, out _, out _);
+                string displayName = CleanNickName(swatch.NickName, out _, out _, out _);
                 return new
                 {
                     type = "color",
                     section,
                     id = swatch.InstanceGuid.ToString(),
-                    label = acronym,
+                    label = displayName,
                     value = rgba
                 };
             }
@@ -550,13 +550,13 @@ namespace QuickSet
                             }
                         }
 
-                        string acronym = CleanNickName(obj.NickName, out _, out _, out _);
+                        string displayName = CleanNickName(obj.NickName, out _, out _, out _);
                         return new
                         {
                             type = "graphmapper",
                             section,
                             id = obj.InstanceGuid.ToString(),
-                            label = acronym,
+                            label = displayName,
                             graphType = graph.GetType().Name,
                             gauge = gaugeList,
                             grips = gripsList
@@ -604,7 +604,7 @@ namespace QuickSet
                 }
                 bool isMultiple = false;
                 bool hasSingle = false;
-                string acronym = CleanNickName(param.NickName, out _, out isMultiple, out hasSingle);
+                string displayName = CleanNickName(param.NickName, out _, out isMultiple, out hasSingle);
                 var attachment = DescribeGeometryAttachment(param);
 
                 return new
@@ -613,7 +613,7 @@ namespace QuickSet
                     section,
                     paramType,
                     id = param.InstanceGuid.ToString(),
-                    label = acronym,
+                    label = displayName,
                     value = uiValue,
                     isMultipleHint = isMultiple,
                     hasLinkedGeometry = attachment.hasLinkedGeometry,
