@@ -662,8 +662,8 @@ namespace QuickSet
 
                                     if (colorInParam.Sources.Count > 0)
                                     {
-                                        var sourceDoc = colorInParam.Sources[0].Attributes?.GetTopLevel?.DocObject;
-                                        if (sourceDoc is GH_ColourSwatch swatchComp)
+                                        var sourceObject = colorInParam.Sources[0].Attributes?.GetTopLevel?.DocObject;
+                                        if (sourceObject is GH_ColourSwatch swatchComp)
                                         {
                                             swatchId = swatchComp.InstanceGuid;
                                             finalColor = swatchComp.SwatchColour;
