@@ -479,12 +479,12 @@ namespace QuickSet.Runtime
         {
             if (string.IsNullOrWhiteSpace(value)) return fallback;
 
-            var path = new string(value
+            var segment = new string(value
                 .Select(character => System.IO.Path.GetInvalidFileNameChars().Contains(character) ? '_' : character)
                 .ToArray())
                 .Trim('.', ' ');
 
-            return string.IsNullOrWhiteSpace(path) ? fallback : path;
+            return string.IsNullOrWhiteSpace(segment) ? fallback : segment;
         }
     }
 }
