@@ -52,30 +52,30 @@ public sealed class OffsetSurfaceSolidComponent : QuickSetComponent
 
         double tolerance = RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001;
         var offsets = new List<Brep?>(surfaces.Count);
-        bool compatAnyNotSolid = false;
+        bool anyNotSolid = false;
 
-        foreach (Brep? simple in surfaces)
+        foreach (Brep? surface in surfaces)
         {
-            if (simple == null!)
+            if (surface == null!)
             {
                 offsets.Add(null);
                 continue;
             }
 
-            if (simple.Faces.Count == 1)
+            if (surface.Faces.Count == 1)
             {
-                Brep? offset = Brep.CreateFromOffsetFace(simple.Faces[0], distance, tolerance, false, true);
+                Brep? offset = Brep.CreateFromOffsetFace(surface.Faces[0], distance, tolerance, false, true);
                 offsets.Add(offset);
-                compatAnyNotSolid |= offset == null! || !offset.IsSolid;
+                anyNotSolid |= offset == null! || !offset.IsSolid;
                 continue;
             }
 
-            Brep[]? solids = Brep.CreateOffsetBrep(simple, distance, true, true, true, tolerance, out Brep[] compatDimensionBreps, out Brep[] compatRails);
+            Brep[]? solids = Brep.CreateOffsetBrep(surface, distance, true, true, true, tolerance, out Brep[] dimensionBreps, out Brep[] rails);
             bool generatedSolid = false;
             if (solids != null)
             {
-                compatDimensionBreps = solids;
-                foreach (Brep result in compatDimensionBreps)
+                dimensionBreps = solids;
+                foreach (Brep result in dimensionBreps)
                 {
                     if (result == null!)
                     {
@@ -92,10 +92,10 @@ public sealed class OffsetSurfaceSolidComponent : QuickSetComponent
                 offsets.Add(null);
             }
 
-            compatAnyNotSolid |= !generatedSolid;
+            anyNotSolid |= !generatedSolid;
         }
 
-        if (compatAnyNotSolid)
+        if (anyNotSolid)
         {
             AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "One or more surfaces failed to create a solid offset");
         }
