@@ -378,22 +378,22 @@ namespace QuickSet.Components
             var deep = toMaxV / (maxV - minV);
             var away = toMaxW / (maxW - minW);
 
-            var origin9PointCorrection = origin - (0.5 * (toMaxU + toMaxV + toMaxW));
+            var minCorner = origin - (0.5 * (toMaxU + toMaxV + toMaxW));
 
             xform.M00 = across.X;
             xform.M01 = deep.X;
             xform.M02 = away.X;
-            xform.M03 = (origin9PointCorrection - (minU * across) - (minV * deep) - (minW * away)).X;
+            xform.M03 = (minCorner - (minU * across) - (minV * deep) - (minW * away)).X;
 
             xform.M10 = across.Y;
             xform.M11 = deep.Y;
             xform.M12 = away.Y;
-            xform.M13 = (origin9PointCorrection - (minU * across) - (minV * deep) - (minW * away)).Y;
+            xform.M13 = (minCorner - (minU * across) - (minV * deep) - (minW * away)).Y;
 
             xform.M20 = across.Z;
             xform.M21 = deep.Z;
             xform.M22 = away.Z;
-            xform.M23 = (origin9PointCorrection - (minU * across) - (minV * deep) - (minW * away)).Z;
+            xform.M23 = (minCorner - (minU * across) - (minV * deep) - (minW * away)).Z;
 
             xform.M30 = 0;
             xform.M31 = 0;
