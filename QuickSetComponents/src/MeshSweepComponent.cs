@@ -67,8 +67,8 @@ namespace QuickSet.Components
             }
 
             var documentTolerance = RhinoDoc.ActiveDoc?.ModelAngleToleranceRadians ?? RhinoMath.ToRadians(1.0);
-            var alpha = AngleTolerance(sectionAngle, documentTolerance);
-            var beta = AngleTolerance(profileAngle, documentTolerance);
+            var sectionTolerance = AngleTolerance(sectionAngle, documentTolerance);
+            var profileTolerance = AngleTolerance(profileAngle, documentTolerance);
 
             if (!FindProfileAnchor(rail, profile, out var anchorRailParameter, out var profileParameter))
             {
@@ -76,10 +76,10 @@ namespace QuickSet.Components
                 return;
             }
 
-            var parameters = BuildRailParameters(rail, alpha, maxLength);
+            var parameters = BuildRailParameters(rail, sectionTolerance, maxLength);
             AddParameter(parameters, anchorRailParameter, rail.Domain);
 
-            var frames = RefineAndCreateFrames(rail, parameters, alpha);
+            var frames = RefineAndCreateFrames(rail, parameters, sectionTolerance);
             if (frames is null || frames.Length != parameters.Count)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Failed to calculate sweep frames");
@@ -89,7 +89,7 @@ namespace QuickSet.Components
             var anchorIndex = ClosestParameterIndex(parameters, anchorRailParameter);
             AlignFramesToProfile(frames, profile.TangentAt(profileParameter), anchorIndex);
 
-            var samples = SampleProfile(profile, beta);
+            var samples = SampleProfile(profile, profileTolerance);
             var minimum = profile.IsClosed ? 3 : 2;
             if (samples.Count < minimum)
             {
@@ -360,26 +360,26 @@ namespace QuickSet.Components
             {
                 cap.FaceNormals.ComputeFaceNormals();
                 var normal = cap.FaceNormals[0];
-                var legacyNormal = new Vector3d(normal.X, normal.Y, normal.Z);
+                var capNormal = new Vector3d(normal.X, normal.Y, normal.Z);
                 var outward = start ? -frame.ZAxis : frame.ZAxis;
-                if (Vector3d.Multiply(legacyNormal, outward) < 0.0)
+                if (Vector3d.Multiply(capNormal, outward) < 0.0)
                     cap.Flip(true, true, true);
                 mesh.Append(cap);
                 return;
             }
 
-            var last = new int[count];
+            var rim = new int[count];
             for (var i = 0; i < count; i++)
-                last[i] = mesh.Vertices.Add(boundary[i]);
+                rim[i] = mesh.Vertices.Add(boundary[i]);
 
             var centerIndex = mesh.Vertices.Add(new Point3d(centerX / count, centerY / count, centerZ / count));
             for (var i = 0; i < count; i++)
             {
                 var next = (i + 1) % count;
                 if (start)
-                    mesh.Faces.AddFace(centerIndex, last[next], last[i]);
+                    mesh.Faces.AddFace(centerIndex, rim[next], rim[i]);
                 else
-                    mesh.Faces.AddFace(centerIndex, last[i], last[next]);
+                    mesh.Faces.AddFace(centerIndex, rim[i], rim[next]);
             }
         }
 
