@@ -245,23 +245,23 @@ namespace QuickSet.Components
             }
             mesh.Vertices.Count = nv; mesh.Vertices.UseDoublePrecisionVertices = true;
             mesh.Faces.Count = nf; if (normals != null) mesh.Normals.Count = nv;
-            var lock0 = mesh.GetUnsafeLock(true);
+            var handle = mesh.GetUnsafeLock(true);
             try
             {
-                int count; IntPtr address = vertexAddress(lock0, out count);
+                int count; IntPtr address = vertexAddress(handle, out count);
                 if (address == IntPtr.Zero || count != nv) throw new Exception("Vertex buffer size mismatch.");
                 Marshal.Copy(xyz, 0, address, 3 * nv);
-                address = faceAddress(lock0, out count);
+                address = faceAddress(handle, out count);
                 if (address == IntPtr.Zero || count != nf) throw new Exception("Face buffer size mismatch.");
                 Marshal.Copy(faces, 0, address, 4 * nf);
                 if (normals != null)
                 {
-                    address = normalAddress(lock0, out count);
+                    address = normalAddress(handle, out count);
                     if (address == IntPtr.Zero || count != nv) throw new Exception("Normal buffer size mismatch.");
                     Marshal.Copy(normals, 0, address, 3 * nv);
                 }
             }
-            finally { lock0.Release(); }
+            finally { handle.Release(); }
             return mesh;
         }
         public sealed class MorphSafeMesh : GH_Mesh
