@@ -177,22 +177,22 @@ namespace QuickSet.Components
 
             var next = new int[2 * edgeCount];
             Array.Fill(next, -1);
-            var order = new bool[vertexCount];
+            var ready = new bool[vertexCount];
             var rimsAt = new Dictionary<long, List<int>>();
             for (int n = 0; n < vertexCount; n++)
             {
                 if (degree[n] != 4) continue;
 
-                int regular = 0;
+                int irregular = 0;
                 for (int i = start[n]; i < start[n + 1]; i++)
                 {
                     int edge = incident[i];
                     int other = a[edge] + b[edge] - n;
-                    if (degree[other] != 4) regular++;
+                    if (degree[other] != 4) irregular++;
                 }
-                if (regular < 2) continue;
+                if (irregular < 2) continue;
 
-                Prepare(n, a, degree, next, order, vertices);
+                Prepare(n, a, degree, next, ready, vertices);
                 for (int i = start[n]; i < start[n + 1]; i++)
                 {
                     int entry = incident[i];
@@ -247,38 +247,38 @@ namespace QuickSet.Components
 
                 // Grow forward along the V-N-Y line. 4-valent vertices have one
                 // exact straight partner, so this does not hop across rings.
-                var forward = new List<int> { a[seed], b[seed] };
-                var backward = new List<int> { seed };
+                var forwardVertices = new List<int> { a[seed], b[seed] };
+                var forwardEdges = new List<int> { seed };
                 selected[seed] = true;
                 int entry = seed, corner = b[seed];
                 bool closed = false;
                 while (true)
                 {
-                    Prepare(corner, a, degree, next, order, vertices);
+                    Prepare(corner, a, degree, next, ready, vertices);
                     int edge = next[Half(entry, corner, a)];
                     if (edge == seed) { closed = true; break; }
                     if (edge < 0 || selected[edge]) break;
                     selected[edge] = true;
-                    backward.Add(edge);
+                    forwardEdges.Add(edge);
                     corner = a[edge] + b[edge] - corner;
-                    forward.Add(corner);
+                    forwardVertices.Add(corner);
                     entry = edge;
                 }
 
                 if (closed)
                 {
                     // A complete ring has no duplicate endpoint and needs no stitching.
-                    if (!LocalShortcut(backward, owner)) result.Add(new RimPath(forward, backward));
+                    if (!LocalShortcut(forwardEdges, owner)) result.Add(new RimPath(forwardVertices, forwardEdges));
                     continue;
                 }
 
                 // Grow backward too, then join both halves into one open path.
-                int back = backward[0], at = a[seed];
+                int back = forwardEdges[0], at = a[seed];
                 var previousVertices = new List<int>();
                 var previousEdges = new List<int>();
                 while (true)
                 {
-                    Prepare(at, a, degree, next, order, vertices);
+                    Prepare(at, a, degree, next, ready, vertices);
                     int edge = next[Half(back, at, a)];
                     if (edge < 0 || selected[edge]) break;
                     selected[edge] = true;
@@ -289,8 +289,8 @@ namespace QuickSet.Components
                 }
                 previousVertices.Reverse();
                 previousEdges.Reverse();
-                previousVertices.AddRange(forward);
-                previousEdges.AddRange(backward);
+                previousVertices.AddRange(forwardVertices);
+                previousEdges.AddRange(forwardEdges);
                 paths.Add(new RimPath(previousVertices, previousEdges));
             }
 
@@ -401,17 +401,17 @@ namespace QuickSet.Components
         private static Mesh Write(Subdivision.Frame original, Subdivision.Frame frame, Subdivision.Level level)
         {
             int corners = original.Corners;
-            int featured = frame.Corners;
-            int[] parent = frame.Corner;
-            int[] representative = parent;
+            int subdividedCorners = frame.Corners;
+            int[] cornerPoint = frame.Corner;
+            int[] representative = cornerPoint;
             int[] points = null;
             int outputPoints = frame.Points;
 
             if (frame.Sharp.Count > 0)
             {
-                var parent2 = new int[featured];
-                var rank = new int[featured];
-                for (int i = 0; i < featured; i++) { parent2[i] = i; rank[i] = 1; }
+                var parent = new int[subdividedCorners];
+                var rank = new int[subdividedCorners];
+                for (int i = 0; i < subdividedCorners; i++) { parent[i] = i; rank[i] = 1; }
 
                 var next = new int[corners];
                 for (int face = 0; face < original.Faces; face++)
@@ -423,10 +423,10 @@ namespace QuickSet.Components
                     int center = 4 * corner;
                     int after = 4 * next[corner];
 
-                    if (!frame.Sharp.Contains(Subdivision.Pair(parent[center + 1], parent[center + 2])))
+                    if (!frame.Sharp.Contains(Subdivision.Pair(cornerPoint[center + 1], cornerPoint[center + 2])))
                     {
-                        Subdivision.Join(parent2, rank, center + 1, after + 3);
-                        Subdivision.Join(parent2, rank, center + 2, after + 2);
+                        Subdivision.Join(parent, rank, center + 1, after + 3);
+                        Subdivision.Join(parent, rank, center + 2, after + 2);
                     }
                 }
 
@@ -445,31 +445,31 @@ namespace QuickSet.Components
                     int hereAfter = 4 * next[corner], thereAfter = 4 * next[other];
                     if (original.Corner[corner] == original.Corner[other])
                     {
-                        Subdivision.Join(parent2, rank, here, there);
-                        Subdivision.Join(parent2, rank, here + 1, there + 1);
-                        Subdivision.Join(parent2, rank, hereAfter, thereAfter);
-                        Subdivision.Join(parent2, rank, hereAfter + 3, thereAfter + 3);
+                        Subdivision.Join(parent, rank, here, there);
+                        Subdivision.Join(parent, rank, here + 1, there + 1);
+                        Subdivision.Join(parent, rank, hereAfter, thereAfter);
+                        Subdivision.Join(parent, rank, hereAfter + 3, thereAfter + 3);
                     }
                     else
                     {
-                        Subdivision.Join(parent2, rank, here, thereAfter);
-                        Subdivision.Join(parent2, rank, here + 1, thereAfter + 3);
-                        Subdivision.Join(parent2, rank, hereAfter, there);
-                        Subdivision.Join(parent2, rank, hereAfter + 3, there + 1);
+                        Subdivision.Join(parent, rank, here, thereAfter);
+                        Subdivision.Join(parent, rank, here + 1, thereAfter + 3);
+                        Subdivision.Join(parent, rank, hereAfter, there);
+                        Subdivision.Join(parent, rank, hereAfter + 3, there + 1);
                     }
                 }
 
-                representative = new int[featured];
+                representative = new int[subdividedCorners];
                 Array.Fill(representative, -1);
-                points = new int[featured];
+                points = new int[subdividedCorners];
                 outputPoints = 0;
-                for (int i = 0; i < featured; i++)
+                for (int i = 0; i < subdividedCorners; i++)
                 {
-                    int root = Subdivision.Root(parent2, i);
+                    int root = Subdivision.Root(parent, i);
                     if (representative[root] < 0)
                     {
                         representative[root] = outputPoints;
-                        points[outputPoints++] = parent[i];
+                        points[outputPoints++] = cornerPoint[i];
                     }
                     representative[i] = representative[root];
                 }
