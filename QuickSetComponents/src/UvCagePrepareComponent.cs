@@ -96,7 +96,7 @@ namespace QuickSet.Components
 
         private void RunScript(Brep Target, Mesh Pattern, double Strength, int Resolution, int Iterations, ref object Corrected, ref object Grid)
         {
-        Stopwatch target = Stopwatch.StartNew();
+        Stopwatch stopwatch = Stopwatch.StartNew();
         Corrected = Grid = null;
         if (Target == null || Pattern == null) { Message(GH_RuntimeMessageLevel.Warning, "Connect Target and a flat Pattern mesh."); return; }
         try
@@ -148,21 +148,21 @@ namespace QuickSet.Components
 if (strength != 0) { if (patternCache.Packed == null) patternCache.Packed = new double[patternCache.LastPoints.Length * 3]; WritePoints(mesh, patternCache.LastPoints, patternCache.Packed); } mesh.Normals.ComputeNormals(); }
             else
             {
-                double span = spanU1, spany = spanV1;
+                double spanU = spanU1, spanV = spanV1;
                 if (Strength > 0 && patternCache.Full == null)
                 { patternCache.Full = new Point3d[patternCache.Original.Length];
                     for (int i = 0; i < patternCache.Full.Length; i++) { Point3d p = patternCache.Original[i];
-                        double u = Math.Max(0, Math.Min(1, p.X / span)), v = Math.Max(0, Math.Min(1, p.Y / spany));
-                        Point3d q = fitCache.Fit.FastPoint(fitCache.State, u, v, span, spany);
+                        double u = Math.Max(0, Math.Min(1, p.X / spanU)), v = Math.Max(0, Math.Min(1, p.Y / spanV));
+                        Point3d q = fitCache.Fit.FastPoint(fitCache.State, u, v, spanU, spanV);
                         patternCache.Full[i] = new Point3d(q.X, q.Y, p.Z); } }
-                if (patternCache.Full != null && !patternCache.AllStrengthsSafe) patternCache.AllStrengthsSafe = CertifyFaces(patternCache, span * spany * 1e-16);
+                if (patternCache.Full != null && !patternCache.AllStrengthsSafe) patternCache.AllStrengthsSafe = CertifyFaces(patternCache, spanU * spanV * 1e-16);
                 for (int attempt = 0; attempt < 20; attempt++) {
-                    bool safe; if (!fitCache.Safety.TryGetValue(strength, out safe)) { using (NurbsSurface surf = fitCache.Fit.Surface(Blend(fitCache.Fit.Start, fitCache.State, strength), span, spany)) safe = fitCache.Fit.SafeDense(surf, span, spany); if (fitCache.Safety.Count > 64) fitCache.Safety.Clear(); fitCache.Safety[strength] = safe; }
+                    bool safe; if (!fitCache.Safety.TryGetValue(strength, out safe)) { using (NurbsSurface surf = fitCache.Fit.Surface(Blend(fitCache.Fit.Start, fitCache.State, strength), spanU, spanV)) safe = fitCache.Fit.SafeDense(surf, spanU, spanV); if (fitCache.Safety.Count > 64) fitCache.Safety.Clear(); fitCache.Safety[strength] = safe; }
                     if (safe) { Point3d[] points = new Point3d[patternCache.Original.Length];
                         if (strength == 0) Array.Copy(patternCache.Original, points, points.Length);
                         else if (strength == 1) Array.Copy(patternCache.Full, points, points.Length);
                         else for (int i = 0; i < points.Length; i++) { Point3d p = patternCache.Original[i], q = patternCache.Full[i]; points[i] = new Point3d(p.X + strength * (q.X - p.X), p.Y + strength * (q.Y - p.Y), p.Z); }
-                    if (patternCache.AllStrengthsSafe || FacesSafe(patternCache, points, span * spany * 1e-16)) { Mesh candidate = Pattern.DuplicateMesh();
+                    if (patternCache.AllStrengthsSafe || FacesSafe(patternCache, points, spanU * spanV * 1e-16)) { Mesh candidate = Pattern.DuplicateMesh();
 if (strength != 0) { if (patternCache.Packed == null) patternCache.Packed = new double[points.Length * 3]; WritePoints(candidate, points, patternCache.Packed); }
                         if (candidate.IsValid) { candidate.Normals.ComputeNormals(); mesh = candidate; patternCache.LastPoints = points; break; } candidate.Dispose(); } }
                     strength *= 0.5; }
