@@ -98,7 +98,7 @@ namespace QuickSet.Components
         {
         Stopwatch stopwatch = Stopwatch.StartNew();
         Corrected = Grid = null;
-        if (Target == null || Pattern == null) { Message(GH_RuntimeMessageLevel.Warning, "Connect Target and a flat Pattern mesh."); return; }
+        if (Target == null || Pattern == null) { Report(GH_RuntimeMessageLevel.Warning, "Connect Target and a flat Pattern mesh."); return; }
         try
         {
             if (double.IsNaN(Strength) || double.IsInfinity(Strength) || Strength < 0 || Strength > 1) throw new Exception("Strength must be between 0 and 1.");
@@ -170,12 +170,12 @@ if (strength != 0) { if (patternCache.Packed == null) patternCache.Packed = new 
                 patternCache.LastRequested = Strength;
                 patternCache.LastApplied = strength;
             }
-            if (strength < Strength - 1e-8) Message(GH_RuntimeMessageLevel.Warning, "Correction reduced to protect cage orientation and the existing mesh faces.");
+            if (strength < Strength - 1e-8) Report(GH_RuntimeMessageLevel.Warning, "Correction reduced to protect cage orientation and the existing mesh faces.");
             double[] state = Blend(fitCache.Fit.Start, fitCache.State, strength); using (NurbsSurface surface = fitCache.Fit.Surface(state, spanU1, spanV1))
             { List<Curve> isos = new List<Curve>(); for (int i = 0; i <= 12; i++) { isos.Add(surface.IsoCurve(0, i / 12.0)); isos.Add(surface.IsoCurve(1, i / 12.0)); }
                 Corrected = mesh; Grid = isos; }
         }
-        catch (Exception ex) { Message(GH_RuntimeMessageLevel.Error, ex.Message); }
+        catch (Exception ex) { Report(GH_RuntimeMessageLevel.Error, ex.Message); }
         }
 
         private static double[] Blend(double[] from, double[] to, double t)
@@ -512,6 +512,6 @@ if (strength != 0) { if (patternCache.Packed == null) patternCache.Packed = new 
             finally { handle.Release(); }
         }
 
-        private void Message(GH_RuntimeMessageLevel level, string text) { AddRuntimeMessage(level, text); }
+        private void Report(GH_RuntimeMessageLevel level, string text) { AddRuntimeMessage(level, text); }
 }
 }
