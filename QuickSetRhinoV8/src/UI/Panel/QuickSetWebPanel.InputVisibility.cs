@@ -9,7 +9,6 @@ using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Input.Custom;
 using QuickSet.Runtime;
-using GH1 = GH_IO.Serialization;
 
 namespace QuickSet.UI.Panel;
 
