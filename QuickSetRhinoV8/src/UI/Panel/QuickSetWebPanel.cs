@@ -214,8 +214,8 @@ namespace QuickSet.UI.Panel
                 var args = HttpUtility.ParseQueryString(new Uri("http://localhost" + query).Query);
                 string scriptPath = args["path"];
                 bool empty = string.IsNullOrWhiteSpace(scriptPath);
-                bool verify = !empty && File.Exists(scriptPath);
-                if ((empty || !LoadScriptRuntime(scriptPath, true, true, false)) && !verify)
+                bool fileExists = !empty && File.Exists(scriptPath);
+                if ((empty || !LoadScriptRuntime(scriptPath, true, true, false)) && !fileExists)
                 {
                     PostToWebView("SCRIPT_LOAD_FAILED", System.Text.Json.JsonSerializer.Serialize(new { path = scriptPath, reason = "QuickSet could not find the script file." }));
                 }
@@ -604,12 +604,12 @@ namespace QuickSet.UI.Panel
                         }
 
                         // 2. Create a Group for the top layer objects
-                        string myScriptName = CleanBakeName(scriptName, "QuickSet_Bake");
+                        string safeScriptName = CleanBakeName(scriptName, "QuickSet_Bake");
                         int topGroupIndex = -1;
 
                         if (groupTopLayer)
                         {
-                            topGroupIndex = AddNamedGroup(doc, myScriptName);
+                            topGroupIndex = AddNamedGroup(doc, safeScriptName);
                         }
 
                         using var bakeMeshing = QuickSet.Runtime.QuickSetBakeMeshing.Create(meshQuality);
@@ -618,7 +618,7 @@ namespace QuickSet.UI.Panel
                         // once and shared by every object that uses it.
                         var bakedMaterialIndex = new Dictionary<Rhino.Display.DisplayMaterial, int>();
                         foreach (var outputGroup in geometryToBake.GroupBy(
-                            geo => new { OutputId = geo.instanceId, SubLayer = CleanBakeName(geo.name, "Geometry") }))
+                            output => new { OutputId = output.instanceId, SubLayer = CleanBakeName(output.name, "Geometry") }))
                         {
                             Guid outputId = outputGroup.Key.OutputId;
                             string subName = outputGroup.Key.SubLayer;
@@ -672,7 +672,7 @@ namespace QuickSet.UI.Panel
                                 {
                                     if (!bakedMaterialIndex.TryGetValue(mat, out var matIndex))
                                     {
-                                        var materialName = $"{myScriptName}_{subName}_Material_{bakedMaterialIndex.Count + 1}";
+                                        var materialName = $"{safeScriptName}_{subName}_Material_{bakedMaterialIndex.Count + 1}";
                                         matIndex = AddBakeMaterial(doc, mat, materialName);
                                         bakedMaterialIndex[mat] = matIndex;
                                     }
@@ -1042,8 +1042,8 @@ namespace QuickSet.UI.Panel
                     // Also send current UI values immediately so the editor
                     // sliders move as soon as the newly loaded script reports.
                     var presetPayload = System.Text.Json.JsonSerializer.Serialize(BuildPresetUiPayload(snapshot.State));
-                    string b64Preset = HttpUtility.JavaScriptStringEncode(presetPayload);
-                    _webView.ExecuteScriptAsync("setTimeout(() => window.postMessage({ type: 'PRESET_APPLIED', payload: JSON.parse('" + b64Preset + "') }, '*'), 100);");
+                    string escapedPresetPayload = HttpUtility.JavaScriptStringEncode(presetPayload);
+                    _webView.ExecuteScriptAsync("setTimeout(() => window.postMessage({ type: 'PRESET_APPLIED', payload: JSON.parse('" + escapedPresetPayload + "') }, '*'), 100);");
                 }));
             }
             else if (command == "gethistory")
@@ -1100,8 +1100,8 @@ namespace QuickSet.UI.Panel
                         // Apply the recorded state directly.
                         ApplyPreset(history.State, missingGeometryParamIds);
                         var payload = System.Text.Json.JsonSerializer.Serialize(BuildPresetUiPayload(history.State));
-                        string b64 = HttpUtility.JavaScriptStringEncode(payload);
-                        _webView.ExecuteScriptAsync($"window.postMessage({{ type: 'PRESET_APPLIED', payload: JSON.parse('{b64}') }}, '*');");
+                        string escapedPayload = HttpUtility.JavaScriptStringEncode(payload);
+                        _webView.ExecuteScriptAsync($"window.postMessage({{ type: 'PRESET_APPLIED', payload: JSON.parse('{escapedPayload}') }}, '*');");
                         PostToWebView(
                             "HISTORY_RESTORE_APPLIED",
                             System.Text.Json.JsonSerializer.Serialize(new
@@ -1182,16 +1182,16 @@ namespace QuickSet.UI.Panel
                     {
                         ApplyPreset(preset, null);
                         var payload = System.Text.Json.JsonSerializer.Serialize(BuildPresetUiPayload(preset));
-                        string b64 = HttpUtility.JavaScriptStringEncode(payload);
-                        _webView.ExecuteScriptAsync($"window.postMessage({{ type: 'PRESET_APPLIED', payload: JSON.parse('{b64}') }}, '*');");
+                        string escapedPayload = HttpUtility.JavaScriptStringEncode(payload);
+                        _webView.ExecuteScriptAsync($"window.postMessage({{ type: 'PRESET_APPLIED', payload: JSON.parse('{escapedPayload}') }}, '*');");
                     }
                 }
             }
             else if (command == "refreshlocal" || command == "getlocalscripts")
             {
                 string json = ScriptParser.GetLocalScriptsJson();
-                string b64 = HttpUtility.JavaScriptStringEncode(json);
-                _webView.ExecuteScriptAsync($"window.postMessage({{ type: 'SET_LOCAL_SCRIPTS', payload: JSON.parse('{b64}') }}, '*');");
+                string escapedJson = HttpUtility.JavaScriptStringEncode(json);
+                _webView.ExecuteScriptAsync($"window.postMessage({{ type: 'SET_LOCAL_SCRIPTS', payload: JSON.parse('{escapedJson}') }}, '*');");
                 SendLocalLibraryMetadata();
                 SendLocalFolders();
             }
