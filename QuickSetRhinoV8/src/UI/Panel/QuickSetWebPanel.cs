@@ -584,7 +584,7 @@ namespace QuickSet.UI.Panel
                             }
                         });
 
-                        // 1. Find or Create Top Layer
+                        // Find or Create Top Layer
                         int topLayerIndex = -1;
                         var topLayer = doc.Layers.FirstOrDefault(l => !l.IsDeleted && (l.Name == layerName || l.FullPath == layerName));
 
@@ -603,7 +603,7 @@ namespace QuickSet.UI.Panel
                             return;
                         }
 
-                        // 2. Create a Group for the top layer objects
+                        // Create a Group for the top layer objects
                         string safeScriptName = CleanBakeName(scriptName, "QuickSet_Bake");
                         int topGroupIndex = -1;
 
@@ -623,7 +623,7 @@ namespace QuickSet.UI.Panel
                             Guid outputId = outputGroup.Key.OutputId;
                             string subName = outputGroup.Key.SubLayer;
 
-                            // 3. Find or Create Sub-Layer
+                            // Find or Create Sub-Layer
                             int subLayerIndex = -1;
                             var subLayer = doc.Layers.FirstOrDefault(l => !l.IsDeleted && string.Equals(l.Name, subName, StringComparison.OrdinalIgnoreCase) && l.ParentLayerId == doc.Layers[topLayerIndex].Id);
 
@@ -637,7 +637,7 @@ namespace QuickSet.UI.Panel
                                 subLayerIndex = subLayer.Index;
                             }
 
-                            // 4. Create a Group for the sub-layer objects
+                            // Create a Group for the sub-layer objects
                             int subGroupIndex = -1;
                             if (groupSubLayers)
                             {
