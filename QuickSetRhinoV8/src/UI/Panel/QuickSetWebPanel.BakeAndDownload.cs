@@ -46,8 +46,8 @@ namespace QuickSet.UI.Panel
                 var outputs = _engine.GetOutputGeometry();
                 bool subsetBake = outputFilterId != Guid.Empty;
                 if (subsetBake) outputs = outputs.Where(output => output.instanceId == outputFilterId).ToList();
-                bool subLevel = subsetBake && (groupAll || groupSub) || groupAll;
-                bool childLevel = subsetBake && groupAll || groupSub || groupSub;
+                bool groupTopLayer = subsetBake && (groupAll || groupSub) || groupAll;
+                bool groupSubLayers = subsetBake && groupAll || groupSub || groupSub;
 
                 var doc = RhinoDoc.ActiveDoc;
                 var bakedIds = new List<Guid>();
@@ -74,7 +74,7 @@ namespace QuickSet.UI.Panel
                         }
                     }
                     var bakeRunId = Guid.NewGuid().ToString("N");
-                    string bakeToken = JsonSerializer.Serialize(new BakeRestoreSnapshot
+                    string bakeRestoreMetadata = JsonSerializer.Serialize(new BakeRestoreSnapshot
                     {
                         BakeRunId = bakeRunId,
                         CreatedUtc = DateTime.UtcNow,
@@ -110,7 +110,7 @@ namespace QuickSet.UI.Panel
 
                     string safeScriptName = CleanBakeName(scriptName, "QuickSet_Bake");
                     int parentGroupIndex = -1;
-                    if (subLevel)
+                    if (groupTopLayer)
                     {
                         parentGroupIndex = AddNamedGroup(doc, safeScriptName);
                     }
@@ -140,7 +140,7 @@ namespace QuickSet.UI.Panel
                             }
 
                             int subGroupIndex = -1;
-                            if (childLevel)
+                            if (groupSubLayers)
                             {
                                 subGroupIndex = AddNamedGroup(doc, subLayerName);
                             }
@@ -165,7 +165,7 @@ namespace QuickSet.UI.Panel
                                 atts.LayerIndex = subLayerIndex;
                                 atts.UserDictionary.Set(BakeTagKey, scriptName);
                                 atts.UserDictionary.Set(BakeRunIdKey, bakeRunId);
-                                atts.UserDictionary.Set(BakeRestoreKey, bakeToken);
+                                atts.UserDictionary.Set(BakeRestoreKey, bakeRestoreMetadata);
                                 atts.UserDictionary.Set(BakeInputSignatureKey, bakeInputSignature);
                                 atts.UserDictionary.Set(BakeOutputIdKey, outputId.ToString("D"));
                                 atts.UserDictionary.Set(BakeOutputNameKey, subLayerName);
@@ -355,9 +355,9 @@ namespace QuickSet.UI.Panel
         {
             MethodInfo receive = typeof(WebMessageChannel).GetMethod("Receive",
                 BindingFlags.NonPublic | BindingFlags.Instance);
-            Type arguments = handlerType.GetGenericArguments()[0];
+            Type eventArgsType = handlerType.GetGenericArguments()[0];
             var sender = Expression.Parameter(typeof(object), "sender");
-            var args = Expression.Parameter(arguments, "e");
+            var args = Expression.Parameter(eventArgsType, "e");
             return Expression.Lambda(
                 handlerType,
                 Expression.Call(Expression.Constant(this), receive, Expression.Convert(args, typeof(object))),
