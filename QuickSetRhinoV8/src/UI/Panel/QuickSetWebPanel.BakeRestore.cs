@@ -185,10 +185,10 @@ namespace QuickSet.UI.Panel
                                 continue;
                             }
 
-                            var matchesRestoreValue = !string.IsNullOrWhiteSpace(snap.ScriptId)
+                            var targetScriptId = !string.IsNullOrWhiteSpace(snap.ScriptId)
                                 ? snap.ScriptId
                                 : OnlineScriptCache.ScriptIdFor(snap.ScriptPath) ?? string.Empty;
-                            if (matchesRestoreValue != oldId || !PathsMatch(snap.ScriptPath, oldPath))
+                            if (targetScriptId != oldId || !PathsMatch(snap.ScriptPath, oldPath))
                             {
                                 continue;
                             }
@@ -337,8 +337,8 @@ namespace QuickSet.UI.Panel
         _restoreReadyTimer.Start();
 
         PublishActiveScriptState(restoreToken);
-        var payload2 = HttpUtility.JavaScriptStringEncode(JsonSerializer.Serialize(BuildPresetUiPayload(snapshot.State)));
-        _webView.ExecuteScriptAsync("setTimeout(() => window.postMessage({ type: 'PRESET_APPLIED', payload: JSON.parse('" + payload2 + "') }, '*'), 100);");
+        var escapedPresetPayload = HttpUtility.JavaScriptStringEncode(JsonSerializer.Serialize(BuildPresetUiPayload(snapshot.State)));
+        _webView.ExecuteScriptAsync("setTimeout(() => window.postMessage({ type: 'PRESET_APPLIED', payload: JSON.parse('" + escapedPresetPayload + "') }, '*'), 100);");
     }
 
     private void OnGetLayers()
