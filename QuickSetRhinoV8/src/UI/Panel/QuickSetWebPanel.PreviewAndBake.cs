@@ -112,7 +112,7 @@ public partial class QuickSetWebPanel
         _lastOutputCount = outputs.Count;
         SendOutputState();
         _conduit.RenderObjects = outputs
-            .Select(x => (x.Item1, x.Item3))
+            .Select(x => (x.geometry, x.material))
             .ToList();
         // The panel's conduit only draws when no inspected document is open.
         _conduit.Enabled = FindInspectedDocument() == null;
