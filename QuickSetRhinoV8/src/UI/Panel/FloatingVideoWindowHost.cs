@@ -263,15 +263,15 @@ public sealed class FloatingVideoWindowHost : IDisposable
             return handle;
         };
 
-        var title = new TableLayout();
-        title.Rows.Add(new TableRow(header));
-        title.Rows.Add(new TableRow(video) { ScaleHeight = true });
+        var headerAndVideo = new TableLayout();
+        headerAndVideo.Rows.Add(new TableRow(header));
+        headerAndVideo.Rows.Add(new TableRow(video) { ScaleHeight = true });
         var top = new TableLayout();
         top.Rows.Add(new TableRow(edge(-1, -1), new TableCell(edge(0, -1), true), edge(1, -1)));
         var bottom = new TableLayout();
         bottom.Rows.Add(new TableRow(edge(-1, 1), new TableCell(edge(0, 1), true), edge(1, 1)));
         var middle = new TableLayout();
-        middle.Rows.Add(new TableRow(edge(-1, 0), new TableCell(title, true), edge(1, 0)) { ScaleHeight = true });
+        middle.Rows.Add(new TableRow(edge(-1, 0), new TableCell(headerAndVideo, true), edge(1, 0)) { ScaleHeight = true });
         form.Content = new TableLayout
         {
             Rows = { new TableRow(top), new TableRow(middle) { ScaleHeight = true }, new TableRow(bottom) },
