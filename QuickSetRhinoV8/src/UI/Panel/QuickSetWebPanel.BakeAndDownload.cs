@@ -47,7 +47,7 @@ namespace QuickSet.UI.Panel
                 bool subsetBake = outputFilterId != Guid.Empty;
                 if (subsetBake) outputs = outputs.Where(output => output.instanceId == outputFilterId).ToList();
                 bool groupTopLayer = subsetBake && (groupAll || groupSub) || groupAll;
-                bool groupSubLayers = subsetBake && groupAll || groupSub || groupSub;
+                bool groupSubLayers = subsetBake && groupAll || groupSub;
 
                 var doc = RhinoDoc.ActiveDoc;
                 var bakedIds = new List<Guid>();
