@@ -24,7 +24,7 @@ namespace QuickSet.UI.Panel
 {
     public partial class QuickSetWebPanel : EtoUI.Panel
     {
-        #region Bridge Command (C# to JS)
+        #region Bridge Command (JS to C#)
         private void HandleBridgeCommand(Uri commandUri)
         {
             if (commandUri == null || commandUri.Scheme != "quickset")
