@@ -678,9 +678,9 @@ namespace QuickSet.Components
                     if( hits == 0 ) continue;
                     any = true;
 
-                    bool enters = !ownEnters[e];                    //inside to begin with
-                    state[ownLo[e]] = enters ? 1 : 2;               //1 = IN, 2 =  OUT
-                    state[ownHi[e]] = ( ( hits & 1 ) == 0 ? enters : !enters ) ? 1 : 2;
+                    bool startsInside = !ownEnters[e];                    //inside to begin with
+                    state[ownLo[e]] = startsInside ? 1 : 2;               //1 = IN, 2 =  OUT
+                    state[ownHi[e]] = ( ( hits & 1 ) == 0 ? startsInside : !startsInside ) ? 1 : 2;
                 }
 
                 //Where no edge meets the mesh at all, that is what the seed says
@@ -1780,8 +1780,8 @@ namespace QuickSet.Components
                 double rangeX = boxMaxX - boxMinX, rangeY = boxMaxY - boxMinY, rangeZ = boxMaxZ - boxMinZ;
 
                 //Sized for roughly one cell per triangle
-                double volumn = rangeX * rangeY * rangeZ;
-                double size = Math.Pow( Math.Max( volumn, 1e-30 ) / Math.Max( 1, TriangleCount ), 1.0 / 3.0 );
+                double volume = rangeX * rangeY * rangeZ;
+                double size = Math.Pow( Math.Max( volume, 1e-30 ) / Math.Max( 1, TriangleCount ), 1.0 / 3.0 );
 
                 countX = Clamp( (int)( rangeX / size ) );
                 countY = Clamp( (int)( rangeY / size ) );
@@ -2037,8 +2037,8 @@ namespace QuickSet.Components
             public Grid( double[] x, double[] y, double[] z, int count, double lengthX, double lengthY, double lengthZ )
             {
                 //About two seeds per cell
-                double volumn = lengthX * lengthY * lengthZ;
-                Size = Math.Pow( volumn / Math.Max( 1, count / 2 ), 1.0 / 3.0 );
+                double volume = lengthX * lengthY * lengthZ;
+                Size = Math.Pow( volume / Math.Max( 1, count / 2 ), 1.0 / 3.0 );
                 if( Size <= 0.0 ) Size = Math.Max( lengthX, Math.Max( lengthY, lengthZ ) );
 
                 CountX = Clamp( (int)( lengthX / Size ) );
@@ -2203,16 +2203,16 @@ namespace QuickSet.Components
             {
                 //Distance of each current vertex from the plane, positive on the side that
                 //is cut away.
-                bool any_Inside = false, any_Outside = false;
+                bool anyCutAway = false, anyKept = false;
                 for( int i = 0; i < vertexCount; i++ )
                 {
                     side[i] = ( vertexX[i] - mx ) * dx + ( vertexY[i] - my ) * dy + ( vertexZ[i] - mz ) * dz;
-                    if( side[i] > tolerance ) any_Inside = true;
-                    else any_Outside = true;
+                    if( side[i] > tolerance ) anyCutAway = true;
+                    else anyKept = true;
                 }
 
                 //The plane misses the cell
-                if( !any_Inside || !any_Outside ) return;
+                if( !anyCutAway || !anyKept ) return;
 
                 nextVertexCount = 0;
                 for( int i = 0; i < vertexCount; i++ )
