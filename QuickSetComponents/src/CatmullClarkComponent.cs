@@ -103,16 +103,16 @@ public sealed class CatmullClarkComponent : QuickSetComponent {
 
   private static Mesh Write(Subdivision.Frame frame) {
     var mesh = new Mesh();
-    int[] other = null;
-    int[] face = null;
-    int[] below = null;
-    int[] above = null;
-    var crossings = 0;
+    int[] edgeLow = null;
+    int[] edgeHigh = null;
+    int[] edgeFaceA = null;
+    int[] edgeFaceB = null;
+    var edges = 0;
     if (frame.Sharp.Count > 0) {
-      crossings = Subdivision.Weave(frame, out _, out other, out face, out below, out above);
+      edges = Subdivision.Weave(frame, out _, out edgeLow, out edgeHigh, out edgeFaceA, out edgeFaceB);
     }
 
-    if (crossings == 0) {
+    if (edges == 0) {
       for (var i = 0; i < frame.Points; i++) {
         mesh.Vertices.Add(frame.X[i], frame.Y[i], frame.Z[i]);
       }
@@ -132,13 +132,13 @@ public sealed class CatmullClarkComponent : QuickSetComponent {
       weight[i] = 1;
     }
 
-    for (var c = 0; c < crossings; c++) {
-      if (above[c] < 0 || frame.Sharp.Contains(Subdivision.Pair(other[c], face[c]))) {
+    for (var e = 0; e < edges; e++) {
+      if (edgeFaceB[e] < 0 || frame.Sharp.Contains(Subdivision.Pair(edgeLow[e], edgeHigh[e]))) {
         continue;
       }
 
-      Hold(parent, weight, frame, below[c], above[c], other[c]);
-      Hold(parent, weight, frame, below[c], above[c], face[c]);
+      Hold(parent, weight, frame, edgeFaceA[e], edgeFaceB[e], edgeLow[e]);
+      Hold(parent, weight, frame, edgeFaceA[e], edgeFaceB[e], edgeHigh[e]);
     }
 
     var point = new int[corners];
@@ -235,14 +235,14 @@ public sealed class CatmullClarkComponent : QuickSetComponent {
       }
 
       for (var i = 0; i < corners; i++) {
-        var end = edgeOfCorner[i];
-        if (sharp[end] || edgeFaceB[end] < 0) {
+        var edge = edgeOfCorner[i];
+        if (sharp[edge] || edgeFaceB[edge] < 0) {
           continue;
         }
 
-        var first = oldest[end];
+        var first = oldest[edge];
         if (first < 0) {
-          oldest[end] = i;
+          oldest[edge] = i;
         } else if (corner[i] == corner[first]) {
           Subdivision.Join(parent, weight, i, first);
           Subdivision.Join(parent, weight, next[i], next[first]);
