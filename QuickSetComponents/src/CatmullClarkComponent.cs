@@ -206,17 +206,17 @@ public sealed class CatmullClarkComponent : QuickSetComponent {
     var sharp = level.Sharp;
     var edges = level.Edges;
 
-    var wholeEdges = 0;
+    var openCreases = 0;
     for (var e = 0; e < edges; e++) {
       if (sharp[e] && edgeFaceB[e] >= 0) {
-        wholeEdges++;
+        openCreases++;
       }
     }
 
     int[] point = null;
     int[] original = null;
     var count = points;
-    if (wholeEdges > 0) {
+    if (openCreases > 0) {
       var parent = new int[corners];
       var weight = new int[corners];
       for (var i = 0; i < corners; i++) {
@@ -271,22 +271,22 @@ public sealed class CatmullClarkComponent : QuickSetComponent {
       }
     }
 
-    var vertices = new Point3f[count + level.Edges + wholeEdges + parentFrame.Faces];
+    var vertices = new Point3f[count + level.Edges + openCreases + parentFrame.Faces];
     for (var i = 0; i < count; i++) {
       var old = original == null ? i : original[i];
       vertices[i] = new Point3f((float)grown.X[old], (float)grown.Y[old], (float)grown.Z[old]);
     }
 
-    var taken = new int[level.Edges];
-    var whole = new int[level.Edges];
+    var edgePointA = new int[level.Edges];
+    var edgePointB = new int[level.Edges];
     var n = count;
     for (var e = 0; e < level.Edges; e++) {
       var into = points + e;
       var there = new Point3f((float)grown.X[into], (float)grown.Y[into], (float)grown.Z[into]);
-      taken[e] = whole[e] = n;
+      edgePointA[e] = edgePointB[e] = n;
       vertices[n++] = there;
       if (sharp[e] && edgeFaceB[e] >= 0) {
-        whole[e] = n;
+        edgePointB[e] = n;
         vertices[n++] = there;
       }
     }
@@ -305,9 +305,9 @@ public sealed class CatmullClarkComponent : QuickSetComponent {
         var leftEdge = edgeOfCorner[previous];
         faceCorners[i] = new MeshFace(
             point == null ? corner[i] : point[i],
-            edgeFaceA[cornerEdge] == f ? taken[cornerEdge] : whole[cornerEdge],
+            edgeFaceA[cornerEdge] == f ? edgePointA[cornerEdge] : edgePointB[cornerEdge],
             centreBase + f,
-            edgeFaceA[leftEdge] == f ? taken[leftEdge] : whole[leftEdge]);
+            edgeFaceA[leftEdge] == f ? edgePointA[leftEdge] : edgePointB[leftEdge]);
       }
     }
 
